@@ -147,7 +147,7 @@ internal sealed class BloodRitual : MonoBehaviour
             int lost = Mathf.Max(0, health - enemy.health.CurrentHealthValue);
             if(lost > 0)
             {
-                BloodChain.EmitWire(target, source);
+                BloodChain.EmitWire(target, source, true);
                 ChaosBurst.Spawn(target, 4);
                 siphoned += lost;
             }

@@ -24,7 +24,7 @@ internal sealed class BloodGrowth : MonoBehaviour
     static readonly Dictionary<int, int> casts = new();
 
     Player owner;
-    readonly NumVarStatMod growth = new("PersonalChaosBloodlustDrain", 0f, 20, VarStatModType.PercentAddition);
+    readonly NumVarStatMod growth = new("PersonalChaosBloodlustDrain", 0f, 20, VarStatModType.PercentAdd);
 
     internal static void Register()
     {
@@ -135,7 +135,7 @@ internal sealed class BloodRobe : MonoBehaviour
     readonly DamageGrowthMod damageBonus = new();
     readonly BoolVarStatMod overheal = new(Id, true, 10);
     readonly ShieldCapacity shieldCapacity = new();
-    readonly NumVarStatMod critBonus = new(Id + ".Crit", 0f, 10, VarStatModType.FlatAdditive);
+    readonly NumVarStatMod critBonus = new(Id + ".Crit", 0f, 10, VarStatModType.Additive);
     /// <summary>
     /// Rebuilt from saved flag bits each time the robe is put on.
     /// </summary>
@@ -394,7 +394,7 @@ internal sealed class BloodRobe : MonoBehaviour
 
     sealed class DamageGrowthMod : NumVarStatMod
     {
-        internal DamageGrowthMod() : base(Id + ".Damage", 0f, 12, VarStatModType.PercentAddition)
+        internal DamageGrowthMod() : base(Id + ".Damage", 0f, 12, VarStatModType.PercentAdd)
         {
         }
 

@@ -121,8 +121,8 @@ namespace TelveNia
                 attacker = p.skillCategory,
                 damage = ReturnedDamage(damage),
                 isDamageOverride = true,
-                elementType = ElementType.chaos,
-                subElementType = ElementType.chaos,
+                elementType = ElementType.Chaos,
+                subElementType = ElementType.Chaos,
                 canHitStun = false,
                 shakeCamera = false
             };
@@ -311,7 +311,7 @@ namespace TelveNia
         /// One modifier instance is shared by every slowed enemy; Place appends the field's
         /// instance id to its ID.
         /// </summary>
-        readonly NumVarStatMod slow = new NumVarStatMod("TimeSand", -.45f, 10, VarStatModType.Multiply, false);
+        readonly NumVarStatMod slow = new NumVarStatMod("TimeSand", -.45f, 10, VarStatModType.PercentMultiplication, false);
         /// <summary>
         /// NonAlloc queries return at most the array length, so colliders beyond 64 here, or 192
         /// below, are ignored that step.

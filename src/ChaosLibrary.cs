@@ -9,9 +9,7 @@
  * begin ClockElderTrial.
  */
 using BepInEx;
-using BepInEx.Bootstrap;
 using HarmonyLib;
-using LegendApi;
 using Rewired;
 using System;
 using System.IO;
@@ -19,7 +17,6 @@ using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.Audio;
-using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
@@ -514,8 +511,8 @@ namespace TelveNia
         internal bool choseDuel;
         internal static string Text(string zh, string en)
         {
-            // Chinese only for ChaosLang.CN; every other language gets English.
-            return TextManager.currentLanguage == ChaosLang.CN ? zh : en;
+            // Chinese only for ChaosLang.Chinese; every other language gets English.
+            return TextManager.currentLanguage == ChaosLang.Chinese ? zh : en;
         }
 
         internal static void Prepare(LoopNpc npc)

@@ -42,7 +42,7 @@ public sealed class ChaosPactElderNpc : Npc
     /// <summary>
     /// Any Kind other than Horde maps to the Atlas modifier.
     /// </summary>
-    private string ModId => Kind == ChaosPactKind.Horde ? ChaosHordeRunMod.Id : ChaosAtlasRunMod.Id;
+    private string ModId => Kind == ChaosPactKind.Horde3xHalfHp ? ChaosHordeRunMod.Id : ChaosAtlasRunMod.Id;
     private bool IsPurchased => GameController.runModifier != null && GameController.runModifier.HasMod(ModId);
 
     public override void Start()
@@ -74,15 +74,15 @@ public sealed class ChaosPactElderNpc : Npc
                 {
                     Player.platWallet.Withdraw(GemCost);
                     CurrentDialogIndex = 4;
-                    if (Kind == ChaosPactKind.Horde)
+                    if (Kind == ChaosPactKind.Horde3xHalfHp)
                     {
                         GameController.runModifier.AddMod(new ChaosHordeRunMod());
-                        AnnounceBanner(TextManager.currentLanguage == ChaosLang.CN ? "群孽契约 · 本局房间敌人×3 生命减半" : "Horde Pact · 3x Room Enemies, 50% HP", new Color(0.95f, 0.42f, 0.72f));
+                        AnnounceBanner(TextManager.currentLanguage == ChaosLang.Chinese ? "群孽契约 · 本局房间敌人×3 生命减半" : "Horde Pact · 3x Room Enemies, 50% HP", new Color(0.95f, 0.42f, 0.72f));
                     }
                     else
                     {
                         GameController.runModifier.AddMod(new ChaosAtlasRunMod());
-                        AnnounceBanner(TextManager.currentLanguage == ChaosLang.CN ? "迷界契约 · 本局地图房间与结构×2" : "Labyrinth Pact · 2x Map & Structure Scale", new Color(0.45f, 0.76f, 1f));
+                        AnnounceBanner(TextManager.currentLanguage == ChaosLang.Chinese ? "迷界契约 · 本局地图房间与结构×2" : "Labyrinth Pact · 2x Map & Structure Scale", new Color(0.45f, 0.76f, 1f));
                     }
                     SoundManager.PlayAudio("MenuBuy", 1.0f, false, -1f, -1f);
                 }

@@ -24,7 +24,7 @@ namespace TelveNia {
     /// modifier of -0.5. ApplyHalfHealth reads the stat's ModifiedValue after applying it to clamp
     /// current health.
     /// </summary>
-    private static readonly NumVarStatMod HalfHealthMod = new NumVarStatMod("ChaosHorde3xHalfHpMod", -.5f, 25, VarStatModType.Percent);
+    private static readonly NumVarStatMod HalfHealthMod = new NumVarStatMod("ChaosHorde3xHalfHpMod", -.5f, 25, VarStatModType.PercentAdd);
     /// <summary>
     /// Reflection handle to the private runMods dictionary, needed because ClearElderPactMods
     /// removes entries directly. If the field cannot be found this is null and the ?. in

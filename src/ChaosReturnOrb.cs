@@ -188,7 +188,7 @@ namespace TelveNia
                 // Deals exactly damage through the override, with no hit stun, no camera shake and
                 // odProgMultiplier at zero.
                 enemy.health.TakeDamage(new AttackInfo { entity = owner, gameObject = owner.gameObject, skillCategory = owner.skillCategory, skillID = skillId,
-                    elementType = ElementType.Physical, subElementType = ElementType.Physical, attackerPosition = position, targetPosition = Center(enemy), damage = damage,
+                    elementType = ElementType.Normal, subElementType = ElementType.Normal, attackerPosition = position, targetPosition = Center(enemy), damage = damage,
                     isDamageOverride = true, canHitStun = false, shakeCamera = false, odProgMultiplier = 0 }, owner);
             }
             else

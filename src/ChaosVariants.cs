@@ -6,8 +6,6 @@
  * IgnoreCast and BuffReplay flags, which are set only while a replayed skill runs.
  */
 using BepInEx.Configuration;
-using LegendApi.Description;
-using LegendApi.Skill;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;

@@ -153,7 +153,7 @@ namespace TelveNia
             if (!TimeClone.IsClone(parent) && !ChaosTimeStop.Active &&
                 !useBaseMAS && (isCharged || releasedDebt > 0f))
             {
-                ChaosTimeStop.Begin(parent);
+                ChaosTimeStop.Begin(parent); TimeSkillGrowth.For(parent).Debt = releasedDebt;
                 // The state is left right after the stop begins.
                 fsm.ChangeState(fsm.defaultStateName, false);
             }

@@ -145,7 +145,7 @@ namespace TelveNia { internal sealed class ClockElderTrial : MonoBehaviour { pri
  /// already attached, or if there are no players. Otherwise it records the native eraser category,
  /// enters practice mode and reads the spawn point from a private field.
  /// </summary>
- internal static bool Begin(LoopNpc npc) { var handler = FindObjectOfType<FinalBossRoomEventHandler>(); var native = FindObjectOfType<FinalBoss>(); var arena = GameObject.Find("FinalBossArena"); if (handler == null || native == null || arena == null || handler.GetComponent<ClockElderTrial>() != null || GameController.activePlayers == null || GameController.activePlayers.Length == 0) return false; var duel = handler.gameObject.AddComponent<ClockElderTrial>(); ClockElderTrial.duel = duel; duel.eraserCategory = native.skillCategory; duel.elder = npc; duel.animationDriver = npc.GetComponentInChildren<Animator>(); ElderRun.Enter(ClockElderVisit.Practice); duel.center = (Vector2)AccessTools.Field(typeof(BossRoomEventHandler), "bossSpawnPosition").GetValue(handler);
+ internal static bool Begin(LoopNpc npc) { var handler = FindObjectOfType<FinalBossRoomEventHandler>(); var native = FindObjectOfType<FinalBoss>(); var arena = GameObject.Find("FinalBossArena"); if (handler == null || native == null || arena == null || handler.GetComponent<ClockElderTrial>() != null || GameController.activePlayers == null || GameController.activePlayers.Length == 0) return false; var duel = handler.gameObject.AddComponent<ClockElderTrial>(); ClockElderTrial.duel = duel; duel.eraserCategory = native.skillCategory; duel.elder = npc; duel.animationDriver = npc.GetComponentInChildren<Animator>(); ElderRun.Enter(ClockElderVisit.Practice); duel.center = (Vector2)(Vector3)AccessTools.Field(typeof(BossRoomEventHandler), "bossSpawnPosition").GetValue(handler);
   // The native script stops and its colliders are disabled.
   handler.StopAllCoroutines(); handler.enabled = false; foreach (var native_collider in handler.GetComponents<Collider2D>()) native_collider.enabled = false;
   // The aura and hourglass are read through reflection before the native boss is deactivated;
@@ -808,7 +808,7 @@ static Sprite[] flames; Material firePalette;
    // Knockback, suspension and push apply only if the hit changed health or shield and the player
    // lived.
    if (!player.IsDead && (hp != player.health.CurrentHealthValue || shield != player.health.CurrentShieldValue)) {
-    hit = true; if (kind == WorldKind.Wind) OrbitalGale.Apply(player, black ? 2 : 3); if (kind == WorldKind.Time) Suspend(player, black ? 1 : 1.5f); if (kind == WorldKind.Gravity) GravityPullUtility.TryPushDisplacement(player, center, 1.8f); } }
+    hit = true; if (kind == WorldKind.Wind) OrbitalGale.Apply(player, black ? 2 : 3); if (kind == WorldKind.Time) Suspend(player, black ? 1 : 1.5f); if (kind == WorldKind.Rock) GravityPullUtility.TryPushDisplacement(player, center, 1.8f); } }
   return hit; }
  /// <summary>
  /// Edge frames loop at 13 per second. The black-hole star plays frames 0 to 205, then loops 96 to

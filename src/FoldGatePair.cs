@@ -386,7 +386,7 @@ namespace TelveNia
                 // Attack and knockback vectors both follow the beam direction, and the hit adds no
                 // overdrive progress.
                 var attack = new AttackInfo { entity = owner, gameObject = owner.gameObject, skillCategory = owner.skillCategory,
-                    skillID = "PersonalSpaceFoldGate", skillLevel = empowered ? 2 : 1, elementType = ElementType.Chaos, subElementType = ElementType.Space,
+                    skillID = "PersonalSpaceFoldGate", skillLevel = empowered ? 2 : 1, elementType = ElementType.Chaos, subElementType = TimeBook.Element,
                     attackerPosition = origin, targetPosition = center, attackingVector = dir, knockbackVector = dir,
                     damage = damage, isDamageOverride = true, canHitStun = true, shakeCamera = true, odProgMultiplier = 0f };
                 enemy.health.TakeDamage(attack, owner, true);

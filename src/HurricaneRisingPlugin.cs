@@ -12,7 +12,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using LegendApi;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -22,7 +22,7 @@ namespace TelveNia
         private static void Postfix(string givenID, ref string __result)
         {
             // Read on every call, so a language switch applies to the next lookup.
-            bool isChinese = TextManager.currentLanguage == ChaosLang.ChineseSimplified;
+            bool isChinese = TextManager.currentLanguage == ChaosLang.Chinese;
             if (givenID == "PersonalEchoWeaverRobe")
             {
                 __result = isChinese ? "织影法袍" : "Echo Weaver";

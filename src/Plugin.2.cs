@@ -19,7 +19,6 @@ using BepInEx.Logging;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using UnityEngine.EventSystems;
 using Rewired;
 
 namespace TelveNia
@@ -165,7 +164,7 @@ namespace TelveNia
             // from before it was hidden.
             head = 0; last = -1;
         }
-        internal void Draw(Vector2 point, bool left, ElderPose pose, float t, float age, bool armored, bool recordTime, float spin = -1f)
+        internal void Draw(Vector2 point, bool left, ElderPose pose, float t, float age, bool armored = false, bool recordTime = false, float spin = -1f)
         {
             Feet = point;
             shadow.enabled = true; shadow.transform.position = point;

@@ -190,7 +190,7 @@ internal sealed class ArmorMotion:MonoBehaviour
     /// The stored instance is passed to both AddMod and RemoveMod.
     /// </summary>
     private readonly NumVarStatMod root = new("PersonalChaosSuperArmorRoot", 0, -1000);
-    private readonly NumVarStatMod sprint = new("PersonalChaosSuperArmorSprint", .35f, 10, VarStatModType.PercentMultiTotal);
+    private readonly NumVarStatMod sprint = new("PersonalChaosSuperArmorSprint", .35f, 10, VarStatModType.PercentMultiplication);
     internal bool Rooted {get; private set;}
     internal static ArmorMotion For(Player player)
     {
@@ -331,7 +331,7 @@ internal sealed class BloodLink:MonoBehaviour
     private Entity target;
     private Health health;
     private readonly List<Binding> bindings = [];
-    private readonly NumVarStatMod slow = new("PersonalChaosBloodlust", 0, 10, VarStatModType.PercentMultiTotal);
+    private readonly NumVarStatMod slow = new("PersonalChaosBloodlust", 0, 10, VarStatModType.PercentMultiplication);
     private float slowApplied;
     internal static void BindTarget(Health hurt,Player owner,bool enhanced)
     {
@@ -466,7 +466,7 @@ internal sealed class BloodLink:MonoBehaviour
     {
         int before = health.CurrentHealthValue;
         health.TakeDamage(new AttackInfo{entity = owner,gameObject = owner.gameObject,skillCategory = owner.skillCategory,
-            skillID = "PersonalChaosBloodlustLinkTick",elementType = ElementType.Dark,subElementType = ElementType.Dark,
+            skillID = "PersonalChaosBloodlustLinkTick",elementType = ElementType.Chaos,subElementType = ElementType.Chaos,
             attackerPosition = ChaosReturnOrb.Center(owner),targetPosition = ChaosReturnOrb.Center(target),damage = 10,
             isDamageOverride = true,isStatusEffect = true,canHitStun = false,showDamageEffect = false,shakeCamera = false,odProgMultiplier = 0}, owner, true);
         // Heals the health actually lost, at most 10; a victim left with 4 health heals only 4.
@@ -505,7 +505,7 @@ internal static class BloodLaser
             Vector2 point = ChaosReturnOrb.Center(target);
             target.health.TakeDamage(new AttackInfo{entity = owner,gameObject = owner.gameObject,skillCategory = owner.skillCategory,
                 skillID = "PersonalChaosBloodlust",skillLevel = enhanced ? 2 : 1,
-                elementType = ElementType.Dark,subElementType = ElementType.Dark,attackerPosition = start,targetPosition = point,
+                elementType = ElementType.Chaos,subElementType = ElementType.Chaos,attackerPosition = start,targetPosition = point,
                 damage = data.GetValue<int>(StatData.damageStr,level),critDmgModifier = data.GetValue<float>(StatData.critDmgStr,level),
                 canHitStun = false,shakeCamera = false},owner,true);
             ChaosBurst.Spawn(point,5);

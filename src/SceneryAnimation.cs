@@ -6,7 +6,6 @@
  */
 using System.Collections.Generic;
 using HarmonyLib;
-using LegendApi;
 using UnityEngine;
 
 namespace TelveNia;

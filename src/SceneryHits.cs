@@ -7,7 +7,6 @@
  */
 using System.Collections.Generic;
 using HarmonyLib;
-using LegendApi;
 using UnityEngine;
 
 namespace TelveNia;

@@ -40,7 +40,7 @@ namespace TelveNia
         /// Six entries serve seven planets, so any kind index of six or more must take the
         /// WorldKind.Time branch.
         /// </summary>
-        private static readonly ElementType[] Elements = { ElementType.Toxic, ElementType.Fire, ElementType.Ice, ElementType.Wind, ElementType.Lightning, ElementType.Chaos };
+        private static readonly ElementType[] Elements = { ElementType.Earth, ElementType.Fire, ElementType.Water, ElementType.Chaos, ElementType.Lightning, ElementType.Air };
         private static readonly float[] SpinSeconds = { 3.8f, 2.85f, 4.3f, 3.55f, 2.45f, 3.2f, 5.3f };
         private static readonly float[] Diameters = { 0.69f, 0.88f, 0.96f, 0.99f, 0.83f, 1.11f, 1.05f };
 
@@ -188,7 +188,7 @@ namespace TelveNia
                         {
                             if (world == WorldKind.Wind) OrbitalGale.Apply(target);
                             if (world == WorldKind.Time) RiftBladeStunEffect.Apply(target, 1f);
-                            if (world == WorldKind.Toxic
+                            if (world == WorldKind.Rock
                                 && target.GetComponent<ClockElderActor>() == null)
                                 GravityPullUtility.TryPushDisplacement(
                                     target, center, 1.8f);
@@ -242,7 +242,7 @@ namespace TelveNia
         /// The speed modifier is a -0.4 multiplier, added once on creation and removed in
         /// OnDisable.
         /// </summary>
-        private readonly NumVarStatMod slow = new NumVarStatMod("PersonalSpaceGenesis.Gale", -.4f, 10, VarStatModType.Multiplier);
+        private readonly NumVarStatMod slow = new NumVarStatMod("PersonalSpaceGenesis.Gale", -.4f, 10, VarStatModType.PercentMultiplication);
         internal static void Apply(Entity actor, float seconds = 2f)
         {
             if (actor.movement == null) return;

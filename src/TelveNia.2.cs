@@ -9,14 +9,13 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 using Rewired;
-using LegendAPIs;
 
 namespace TelveNia {
 public sealed class ChronoBeads:Item {
  internal int Pieces=1;
  public ChronoBeads(){ID="TimeChronoBeads";notForSale=true;}
- internal static string SetLabel=>TextManager.currentLanguage==ChaosLang.zh?"时碾星环套装":"Chrono Astral Ring Set";
- protected override string ExtraInfo=>TextManager.currentLanguage==ChaosLang.zh
+ internal static string SetLabel=>TextManager.currentLanguage==ChaosLang.Chinese?"时碾星环套装":"Chrono Astral Ring Set";
+ protected override string ExtraInfo=>TextManager.currentLanguage==ChaosLang.Chinese
   ?"时碾星环套装 ×"+Pieces+" · 每次攻击额外发射"+Pieces+"颗球"
   :"Chrono Astral Ring Set x"+Pieces+" · Fires +"+Pieces+(Pieces==1?" extra orb":" extra orbs");
  /// <summary>

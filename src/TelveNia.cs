@@ -604,8 +604,8 @@ namespace TelveNia {
             finalCancelThreshold = 0.58f;
             baseRunThreshold = 0.68f;
             finalRunThreshold = 0.78f;
-            attackMoveSpeedMod = new NumVarStatMod(atkMoveModStr, 10f, 10, VarStatModType.Multiplicative, false);
-            finalAttackMoveSpeedMod = new NumVarStatMod(atkMoveModStr, 15f, 10, VarStatModType.Multiplicative, false);
+            attackMoveSpeedMod = new NumVarStatMod(atkMoveModStr, 10f, 10, VarStatModType.PercentMultiplication, false);
+            finalAttackMoveSpeedMod = new NumVarStatMod(atkMoveModStr, 15f, 10, VarStatModType.PercentMultiplication, false);
             // 1.15 is also the hold time at which HandleHoldButton sets isCharged.
             chargeTimeStat.SetInitialBaseValue(1.15f);
         }

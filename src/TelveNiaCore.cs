@@ -86,7 +86,7 @@ internal static class SpellBookOrderPatch
 {
     static void Postfix(Dictionary<ElementType, List<Player.SkillState>> ___eleSpellDict, Dictionary<ElementType, List<Player.SkillState>> ___eleOverdriveDict)
     {
-        List<Player.SkillState> spells = ___eleSpellDict[ElementType.Dark];
+        List<Player.SkillState> spells = ___eleSpellDict[ElementType.Chaos];
         // Stable move-to-front: destination counts the plugin spells already moved and is never
         // larger than i. For example, [A, X, B, Y] with X and Y from the plugin becomes [X, A, B,
         // Y] at i = 1 and then [X, Y, A, B] at i = 3.
@@ -103,7 +103,7 @@ internal static class SpellBookOrderPatch
                 spells.Insert(destination++, skill);
             }
         }
-        List<Player.SkillState> overdrives = ___eleOverdriveDict[ElementType.Dark];
+        List<Player.SkillState> overdrives = ___eleOverdriveDict[ElementType.Chaos];
         int ultimate = overdrives.FindIndex(skill => skill.skillID == "PersonalChaosBloodlust");
         // A check of greater than zero skips both the not-found case (-1) and the case where the
         // overdrive is already first (0).

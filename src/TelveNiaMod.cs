@@ -275,7 +275,7 @@ namespace TelveNia
         static void LocalizeName(string givenID, ref string __result)
         {
             int index = IndexOf(givenID);
-            if (index >= 0) __result = TextManager.currentLanguage == ChaosLang.chinese ? ChineseNames[index] : EnglishNames[index];
+            if (index >= 0) __result = TextManager.currentLanguage == ChaosLang.Chinese ? ChineseNames[index] : EnglishNames[index];
         }
 
         /// <summary>
@@ -284,7 +284,7 @@ namespace TelveNia
         static void LocalizeDescription(string givenID, bool empowered, ref string __result)
         {
             int index = IndexOf(givenID); if (index < 0) return;
-            bool chinese = TextManager.currentLanguage == ChaosLang.chinese;
+            bool chinese = TextManager.currentLanguage == ChaosLang.Chinese;
             // Empowered text is special-cased only for Super Armor, Bloodlust and Yesterday
             // Replayed; every other skill shows its base description in both states.
             string value = givenID == ArmorId && empowered
@@ -433,7 +433,7 @@ namespace TelveNia
         /// is only applied for an empowered flame.
         /// </summary>
         readonly BoolVarStatMod ignoreHurt = new BoolVarStatMod("PersonalChaosReversalFlame", true, 10);
-        readonly NumVarStatMod speed = new NumVarStatMod("PersonalChaosReversalFlame", 0.5f, 10, VarStatModType.PercentageAddMod, false);
+        readonly NumVarStatMod speed = new NumVarStatMod("PersonalChaosReversalFlame", 0.5f, 10, VarStatModType.PercentAdd, false);
         readonly NumVarStatMod palette = new NumVarStatMod("PersonalChaosReversalFlame", 23, 2, VarStatModType.Additive, false);
         /// <summary>
         /// Armor casts can overlap, so each cast keeps its own window and their return percents add
@@ -507,7 +507,7 @@ namespace TelveNia
             // creating another is skipped, and the start sound with it.
             foreach (NevesAura existing in sprite.GetComponentsInChildren<NevesAura>())
                 if (existing.auraObjArray != null && existing.auraObjArray.Length > 5 && existing.auraObjArray[5] != null && existing.auraObjArray[5].activeInHierarchy) return;
-            aura = NevesAura.Create(player, sprite, ElementType.chaos); aura.gameObject.name = "Chaos Reversal Flame"; aura.SetStatus(true);
+            aura = NevesAura.Create(player, sprite, ElementType.Chaos); aura.gameObject.name = "Chaos Reversal Flame"; aura.SetStatus(true);
             SoundManager.PlayWithDistAndSPR("ImpactChaos", player.transform.position, 0.8f);
         }
         /// <summary>

@@ -26,7 +26,7 @@ namespace TelveNia
     /// those scripts run in the same frame.
     /// </summary>
     [DefaultExecutionOrder(-500)]
-    sealed class TimeClone : MonoBehaviour
+    sealed partial class TimeClone : MonoBehaviour
     {
         /// <summary>
         /// Maps each echo's own Player to its controller. For and IsClone look up through this map,

@@ -96,9 +96,9 @@ namespace TelveNia
             // Destroying the component runs OnDisable, which despawns both echoes and the aura.
             if (owner == null || owner.IsDead || !TimeMedal.Has(owner)) { Destroy(this); return; }
             // The aura exists only while the time outfit is worn. It is created once and tinted
-            // after creation, because NevesAura.Create is given the Light element.
+            // after creation, because NevesAura.Create is given the Time element.
             if (TimeWardrobe.Wearing(owner) && flame == null && owner.spriteRenderer != null)
-            { flame = NevesAura.Create(owner, owner.spriteRenderer.transform, ElementType.Light); flame.SetStatus(true);
+            { flame = NevesAura.Create(owner, owner.spriteRenderer.transform, TimeBook.Element); flame.SetStatus(true);
               foreach (SpriteRenderer vis in flame.GetComponentsInChildren<SpriteRenderer>()) vis.color = new Color(.79f, .51f, 1f, .82f); }
             else if (!TimeWardrobe.Wearing(owner) && flame != null) Destroy(flame.gameObject);
             // A broken set or an active rewind removes both echoes. They respawn on a later check
@@ -196,7 +196,7 @@ namespace TelveNia
         private static ChaosLang syncedLang = (ChaosLang)(-1);
         private static void Add(Item item, string nameZh, string descZh, string nameEn, string descEn, string icon)
         {
-            bool zh = TextManager.currentLanguage == ChaosLang.ZH;
+            bool zh = TextManager.currentLanguage == ChaosLang.Chinese;
             string displayName = zh ? nameZh : nameEn;
             string description = zh ? descZh : descEn;
             var info = new LegendAPI.ItemInfo
@@ -235,7 +235,7 @@ namespace TelveNia
             if (!force && syncedLang == language && (dict == null || dict.Contains(Gear))) return;
             // The outfit names are refreshed on the same triggers as the relic texts.
             TimeWardrobe.SyncNames();
-            bool zh = language == ChaosLang.ZH;
+            bool zh = language == ChaosLang.Chinese;
             foreach (var locale in Locales)
             {
                 string key = locale.Key;
@@ -519,7 +519,7 @@ namespace TelveNia
                     else { Item.IsUnlocked(id, true); if (!p.inventory.ContainsItem(id)) p.inventory.AddItem(id); }
                 }
                 GameDataManager.Save(true, false);
-                string prefix = TextManager.currentLanguage == ChaosLang.ZH ? "时间试炼 · " : "Time Trials · ";
+                string prefix = TextManager.currentLanguage == ChaosLang.Chinese ? "时间试炼 · " : "Time Trials · ";
                 GameController.stageTitleUI?.Announce(prefix + (skill ? TextManager.GetSkillName(id) : TextManager.GetItemName(id)), 2f,
                     33, Color.white, new Color(.65f, .4f, 1f));
                 // Only one reward is granted per call. Once all are earned, the loop ends without

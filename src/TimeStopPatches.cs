@@ -39,7 +39,7 @@ namespace TelveNia
         }
     }
 
-    [HarmonyPatch(typeof(ChaosReturnOrb), nameof(ChaosReturnOrb.Update))]
+    [HarmonyPatch(typeof(ChaosReturnOrb), "Update")]
     internal static class TimeStopOrb
     {
         /// <summary>

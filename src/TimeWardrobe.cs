@@ -58,7 +58,7 @@ namespace TelveNia
             // by one instead of failing the whole sync.
             var cat = LegendAPI.Outfits.OutfitCatalog;
             if (cat == null) return;
-            bool zh = TextManager.currentLanguage == ChaosLang.Zh;
+            bool zh = TextManager.currentLanguage == ChaosLang.Chinese;
             LegendAPI.OutfitInfo echo;
             if (cat.TryGetValue(EchoRobe, out echo)) echo.name = zh ? "织影法袍" : "Echo Weaver";
             LegendAPI.OutfitInfo blood;
@@ -81,7 +81,7 @@ namespace TelveNia
                     new List<OutfitModStat> { new OutfitModStat(LegendAPI.Outfits.CustomModType, 0f, 0f, 0f, false) },
                     true, false),
                 customDesc = delegate (bool ctx, OutfitModStat m) {
-                    return TextManager.currentLanguage == ChaosLang.Zh
+                    return TextManager.currentLanguage == ChaosLang.Chinese
                         ? "镜像、时序回放和 D4C 分身的伤害提升20%。裁缝升级后提升35%。"
                         : "Echoes from Worlds Apart, Fourth Dimension and D4C deal 20% more damage, or 35% after tailoring.";
                 }
@@ -93,7 +93,7 @@ namespace TelveNia
                 outfit = new Outfit(Id, 23,
                     new List<OutfitModStat> { nul }, true, false),
                 customDesc = delegate (bool ctx, OutfitModStat m) {
-                    return TextManager.currentLanguage == ChaosLang.Zh ? DescZh : DescEn;
+                    return TextManager.currentLanguage == ChaosLang.Chinese ? DescZh : DescEn;
                 }
             });
         }
@@ -108,7 +108,7 @@ namespace TelveNia
             // game's own result.
             if (string.IsNullOrEmpty(givenID)) return;
             if (givenID == "时间" || givenID == "element-时间" || givenID == "element-time")
-                __result = TextManager.currentLanguage == ChaosLang.Zh ? "时间" : "Time";
+                __result = TextManager.currentLanguage == ChaosLang.Chinese ? "时间" : "Time";
         }
     }
 

@@ -14,30 +14,14 @@ using UnityEngine;
 using HarmonyLib;
 using BepInEx;
 using BepInEx.Configuration;
-using Rewired.UI.ControlMapper;
 using Rewired;
 using System.Reflection.Emit;
-using UnityEngine.Video;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine.Audio;
-using TMPro;
-using static UnityEngine.GraphicsBuffer;
 using System.Runtime.CompilerServices;
-using Shapes;
-using LegendApi;
-using LegendApi.Attributes;
-using LegendApi.Effects;
-using LegendApi.Events;
-using LegendApi.Interfaces;
-using LegendApi.Utils.SimpleStateMachine;
-using Newtonsoft.Json;
-using static UnityEngine.UI.GridLayoutGroup;
-using static Blobber.EffectEvents;
 using static Globals;
 using Random = System.Random;
-using InSceneEditorLibrary;
-using LegendApiShapes;
 
 namespace TelveNia
 {
@@ -202,7 +186,7 @@ namespace TelveNia
         /// from being added to the stat more than once.
         /// </summary>
         private readonly NumVarStatMod mod = new NumVarStatMod(
-            "PersonalTimeForesightDash.Speed", .3f, 12, VarStatModType.Multiply, false);
+            "PersonalTimeForesightDash.Speed", .3f, 12, VarStatModType.PercentMultiplication, false);
 
         internal static void Apply(Player player, float boost, float duration)
         {

@@ -1,0 +1,128 @@
+// Stand-in for the game's skill stats, cooldowns and input device (host assembly, not on this machine): only what the plug-in calls.
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+
+// A skill's stats by level (index 0 is level 1), as the skill tables hold them.
+public partial class SkillStats
+{
+    public string[] ID, elementType, subElementType, targetNames;
+    public int[] damage;
+    public float[] cooldown, duration, hitStunDurationModifier, knockbackMultiplier, overdriveProgressMultiplier;
+    public bool[] knockbackOverwrite, overdriveSingleIncrease;
+}
+
+// One skill's cooldown: a timer, or charges that come back one timer at a time.
+public partial class Cooldown
+{
+    public string cooldownID;
+    public Player.SkillState skillState;
+    public float remainingTime, overrideTime = -1f, chargeDelay;
+    public bool isChargeSkill;
+    public int chargeCount = 1;
+    private int maxChargeCount = 1;
+    public Cooldown(string cooldownID, Player.SkillState skillState) { this.cooldownID = cooldownID; this.skillState = skillState; }
+    public int MaxChargeCount { get { return maxChargeCount; } set { maxChargeCount = Mathf.Max(1, value); } }
+    // The skill's cooldown at its level, from its stat data.
+    public float MaxTime
+    {
+        get
+        {
+            if (overrideTime > 0f) return overrideTime;
+            StatData data = skillState != null ? skillState.skillData : null;
+            return data != null ? data.GetValue<float>(StatData.cooldownStr, skillState.currentLevel) : 0f;
+        }
+    }
+    public bool Ready => isChargeSkill ? chargeCount > 0 : remainingTime <= 0f;
+    public float RemainingPercentage { get { float max = MaxTime; return max > 0f ? remainingTime / max : 0f; } }
+
+    public void StartTimer(float cooldownOverride, bool expendCharge)
+    {
+        overrideTime = cooldownOverride > 0f ? cooldownOverride : -1f;
+        if (isChargeSkill)
+        {
+            if (expendCharge) chargeCount = Mathf.Max(0, chargeCount - 1);
+            if (remainingTime <= 0f && chargeCount < MaxChargeCount) remainingTime = MaxTime + chargeDelay;
+            return;
+        }
+        remainingTime = MaxTime;
+    }
+
+    public void Tick(float deltaTime)
+    {
+        if (remainingTime <= 0f) return;
+        remainingTime -= deltaTime;
+        if (remainingTime > 0f || !isChargeSkill) return;
+        chargeCount = Mathf.Min(MaxChargeCount, chargeCount + 1);
+        remainingTime = chargeCount < MaxChargeCount ? MaxTime : 0f;
+    }
+
+    public void ReduceRemainingTime(float amount) { remainingTime = Mathf.Max(0f, remainingTime - amount); }
+    public void ReduceTimePercentage(float percentage) { remainingTime = Mathf.Max(0f, remainingTime - MaxTime * percentage); }
+    public void Reset() { remainingTime = 0f; if (isChargeSkill) chargeCount = MaxChargeCount; }
+}
+
+// A player's cooldowns by id (the skill id); they tick in the player's Update.
+public partial class CooldownManager
+{
+    public Dictionary<string, Cooldown> cooldowns = new Dictionary<string, Cooldown>();
+    public Player player;
+    public CooldownManager(Player player) { this.player = player; }
+    public Cooldown AddCooldown(string cooldownID, Player.SkillState skillState)
+    {
+        Cooldown cooldown = new Cooldown(cooldownID, skillState);
+        cooldowns[cooldownID] = cooldown;
+        return cooldown;
+    }
+    public void StartCooldownTimer(string cooldownID, float cooldownOverride = -1f, bool expendCharge = true)
+    {
+        Cooldown cooldown;
+        if (cooldowns.TryGetValue(cooldownID, out cooldown)) cooldown.StartTimer(cooldownOverride, expendCharge);
+    }
+    public bool IsReady(string cooldownID) { Cooldown cooldown; return !cooldowns.TryGetValue(cooldownID, out cooldown) || cooldown.Ready; }
+    public void Update(float deltaTime) { foreach (Cooldown cooldown in cooldowns.Values) cooldown.Tick(deltaTime); }
+}
+
+// One skill slot on the HUD: the skill's icon and its cooldown fill.
+public partial class CooldownEntry : MonoBehaviour
+{
+    private Player.SkillState skillState;
+    private Image skillIcon;
+    private Image cooldownFill;
+    public void SetSkill(Player.SkillState givenSkill)
+    {
+        skillState = givenSkill;
+        if (skillIcon == null) skillIcon = gameObject.GetComponent<Image>() ?? gameObject.AddComponent<Image>();
+        skillIcon.sprite = givenSkill != null ? IconManager.GetSkillIcon(givenSkill.skillID) : null;
+        skillIcon.enabled = givenSkill != null;
+    }
+    private void Update()
+    {
+        if (cooldownFill != null) cooldownFill.fillAmount = skillState != null && skillState.cooldownRef != null ? skillState.cooldownRef.RemainingPercentage : 0f;
+    }
+}
+
+// The player's input: a stand-in device whose move, aim and buttons are set by whoever drives the player.
+public partial class ChaosInputDevice
+{
+    public Rewired.Player rewiredPlayer;
+    public Player player;
+    public int inputScheme;
+    public Vector2 moveVector, aimVector;
+    public float mouseDist = 3f;
+    public bool isMouseAim;
+    private readonly HashSet<string> held = new HashSet<string>(), wasHeld = new HashSet<string>();
+    public ChaosInputDevice(Rewired.Player rewiredPlayer, Player player) { this.rewiredPlayer = rewiredPlayer; this.player = player; }
+    public void SetPlayer(Player givenPlayer) { player = givenPlayer; }
+    public bool IsMouseAim => isMouseAim;
+    public float GetMouseDist => mouseDist;
+    public float GetSqMouseDist => mouseDist * mouseDist;
+    public Vector2 GetMoveVector() { return moveVector; }
+    public Vector2 GetAimVector() { return aimVector.sqrMagnitude > 0f ? aimVector.normalized : aimVector; }
+    public bool GetButton(string buttonName) { return held.Contains(buttonName); }
+    public bool GetButtonDown(string buttonName) { return held.Contains(buttonName) && !wasHeld.Contains(buttonName); }
+    public bool GetButtonUp(string buttonName) { return !held.Contains(buttonName) && wasHeld.Contains(buttonName); }
+    // Presses or releases a button; down and up edges last until the owner's frame ends.
+    public void SetButton(string buttonName, bool down) { if (down) held.Add(buttonName); else held.Remove(buttonName); }
+    public void EndFrame() { wasHeld.Clear(); wasHeld.UnionWith(held); }
+}
