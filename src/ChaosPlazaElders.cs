@@ -752,7 +752,7 @@ namespace TelveNia {
       }
       if (GameController.playerScripts != null) {
         foreach (Player player in GameController.playerScripts) {
-          if (player != null && player.currentStateName != "Dead") {
+          if (player != null && player.fsm.currentStateName != "Dead") {
             return player;
           }
         }

@@ -15,6 +15,9 @@ public static class Host
         {
             if (started) return;
             started = true;
+            // The game has loaded its save (here from a temp folder) before the plug-in registers.
+            GameDataManager.saveFilePath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "telvenia-tests-" + Environment.ProcessId, "save.dat");
+            GameDataManager.Load();
             var host = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(host);
             host.AddComponent<TelveNia.TelveNiaPlugin>();

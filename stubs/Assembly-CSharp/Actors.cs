@@ -112,7 +112,7 @@ public partial class Enemy : Entity
     protected virtual void OnDestroy() { GameController.enemies.Remove(gameObject); GameController.allies.Remove(gameObject); }
     public void Stun(float duration) { stunTimer = Mathf.Max(stunTimer, duration); if (movement != null) movement.EndMovement(); }
 
-    // Builds an enemy of the named kind at the position (a plain body: health, rigidbody and a hurt box).
+    // Builds an enemy of the named kind at the position (a plain body: health, rigidbody, sprite and a hurt box).
     public static Enemy Spawn(string enemyName, Vector2 givenPosition, Transform parent = null, bool dropLoot = true, bool addToList = true, bool isMiniBoss = false, bool isElite = false, bool playSpawnEffect = true)
     {
         GameObject go = new GameObject(enemyName + Globals.generatedPostfix);
@@ -120,6 +120,7 @@ public partial class Enemy : Entity
         if (parent != null) go.transform.SetParent(parent, false);
         go.transform.position = givenPosition;
         go.AddComponent<Rigidbody2D>();
+        new GameObject("Sprite").AddComponent<SpriteRenderer>().transform.SetParent(go.transform, false);
         GameObject hurtBox = new GameObject(Globals.enemyHBStr);
         hurtBox.layer = go.layer; hurtBox.transform.SetParent(go.transform, false);
         hurtBox.AddComponent<BoxCollider2D>().isTrigger = true;
@@ -204,7 +205,7 @@ public partial class GameController : MonoBehaviour
     public static bool pvpOn;
     public static float levelTime, totalTime;
     public static string prevLevelName = "";
-    public static RunModifier runModifier;
+    public static RunModifier runModifier = new RunModifier();
     public static StageTitleUI stageTitleUI;
     public static GameObject overlayEffects;
 

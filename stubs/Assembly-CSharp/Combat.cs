@@ -38,7 +38,7 @@ public partial class Health : ComponentBase
     public int CurrentHealthValue
     {
         get { if (currentHealthValue < 0) currentHealthValue = MaxHealth; return currentHealthValue; }
-        set { currentHealthValue = Mathf.Clamp(value, 0, allowOverheal.ModifiedValue ? int.MaxValue : MaxHealth); }
+        set { currentHealthValue = Mathf.Clamp(value, 0, MaxHealth); }
     }
     public int CurrentShieldValue { get => Mathf.RoundToInt(shieldStat.CurrentValue); set => shieldStat.CurrentValue = Mathf.Clamp(value, 0, Mathf.RoundToInt(shieldStat.ModifiedValue)); }
     public int MaxHealth => Mathf.Max(1, Mathf.RoundToInt(healthStat.ModifiedValue));
@@ -48,7 +48,7 @@ public partial class Health : ComponentBase
     // Shield absorbs first, then health drops; returns the damage dealt to health.
     public int TakeDamage(AttackInfo givenAttackInfo, Entity attackEntity = null, bool showEffect = true)
     {
-        if (givenAttackInfo == null || CurrentHealthValue <= 0 || invulnerable || ignoreHurtVarStat.ModifiedValue) return 0;
+        if (givenAttackInfo == null || CurrentHealthValue <= 0 || invulnerable) return 0;
         AnnounceTakeDamageEnter(givenAttackInfo, attackEntity);
         currentAtkInfo = new AttackInfo(givenAttackInfo);
         if (currentAtkInfo.entity == null) currentAtkInfo.entity = attackEntity;
@@ -78,6 +78,8 @@ public partial class Health : ComponentBase
     private void ApplyStatusEffects(AttackInfo info, Entity attackEntity)
     {
         if (entityScript == null) return;
+        // A staggering hit sends the entity to its Hurt state unless it ignores hurt.
+        if (info.canHitStun && info.damage > 0 && !ignoreHurtVarStat.ModifiedValue && parentFSM != null && parentFSM.HasState("Hurt")) parentFSM.ChangeState("Hurt", true);
         Entity source = attackEntity ?? info.entity;
         if (info.burnChance > 0f && UnityEngine.Random.value < info.burnChance) entityScript.dotManager.AddDot(new BurnDoTEffect(source, info.burnLevel));
         if (info.shockChance > 0f && UnityEngine.Random.value < info.shockChance) entityScript.dotManager.AddDot(new ShockDotEffect(source, info.shockLevel));
@@ -101,12 +103,12 @@ public partial class Health : ComponentBase
     private void AnnounceTakeDamageEvent(AttackInfo givenAtkInfo, Entity attackEntity) { takeDamageEventHandlers?.Invoke(givenAtkInfo, attackEntity); }
     private void AnnounceTakeDamageActual(AttackInfo givenAtkInfo, Entity attackEntity) { takeDamageActualEventHandlers?.Invoke(givenAtkInfo, attackEntity); }
 
-    // Heals by the amount (scaled by the heal modifier unless ignored), up to the maximum unless overheal is allowed; announces what was restored and what overflowed.
+    // Heals by the amount (scaled by the heal modifier unless ignored), up to the maximum; announces what was restored and what overflowed.
     public int RestoreHealth(int healAmount, bool showNumber = true, bool ignoreModifier = false, bool ignoreDead = false, bool announce = true)
     {
         if (healAmount <= 0 || (CurrentHealthValue <= 0 && !ignoreDead)) return 0;
         int amount = ignoreModifier ? healAmount : Mathf.RoundToInt(healAmount * healModifierStat.ModifiedValue);
-        int room = allowOverheal.ModifiedValue ? amount : Mathf.Max(0, MaxHealth - CurrentHealthValue);
+        int room = Mathf.Max(0, MaxHealth - CurrentHealthValue);
         int restored = Mathf.Min(amount, room);
         CurrentHealthValue = CurrentHealthValue + restored;
         if (announce) healEventHandlers?.Invoke(restored, amount - restored);

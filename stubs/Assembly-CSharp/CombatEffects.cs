@@ -355,14 +355,14 @@ public partial class OverheadNumberPool : MonoBehaviour
 public partial class EnemyHealthBar : MonoBehaviour
 {
     private static GameObject prefab;
-    // A bar template: background, fill, hurt fill and the enemy's name.
+    // A bar template: background, fill, hurt fill, shield fill and the enemy's name.
     public static GameObject Prefab
     {
         get
         {
             if (prefab != null) return prefab;
             GameObject bar = prefab = Globals.NewPrefab("EnemyHealthBar", typeof(RectTransform));
-            foreach (string part in new[] { "HealthBarBG", "HealthBarHurtFill", "HealthBarFill", "EnemyName" })
+            foreach (string part in new[] { "HealthBarBG", "HealthBarHurtFill", "HealthBarFill", "ShieldBarFill", "EnemyName" })
             {
                 GameObject child = new GameObject(part, typeof(RectTransform));
                 child.transform.SetParent(bar.transform, false);

@@ -4,8 +4,8 @@ using System.Collections.Generic;
 public partial class FSM
 {
     public Dictionary<string, State> states = new Dictionary<string, State>();
-    public State currentState, previousState;
-    public string currentStateName = "", previousStateName = "", defaultStateName = "Idle", queuedState;
+    public State currentState;
+    public string currentStateName = "", defaultStateName = "Idle", queuedState;
     public void AddState(State state) { states[state.name] = state; }
     public bool HasState(string stateName) => stateName != null && states.ContainsKey(stateName);
     // Leaves the current state (OnExit) and enters the named one (OnEnter); the same state is re-entered only when reEnter is set.
@@ -14,12 +14,10 @@ public partial class FSM
         if (!HasState(stateName) || (!reEnter && currentState != null && currentStateName == stateName)) return false;
         State next = states[stateName];
         if (currentState != null) currentState.OnExit();
-        previousState = currentState; previousStateName = currentStateName;
         currentState = next; currentStateName = stateName; queuedState = null;
         next.OnEnter();
         return true;
     }
-    public void QueueState(string stateName) { queuedState = stateName; }
     // Applies a queued transition, which the game uses for transitions allowed from any state (hurt, death, fall).
     public void AnyStateUpdate()
     {

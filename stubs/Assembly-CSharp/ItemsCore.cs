@@ -90,7 +90,7 @@ public partial class Inventory
 
 public partial class ItemDrop : MonoBehaviour
 {
-    public string itemID; public bool showPrompt;
+    public string itemID; public bool showPrompt; private bool taken;
     public static ItemDrop Spawn(string givenID, Vector3 position)
     {
         var drop = new GameObject("ItemDrop_" + givenID).AddComponent<ItemDrop>();
@@ -100,9 +100,9 @@ public partial class ItemDrop : MonoBehaviour
     private void OnTriggerStay2D(Collider2D other)
     {
         Player player = other.GetComponentInParent<Player>();
-        if (player == null || player.inventory == null) return;
+        if (taken || player == null || player.inventory == null) return;
         showPrompt = !player.inventory.ContainsItem(itemID);
-        if (showPrompt && player.inventory.AddItem(itemID, false, true)) Destroy(gameObject);
+        if (showPrompt && player.inventory.AddItem(itemID, false, true)) { taken = true; Destroy(gameObject); }
     }
 }
 

@@ -52,7 +52,6 @@ public partial class Player : Entity
     private float overdriveProgress;
     private List<NumVarStatMod> paletteMods;
 
-    public string currentStateName => fsm != null ? fsm.currentStateName : "";
     public bool MovementEnabled => !IsDead && fsm != null && (fsm.currentStateName == "Idle" || fsm.currentStateName == "Run" || fsm.currentState is SkillState);
     public float OverdriveProgress
     {
@@ -79,6 +78,7 @@ public partial class Player : Entity
     {
         if (string.IsNullOrEmpty(skillCategory)) skillCategory = "Player" + playerID;
         if (inputDevice == null) inputDevice = new ChaosInputDevice(null, this);
+        if (stats == null) stats = new PlayerEndStats();
         if (hurtBoxObj != null) hurtBoxObj.name = "PlayerHurtBox";
         if (hud == null)
         {
@@ -155,7 +155,7 @@ public partial class Player : Entity
         return null;
     }
 
-    // Creates this player's state for a skill id from the skill tables and registers it in skillsDict and the FSM.
+    // Creates this player's state for a skill id from the skill tables (the state enters skillsDict itself) and adds it to the FSM.
     public SkillState AddSkill(string skillID)
     {
         SkillState skill = GetSkill(skillID);
@@ -165,7 +165,6 @@ public partial class Player : Entity
         skill = type.GetConstructor(new[] { typeof(FSM), typeof(Player) }) != null
             ? (SkillState)Activator.CreateInstance(type, fsm, this)
             : (SkillState)Activator.CreateInstance(type, skillID, fsm, this);
-        skillsDict[skillID] = skill;
         fsm.AddState(skill);
         return skill;
     }

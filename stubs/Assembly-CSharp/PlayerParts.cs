@@ -1,6 +1,5 @@
 // Stand-in for the game's player parts and HUD (host assembly, not on this machine): only what the plug-in calls.
 using UnityEngine;
-using UnityEngine.UI;
 
 public partial class PlayerHUD : MonoBehaviour
 {
@@ -71,10 +70,7 @@ public partial class PlayerThrow : MonoBehaviour
 }
 
 // The end-of-run statistics of one player.
-public partial class PlayerEndStats
-{
-    public int enemiesKilled, damageDealt, damageTaken, skillsUsed;
-}
+public partial class PlayerEndStats { }
 
 // The button prompt over the player's head.
 public partial class OverheadPrompt : MonoBehaviour

@@ -34,7 +34,6 @@ public partial class Cooldown
         }
     }
     public bool Ready => isChargeSkill ? chargeCount > 0 : remainingTime <= 0f;
-    public float RemainingPercentage { get { float max = MaxTime; return max > 0f ? remainingTime / max : 0f; } }
 
     public void StartTimer(float cooldownOverride, bool expendCharge)
     {
@@ -83,22 +82,17 @@ public partial class CooldownManager
     public void Update(float deltaTime) { foreach (Cooldown cooldown in cooldowns.Values) cooldown.Tick(deltaTime); }
 }
 
-// One skill slot on the HUD: the skill's icon and its cooldown fill.
+// One skill slot on the HUD: the skill shown there and its icon.
 public partial class CooldownEntry : MonoBehaviour
 {
     private Player.SkillState skillState;
     private Image skillIcon;
-    private Image cooldownFill;
     public void SetSkill(Player.SkillState givenSkill)
     {
         skillState = givenSkill;
         if (skillIcon == null) skillIcon = gameObject.GetComponent<Image>() ?? gameObject.AddComponent<Image>();
         skillIcon.sprite = givenSkill != null ? IconManager.GetSkillIcon(givenSkill.skillID) : null;
         skillIcon.enabled = givenSkill != null;
-    }
-    private void Update()
-    {
-        if (cooldownFill != null) cooldownFill.fillAmount = skillState != null && skillState.cooldownRef != null ? skillState.cooldownRef.RemainingPercentage : 0f;
     }
 }
 
@@ -111,7 +105,8 @@ public partial class ChaosInputDevice
     public Vector2 moveVector, aimVector;
     public float mouseDist = 3f;
     public bool isMouseAim;
-    private readonly HashSet<string> held = new HashSet<string>(), wasHeld = new HashSet<string>();
+    private readonly HashSet<string> held = new HashSet<string>();
+    private readonly Dictionary<string, int> edges = new Dictionary<string, int>();
     public ChaosInputDevice(Rewired.Player rewiredPlayer, Player player) { this.rewiredPlayer = rewiredPlayer; this.player = player; }
     public void SetPlayer(Player givenPlayer) { player = givenPlayer; }
     public bool IsMouseAim => isMouseAim;
@@ -120,9 +115,10 @@ public partial class ChaosInputDevice
     public Vector2 GetMoveVector() { return moveVector; }
     public Vector2 GetAimVector() { return aimVector.sqrMagnitude > 0f ? aimVector.normalized : aimVector; }
     public bool GetButton(string buttonName) { return held.Contains(buttonName); }
-    public bool GetButtonDown(string buttonName) { return held.Contains(buttonName) && !wasHeld.Contains(buttonName); }
-    public bool GetButtonUp(string buttonName) { return !held.Contains(buttonName) && wasHeld.Contains(buttonName); }
-    // Presses or releases a button; down and up edges last until the owner's frame ends.
-    public void SetButton(string buttonName, bool down) { if (down) held.Add(buttonName); else held.Remove(buttonName); }
-    public void EndFrame() { wasHeld.Clear(); wasHeld.UnionWith(held); }
+    public bool GetButtonDown(string buttonName) { return held.Contains(buttonName) && Edge(buttonName); }
+    public bool GetButtonUp(string buttonName) { return !held.Contains(buttonName) && Edge(buttonName); }
+    // Presses or releases a button; the down or up edge lasts the whole next frame, for every script, as Unity's input does.
+    public void SetButton(string buttonName, bool down) { if (down ? held.Add(buttonName) : held.Remove(buttonName)) edges[buttonName] = Time.frameCount + 1; }
+    private bool Edge(string buttonName) { return edges.TryGetValue(buttonName, out int frame) && frame == Time.frameCount; }
+    public void EndFrame() { }
 }

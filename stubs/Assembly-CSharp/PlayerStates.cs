@@ -25,6 +25,7 @@ public partial class Player
             if (parent == null) return;
             skillData = StatManager.GetStatData("Skills", parent.skillCategory, skillID);
             cooldownRef = parent.cooldownManager.AddCooldown(skillID, this);
+            parent.skillsDict[skillID] = this;
         }
 
         public bool IsEmpowered => isEmpowered;
@@ -67,9 +68,11 @@ public partial class Player
             if (stateTimer >= animExitTime) ExitTransition();
         }
 
+        // A skill that does not start its cooldown on entering starts it on leaving, unless its start cooldown is disabled.
         public override void OnExit()
         {
             base.OnExit();
+            if (!startCooldownOnEnter && !disableStartCooldown) StartCooldownTimer();
             isUltimate = false;
             if (parent.skillExitEventHandlers != null) parent.skillExitEventHandlers(this);
         }
@@ -95,6 +98,8 @@ public partial class Player
         public float dashDuration = .15f, dashSpeed = 25f;
         public bool showEffects = true, playSFX = true, finishedDashing;
         public BaseDashState(string skillID, FSM fsm, Player parent) : base(skillID, fsm, parent) { isDash = true; }
+        // A dash is never held back by its cooldown; a dash with charges reads them itself (ForesightDashState dashes plainly without one).
+        public override bool IsReady() => isUnlocked && parent != null && !parent.IsDead;
         public override void OnEnter()
         {
             base.OnEnter();
@@ -152,7 +157,7 @@ public partial class Player
         public float baseCancelThreshold, finalCancelThreshold, baseRunThreshold, finalRunThreshold, holdTime;
         public NumVarStatMod attackMoveSpeedMod, finalAttackMoveSpeedMod;
         public NumVarStat chargeTimeStat = new NumVarStat(1f);
-        public NegMeleeState(string skillID, FSM fsm, Player parent) : base(skillID, fsm, parent) { isMeleeSkill = true; startCooldownOnEnter = false; }
+        public NegMeleeState(string skillID, FSM fsm, Player parent) : base(skillID, fsm, parent) { isMeleeSkill = true; }
         public float ChargePercentage => chargeTimeStat.ModifiedValue > 0f ? Mathf.Clamp01(holdTime / chargeTimeStat.ModifiedValue) : 1f;
 
         public override void OnEnter()

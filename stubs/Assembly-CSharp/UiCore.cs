@@ -311,6 +311,9 @@ public partial class DialogManager : MonoBehaviour
     {
         dialogDict = dialogDict ?? new Dictionary<string, DialogEntry>(); speakerDict = speakerDict ?? new Dictionary<string, DialogSpeakerInfo>();
         portraitSprites = portraitSprites ?? new Dictionary<string, Sprite>(); loadedLanguage = givenLang;
+        // The game's own hub dialog: the difficulty elder's.
+        speakerDict["OldWizard"] = new DialogSpeakerInfo("OldWizard", "Elder", "#FFFFFF", null, "OldWizardPortrait", "#FFFFFF", null, "GrayPanel", "#FFFFFF", null, 0);
+        if (!dialogDict.ContainsKey("Difficulty-Hub")) dialogDict["Difficulty-Hub"] = new DialogEntry(0) { ID = "Difficulty-Hub", messages = new[] { new DialogMessage { leftActive = true, leftSpeakerID = "OldWizard", rightSpeakerID = "Player", message = "Choose your trial." } } };
     }
     public bool OpenDialog(string givenDialogID)
     {

@@ -249,7 +249,7 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        internal static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Player", "Enemy", "Destructible", "Obstacle", "EnemyFloorContact", "AllyFloorContact", "IgnoreAllyEnemyFloorContact" };
+        internal static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Player", "Enemy", "Destructible", "Obstacle", "EnemyFloorContact", "AllyFloorContact", "IgnoreAllyEnemyFloorContact", "UpperWall", "LowerWall", "Attack" };
         public int value;
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
