@@ -122,7 +122,6 @@ public partial class Player : Entity
             if (fsm.currentStateName == "Idle" || fsm.currentStateName == "Run") HandleSkills(false, null);
         }
         base.Update();
-        if (inputDevice != null) inputDevice.EndFrame();
     }
 
     protected override void FixedUpdate()

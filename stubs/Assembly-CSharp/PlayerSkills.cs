@@ -120,5 +120,4 @@ public partial class ChaosInputDevice
     // Presses or releases a button; the down or up edge lasts the whole next frame, for every script, as Unity's input does.
     public void SetButton(string buttonName, bool down) { if (down ? held.Add(buttonName) : held.Remove(buttonName)) edges[buttonName] = Time.frameCount + 1; }
     private bool Edge(string buttonName) { return edges.TryGetValue(buttonName, out int frame) && frame == Time.frameCount; }
-    public void EndFrame() { }
 }
