@@ -46,6 +46,19 @@ public class ChaosArcanaTests : System.IDisposable
     }
 
     [Fact]
+    public void FlameSendsAProjectileHitBackToItsShooterNotTheNearestFoe()
+    {
+        var p = Spawn(Flame);
+        var shooter = Game.SpawnEnemy(new Vector2(0, 7)); var near = Game.SpawnEnemy(new Vector2(3, 0));
+        Game.Tap(p, 2, Vector2.right);
+        // Only the projectile knows its shooter: the hit itself names no attacker.
+        var shot = Game.Shoot(shooter, new Vector2(0, 2), new Vector2(0, -6), 50);
+        var attack = shot.GetComponent<Attack>(); attack.entityScript = null; attack.atkInfo.entity = null; attack.atkInfo.targetNames.Add("PlayerHurtBox");
+        Host.Seconds(1.5f);
+        Assert.Equal(50, Hp(shooter)); Assert.Equal(100, Hp(near));
+    }
+
+    [Fact]
     public void SuperArmorRootsBlocksReturnsDoubleDamageAndSprintsOnRelease()
     {
         var p = Spawn(Armor);

@@ -150,6 +150,23 @@ public class ClockElderTests
     }
 
     [Fact]
+    public void ASunPlanetsBurnIsStretchedOnlyForItsOwnHitWhileOtherBurnsKeepTheirPace()
+    {
+        Room(); var p = Challenger(); p.health.invulnerable = true;
+        var duel = Challenge(p);
+        Play(duel, p, () => Get<bool>(duel, "active") && Get<int>(duel, "phase") == 3, 90);
+        // The first phase-3 move raises the sun; the player steps into the fire world's path as it orbits.
+        for (int i = 0; i < 300 && Get<GameObject>(duel, "sky") == null; i++) Host.Frames(1);
+        p.transform.position = GameObject.Find("Fire world").transform.position; p.health.invulnerable = false;
+        for (int i = 0; i < 30 && !p.dotManager.dotDict.ContainsKey("Burn"); i++) Host.Frames(1);
+        Assert.False(Get<bool>(duel, "black"));
+        Assert.Equal(.6f, p.dotManager.dotDict["Burn"].damageInterval, 3);
+        Assert.Null(SolarAilment.Target);
+        p.health.TakeDamage(new AttackInfo { entity = Actors(duel)[0], damage = 1, burnChance = 1, burnLevel = 1 }, Actors(duel)[0]);
+        Assert.Equal(.4f, p.dotManager.dotDict["Burn"].damageInterval, 3);
+    }
+
+    [Fact]
     public void TheKeeperRhythmAnswersOnceAnUnprotectedIntervalHasPassedAndNeverWhileProtected()
     {
         Host.Start(); Game.Clear();

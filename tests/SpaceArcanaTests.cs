@@ -265,6 +265,116 @@ public class SpaceArcanaTests : IDisposable
         Assert.InRange(passes.Sum(), 1.35f, 1.45f);
     }
 
+    static void Give(Player p, params string[] relics) { foreach (string id in relics) p.inventory.AddItem(id, true, false); }
+
+    [Fact]
+    public void LongHiltDoublesRiftBladeReach()
+    {
+        Game.Clear();
+        var p = Game.SpawnPlayer(Vector2.zero, "PersonalSpaceRiftBladeBasic");
+        Give(p, TimeRelics.Hilt);
+        Enemy far = Game.SpawnEnemy(new Vector2(4f, 0f));
+        Game.Tap(p, 0, Vector2.right);
+        Host.Frames(20);
+        Assert.Equal(14, Lost(far));
+    }
+
+    [Fact]
+    public void RiftSpoolAddsARingSlashAfterAnAssaultOfThree()
+    {
+        Game.Clear();
+        var p = Game.SpawnPlayer(Vector2.zero, "PersonalSpaceRiftBladeBasic");
+        Give(p, TimeRelics.Spool);
+        Enemy[] foes = { Game.SpawnEnemy(new Vector2(1.5f, 1f)), Game.SpawnEnemy(new Vector2(-1.5f, -1f)), Game.SpawnEnemy(new Vector2(0f, -2f)) };
+        Game.Press(p, 0, Vector2.right);
+        Host.Seconds(.7f);
+        Game.Release(p, 0);
+        Host.Seconds(1f);
+        Assert.All(foes, f => Assert.Equal(28, Lost(f)));
+    }
+
+    [Fact]
+    public void PassageKnotHealsBothOnAFriendlySwap()
+    {
+        Game.Clear(); TwoRooms();
+        var p = Game.SpawnPlayer(new Vector2(5f, -10f), "", "", "PersonalSpaceBorrowPosDash");
+        var friend = Game.SpawnPlayer(new Vector2(12f, -10f));
+        Give(p, TimeRelics.Knot);
+        p.health.CurrentHealthValue -= 20; friend.health.CurrentHealthValue -= 20;
+        Game.Tap(p, 2, Vector2.right);
+        Host.Frames(10);
+        Assert.Equal(new Vector2(12f, -10f), p.rigidbody2D.position);
+        Assert.Equal(new[] { 14, 14 }, new[] { Lost(p), Lost(friend) });
+    }
+
+    // The game's pit check, which sends the player into its fall before the player's own update.
+    [DefaultExecutionOrder(-1000)]
+    sealed class Pit : MonoBehaviour { void Update() { GetComponent<Player>().fall.TransitionToFall(); Destroy(this); } }
+
+    [Fact]
+    public void BorrowPositionPressedWhileFallingSwapsFromTheLastSafeFooting()
+    {
+        Game.Clear(); TwoRooms();
+        var p = Game.SpawnPlayer(new Vector2(5.5f, -10.5f), "", "", "PersonalSpaceBorrowPosDash");
+        Enemy foe = Game.SpawnEnemy(new Vector2(12.5f, -10.5f));
+        Level.tileGrid[10, 6].terrain = Tile.TerrainType.Pit;
+        p.rigidbody2D.position = new Vector2(6.5f, -10.5f); p.transform.position = new Vector3(6.5f, -10.5f);
+        p.gameObject.AddComponent<Pit>();
+        p.inputDevice.aimVector = Vector2.right; p.inputDevice.SetButton("Skill2", true);
+        Host.Frames(1);
+        Assert.NotEqual("Fall", p.fsm.currentStateName);
+        Assert.Equal(new Vector2(12.5f, -10.5f), p.rigidbody2D.position);
+        Assert.Equal(new Vector2(5.5f, -10.5f), foe.rigidbody2D.position);
+    }
+
+    [Fact]
+    public void StarVeilDoublesTheSunsReachAndSparesItsCaster()
+    {
+        Game.Clear();
+        var p = GenesisCaster(Vector2.zero);
+        Give(p, TimeRelics.Veil);
+        // The sun stands 3.62 ahead; this foe is 10 from it, beyond the plain 8.25.
+        Enemy far = Game.SpawnEnemy(new Vector2(13.62f, 0f));
+        Game.Tap(p, 3, Vector2.right);
+        Host.Seconds(9.5f);
+        Assert.True(Lost(far) > 0);
+        Assert.Equal(0, Lost(p));
+    }
+
+    [Fact]
+    public void StellarCinderHealsWhenOneSupernovaBlastHitsThreeFoes()
+    {
+        Game.Clear();
+        var p = GenesisCaster(Vector2.zero);
+        // The veil keeps the sun off its caster, so only the heal moves the caster's health.
+        Give(p, TimeRelics.Veil, TimeRelics.Ember);
+        for (int i = 0; i < 3; i++) Game.SpawnEnemy(new Vector2(3.62f + i - 1f, 2f));
+        p.health.CurrentHealthValue -= 20;
+        Game.Tap(p, 3, Vector2.right);
+        Host.Seconds(8.9f);
+        Assert.Equal(20, Lost(p));
+        Host.Seconds(.3f);
+        Assert.Equal(12, Lost(p));
+    }
+
+    [Fact]
+    public void FourthDimensionIsRefusedWhileYesterdayReplaysACast()
+    {
+        Game.Clear();
+        var p = Game.SpawnPlayer(Vector2.zero, "PersonalSpaceFoldGate", "PersonalTimeReplay", "PersonalSpaceFourD");
+        Game.Tap(p, 0, Vector2.right);
+        Host.Seconds(1f);
+        Game.Tap(p, 1, Vector2.right);
+        var gate = p.GetSkill("PersonalSpaceFoldGate");
+        for (int i = 0; i < 60 && !(p.fsm.currentState == gate && gate.stateTimer + 1f / 60f >= gate.animExitTime); i++) Host.Frames(1);
+        Assert.True(ArcanaExecutionGuard.IsYesterdayActive);
+        Game.Press(p, 2, Vector2.right);
+        Assert.Equal("PersonalSpaceFourD", p.fsm.currentStateName);
+        Game.Release(p, 2);
+        Host.Frames(5);
+        Assert.False(FourDController.IsBusy(p));
+    }
+
     [Fact]
     public void FourthDimensionWavesFollowTheTier()
     {

@@ -12,9 +12,10 @@ public class TimeArcanaTests
     static ForesightDecoy[] Decoys() => Object.FindObjectsOfType<ForesightDecoy>();
 
     // Dashes right, then holds the dash button while the dash still runs (no second dash) until it returns.
-    static Player DashAndReturn()
+    static Player DashAndReturn(params string[] relics)
     {
         var p = Game.SpawnPlayer(Vector2.zero, "", TimeSkillIds.Zero);
+        foreach (string id in relics) p.inventory.AddItem(id, true, false);
         Game.Tap(p, 1, Vector2.right);
         Assert.Equal(new Vector2(6f, 0f), p.rigidbody2D.position);
         Assert.True(p.GetComponent<ZeroStepAnchor>().Available);
@@ -235,5 +236,67 @@ public class TimeArcanaTests
         var p = Game.SpawnPlayer(Vector2.zero, "", "", "", D4C);
         p.OverdriveProgress = 20f;
         Assert.Equal(9f, p.OverdriveProgress, 3);
+    }
+
+    [Fact]
+    public void PendulumBuckleStrikesTheEnemiesAlongTheReturnPath()
+    {
+        Game.Clear();
+        Enemy a = Game.SpawnEnemy(new Vector2(2f, .5f)), b = Game.SpawnEnemy(new Vector2(4f, -.5f)), far = Game.SpawnEnemy(new Vector2(3f, 3f));
+        DashAndReturn(TimeRelics.Pendulum);
+        Assert.True(Lost(a) > 0 && Lost(b) > 0);
+        Assert.Equal(0, Lost(far));
+    }
+
+    [Fact]
+    public void ReverseSpringReleasesTheBorrowedShotsOnASecondPress()
+    {
+        Game.Clear();
+        var p = Game.SpawnPlayer(Vector2.zero, "", "", TimeSkillIds.Borrow);
+        p.inventory.AddItem(TimeRelics.Spring, true, false);
+        Enemy a = Game.SpawnEnemy(new Vector2(4f, 0f)), b = Game.SpawnEnemy(new Vector2(-4f, 0f));
+        Game.Tap(p, 2, Vector2.right);
+        Game.Shoot(a, new Vector2(3f, 0f), new Vector2(-6f, 0f), 20);
+        Game.Shoot(b, new Vector2(-3f, 0f), new Vector2(6f, 0f), 20);
+        Host.Seconds(.6f);
+        Assert.Equal(2, Object.FindObjectsOfType<BorrowedShot>().Length);
+        Game.Tap(p, 2, Vector2.right);
+        Host.Seconds(.6f);
+        Assert.Equal(new[] { 0, 5, 5 }, new[] { Lost(p), Lost(a), Lost(b) });
+        Assert.Empty(Object.FindObjectsOfType<BorrowField>());
+    }
+
+    [Fact]
+    public void TwinNeckHourglassStruckByTheOwnersBasicDetonatesTheSand()
+    {
+        Game.Clear();
+        var p = Game.SpawnPlayer(Vector2.zero, TelveNiaPlugin.BasicId, "", TimeSkillIds.Sand);
+        p.inventory.AddItem(TimeRelics.Glass, true, false);
+        Enemy a = Game.SpawnEnemy(new Vector2(4.5f, 0f)), b = Game.SpawnEnemy(new Vector2(3.75f, -1f));
+        Game.Tap(p, 2, Vector2.right);
+        Host.Seconds(.7f);
+        // Into the field: the orbs are held there, over the hourglass at its center.
+        p.inputDevice.moveVector = Vector2.right;
+        Host.Seconds(.4f);
+        p.inputDevice.moveVector = Vector2.zero;
+        Game.Tap(p, 0, Vector2.right);
+        Host.Frames(5);
+        Assert.Empty(Object.FindObjectsOfType<SandField>());
+        Assert.True(Lost(a) > 40 && Lost(b) > 40);
+        Assert.False(Held(a) || Held(b));
+    }
+
+    [Fact]
+    public void BackwardHandReplaysASecondTimeTheOtherWay()
+    {
+        Game.Clear();
+        var p = Game.SpawnPlayer(Vector2.zero, "", "", TelveNiaPlugin.BloodId, "", TimeSkillIds.Replay);
+        p.inventory.AddItem(TimeRelics.Backward, true, false);
+        Enemy a = Game.SpawnEnemy(new Vector2(3f, 0f)), b = Game.SpawnEnemy(new Vector2(-3f, 0f));
+        Game.Tap(p, 2, Vector2.up);
+        Host.Seconds(1f);
+        Game.Tap(p, 4, Vector2.left);
+        Host.Seconds(1.2f);
+        Assert.Equal(new[] { 72, 72 }, new[] { Lost(a), Lost(b) });
     }
 }

@@ -15,7 +15,7 @@ public partial class ChaosBall : Projectile
     // A projectile template: body, trigger, sprite, animator and an attack box on the same object.
     internal static GameObject MakePrefab<T>(string name) where T : Projectile
     {
-        GameObject go = Globals.NewPrefab(name);
+        GameObject go = Globals.NewPrefab(name); go.layer = LayerMask.NameToLayer("Attack");
         go.AddComponent<Rigidbody2D>().gravityScale = 0f;
         CircleCollider2D col = go.AddComponent<CircleCollider2D>(); col.isTrigger = true; col.radius = .25f;
         go.AddComponent<SpriteRenderer>(); go.AddComponent<Animator>();

@@ -94,6 +94,7 @@ public partial class Player : Entity
         fsm.AddState(new ParryState(fsm, this));
         fsm.AddState(new PausedState("Paused", fsm, this));
         fsm.AddState(new PlayerTeleToLocState("TeleToLoc", fsm, this));
+        fsm.AddState(new PlayerFrozenState("Fall", fsm, this));
         if (playerData != null && playerData.skills != null)
             for (int i = 0; i < playerData.skills.Length && i < assignedSkills.Length; i++)
                 if (!string.IsNullOrEmpty(playerData.skills[i])) AssignSkillSlot(i, playerData.skills[i], true, i == playerData.signatureSkillIndex);
