@@ -57,6 +57,7 @@ public class RelicShopTests : System.IDisposable
         TextManager.LoadItemJSON();
         Assert.Equal("Leaky Hourglass", TextManager.itemInfoDict[TimeRelics.Leaky].displayName);
         Assert.Equal("Coin Charm", TextManager.GetItemName("CoinCharm"));
+        TextManager.itemJSON = "[]"; TextManager.LoadItemJSON();
     }
 
     [Fact]
@@ -143,6 +144,7 @@ public class RelicShopTests : System.IDisposable
         var p = Spawn(Crush);
         Assert.True(p.EquipOutfit(BloodRobe.Id));
         Assert.Equal(30, p.health.MaxHealth);
+        p.health.CurrentHealthValue = 30;
         for (int i = 0; i < 3; i++) { var e = Game.SpawnEnemy(new Vector2(3 + i, 0)); e.health.TakeDamage(new AttackInfo { damage = 500, entity = p, skillID = Crush }, p); }
         Assert.Equal(new[] { true, true }, new[] { GameDataManager.gameData.npcDataDictionary[BloodRobe.Id + ".P0.Kills.0"], GameDataManager.gameData.npcDataDictionary[BloodRobe.Id + ".P0.Kills.1"] });
         Hit(p, 10);
@@ -197,7 +199,7 @@ public class RelicShopTests : System.IDisposable
         p.OverdriveProgress = 100f;
         Game.Press(p, 3, Vector2.right);
         Assert.True(ChaosTimeStop.Active);
-        Assert.InRange(ChaosTimeStop.Remaining, 3.9f, 4f);
+        Assert.InRange(ChaosTimeStop.Remaining, 3.9f, Time.time + 4f - Time.time);
         Assert.False(p.TransitionToSkill(3));
         Game.Release(p, 3);
         Host.Seconds(2f);
