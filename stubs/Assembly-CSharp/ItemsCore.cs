@@ -341,7 +341,7 @@ public partial class SkillDrop : MonoBehaviour
 public partial class LootPickup : MonoBehaviour
 {
     public enum Kind { Gold, Plat, Health }
-    public Kind kind; public int amount;
+    public Kind kind; public int amount; private bool taken;
     public static LootPickup Spawn(Kind givenKind, int givenAmount, Vector3 position)
     {
         var pickup = new GameObject("Loot_" + givenKind).AddComponent<LootPickup>();
@@ -351,7 +351,8 @@ public partial class LootPickup : MonoBehaviour
     private void OnTriggerEnter2D(Collider2D other)
     {
         Player player = other.GetComponentInParent<Player>();
-        if (player == null) return;
+        if (taken || player == null) return;
+        taken = true;
         if (kind == Kind.Gold) Player.goldWallet.Deposit(amount); else if (kind == Kind.Plat) Player.platWallet.Deposit(amount); else player.health.RestoreHealth(amount);
         Destroy(gameObject);
     }
