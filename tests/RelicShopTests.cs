@@ -364,51 +364,29 @@ public class RelicShopTests : System.IDisposable
         UnityEngine.SceneManagement.SceneManager.LoadScene(scene); Host.Frames(2);
     }
 
-    // A spell book as the game's prefab has it: six element rows, tabs, overlay pages and ink icons.
-    static SpellBookUI Book(out SBElementPageUI page, out SBCardInfoPageUI info)
-    {
-        var book = On<SpellBookUI>("SpellBook");
-        GameObject Child(Transform parent, string name, float y) { var go = new GameObject(name); go.transform.SetParent(parent, false); go.transform.localPosition = new Vector3(0, y); return go; }
-        UnityEngine.UI.Image Img(Transform parent, string name, float y = 0) => Child(parent, name, y).AddComponent<UnityEngine.UI.Image>();
-        page = Child(book.transform, "ElementPage", 0).AddComponent<SBElementPageUI>(); page.spellBookUI = book;
-        info = Child(book.transform, "InfoPage", 0).AddComponent<SBCardInfoPageUI>();
-        page.eleTrans = Child(page.transform, "Elements", 0).transform;
-        foreach (string part in new[] { "eleTabs", "eleSelTabs", "eleNewTabMarkers", "miniElementIcons" }) Set(info, part, Child(info.transform, part, 0).transform);
-        object sb = Field<object>(book, "sbRef");
-        GameObject overlay = Child(book.transform, "Overlay", 0), ink = Child(book.transform, "Ink", 0);
-        for (int i = 0; i < 6; i++)
-        {
-            var e = (ElementType)i; var row = Child(page.eleTrans, e.ToString(), -20 * i).transform;
-            page.eleIconDict[e] = Img(row, "ElementIcon").gameObject; page.eleIconSelDict[e] = Img(row, "ElementSelIcon").gameObject;
-            page.eleTextDict[e] = Child(row, "ElementText", 0).AddComponent<UnityEngine.UI.Text>(); page.eleCounterDict[e] = Child(row, "ElementCounter", 0).AddComponent<UnityEngine.UI.Text>();
-            page.eleNewDict[e] = Img(row, "NewMarker");
-            info.eleTabDict[e] = Img(info.eleTabs, e.ToString(), 10 * i).gameObject; info.eleTabSelDict[e] = Img(info.eleSelTabs, e.ToString(), 10 * i).gameObject;
-            info.eleNewTabDict[e] = Img(info.eleNewTabMarkers, e.ToString(), 10 * i); info.miniEleIconDict[e] = Img(info.miniElementIcons, e.ToString()).gameObject;
-            Field<Dictionary<ElementType, GameObject>>(sb, "elePageDict")[e] = Child(overlay.transform, e.ToString(), 0);
-            Field<Dictionary<ElementType, GameObject>>(sb, "eleInkIconDict")[e] = Img(ink.transform, e.ToString()).gameObject;
-        }
-        foreach (var (name, value) in new (string, object)[] { ("infoPage", info), ("elementPage", page), ("elementPageOverlay", overlay), ("inkElementsObj", ink), ("moreRightGuide", Child(book.transform, "More", 0)) }) Set(sb, name, value);
-        return book;
-    }
-
     [Fact]
     public void EverySpellBookGetsTheTimeElementWithItsOwnTabRowPagesAndSevenElementNavigation()
     {
         var p = Spawn(Crush, "PersonalTimeZeroStep", Compass, "PersonalTimeReplay");
-        var book = Book(out var page, out var info);
+        var book = On<SpellBookUI>("SpellBook");
         book.Activate(p);
-        var time = TimeBook.Element;
-        Assert.Equal("Time", page.eleTextDict[time].text);
-        Assert.Equal("4", page.eleCounterDict[time].text);
-        Assert.Equal(("Time", "Time"), (info.eleTabDict[time].name, info.miniEleIconDict[time].name));
-        Assert.Equal(info.eleTabDict[ElementType.Fire].transform.localPosition + (info.eleTabDict[ElementType.Chaos].transform.localPosition - info.eleTabDict[ElementType.Fire].transform.localPosition) * 1.2f, info.eleTabDict[time].transform.localPosition);
-        p.inputDevice.moveVector = Vector2.left;
-        page.HandleElementSelection(p.inputDevice);
-        Assert.Equal((time, time, 6), (page.currentElement, book.currentElement, page.currentElementIndex));
-        Assert.Equal(new[] { Crush, "PersonalTimeZeroStep", Compass, "PersonalTimeReplay" }, book.spellPageSkills.Select(s => s.skillID));
-        page.lastDirection = InputDirection.None; p.inputDevice.moveVector = Vector2.right;
-        page.HandleElementSelection(p.inputDevice);
-        Assert.Equal(ElementType.Fire, book.currentElement);
+        var page = book.GetComponentInChildren<SBElementPageUI>(); var info = book.GetComponentInChildren<SBCardInfoPageUI>();
+        var time = TimeBook.Element; var emblem = TimeArt.Sprite("time_emblem");
+        Sprite Icon(GameObject go) => go.GetComponentsInChildren<UnityEngine.UI.Image>(true).Last().sprite;
+        Assert.Equal(("Time", "4"), (page.eleTextDict[time].text, page.eleCounterDict[time].text));
+        var tab = info.eleTabDict[time];
+        Assert.Equal(("Time", info.eleTabs, "Time"), (tab.name, tab.transform.parent, info.eleTabSelDict[time].name));
+        Assert.Equal(info.eleTabDict[ElementType.Fire].transform.localPosition + (info.eleTabDict[ElementType.Chaos].transform.localPosition - info.eleTabDict[ElementType.Fire].transform.localPosition) * 1.2f, tab.transform.localPosition);
+        Assert.All(new[] { tab, page.eleIconDict[time], info.miniEleIconDict[time], book.transform.Find("InkElements/Time").gameObject }, go => Assert.Same(emblem, Icon(go)));
+        Assert.False(book.transform.Find("ElementPageOverlay/Time").gameObject.activeSelf);
+        var seen = new List<ElementType>();
+        for (int i = 0; i < 7; i++)
+        {
+            page.lastDirection = InputDirection.None; p.inputDevice.moveVector = Vector2.right;
+            page.HandleElementSelection(p.inputDevice); seen.Add(book.currentElement);
+            if (book.currentElement == time) Assert.Equal(new[] { Crush, "PersonalTimeZeroStep", Compass, "PersonalTimeReplay" }, book.spellPageSkills.Select(s => s.skillID));
+        }
+        Assert.Equal(new[] { ElementType.Air, ElementType.Earth, ElementType.Lightning, ElementType.Water, ElementType.Chaos, time, ElementType.Fire }, seen);
         book.Activate(p);
         Assert.Single(page.eleTrans.GetComponentsInChildren<Transform>().Where(t => t.name == "Time"));
     }

@@ -177,6 +177,29 @@ public partial class SpellBookUI : MonoBehaviour
         if (name != null && elementDict.TryGetValue(name, out ElementType registered)) return registered;
         return name != null && Enum.TryParse(name, out ElementType element) ? element : ElementType.Chaos;
     }
+    // The parts the game's prefab holds: the directory page with a row per element, the info page's tabs, overlay pages, ink icons, the next-page arrow.
+    private void Awake()
+    {
+        GameObject Part(Transform parent, string name, float y = 0) { var go = new GameObject(name); go.transform.SetParent(parent, false); go.transform.localPosition = new Vector3(0, y); return go; }
+        GameObject Img(Transform parent, string name, float y = 0) { var go = Part(parent, name, y); go.AddComponent<Image>(); return go; }
+        var page = sbRef.elementPage = Part(transform, "ElementPage").AddComponent<SBElementPageUI>();
+        var info = sbRef.infoPage = Part(transform, "InfoPage").AddComponent<SBCardInfoPageUI>();
+        page.spellBookUI = info.spellBookUI = this;
+        page.eleTrans = Part(page.transform, "Elements").transform;
+        info.eleTabs = Part(info.transform, "Tabs").transform; info.eleSelTabs = Part(info.transform, "SelTabs").transform;
+        info.eleNewTabMarkers = Part(info.transform, "NewTabMarkers").transform; info.miniElementIcons = Part(info.transform, "MiniElementIcons").transform;
+        sbRef.elementPageOverlay = Part(transform, "ElementPageOverlay"); sbRef.inkElementsObj = Part(transform, "InkElements"); sbRef.moreRightGuide = Part(transform, "MoreRightGuide");
+        for (var e = ElementType.Fire; e <= ElementType.Chaos; e++)
+        {
+            string name = e.ToString(); Transform row = Part(page.eleTrans, name, -20 * (int)e).transform;
+            page.eleIconDict[e] = Img(row, "ElementIcon"); page.eleIconSelDict[e] = Img(row, "ElementSelIcon");
+            page.eleTextDict[e] = Part(row, "ElementText").AddComponent<Text>(); page.eleCounterDict[e] = Part(row, "ElementCounter").AddComponent<Text>();
+            page.eleNewDict[e] = Img(row, "NewMarker").GetComponent<Image>();
+            info.eleTabDict[e] = Img(info.eleTabs, name, 10 * (int)e); info.eleTabSelDict[e] = Img(info.eleSelTabs, name, 10 * (int)e);
+            info.eleNewTabDict[e] = Img(info.eleNewTabMarkers, name, 10 * (int)e).GetComponent<Image>(); info.miniEleIconDict[e] = Img(info.miniElementIcons, name);
+            sbRef.elePageDict[e] = Part(sbRef.elementPageOverlay.transform, name); sbRef.eleInkIconDict[e] = Img(sbRef.inkElementsObj.transform, name);
+        }
+    }
     public int CountSkills(ElementType element) => eleSpellDict.TryGetValue(element, out var list) ? list.Count : 0;
     public void Activate(Player givenPlayer)
     {
