@@ -53,7 +53,7 @@ public class ChaosArcanaTests : System.IDisposable
         Game.Tap(p, 2, Vector2.right);
         // Only the projectile knows its shooter: the hit itself names no attacker.
         var shot = Game.Shoot(shooter, new Vector2(0, 2), new Vector2(0, -6), 50);
-        var attack = shot.GetComponent<Attack>(); attack.entityScript = null; attack.atkInfo.entity = null; attack.atkInfo.targetNames.Add("PlayerHurtBox");
+        var attack = shot.GetComponent<Attack>(); attack.entityScript = null; attack.atkInfo.entity = null;
         Host.Seconds(1.5f);
         Assert.Equal(50, Hp(shooter)); Assert.Equal(100, Hp(near));
     }
@@ -167,6 +167,8 @@ public class ChaosArcanaTests : System.IDisposable
         Assert.Equal(3f, ChaosTimeStop.Remaining, 1);
         Assert.Equal("Idle", p.fsm.currentStateName);
         Vector2 shotAt = shot.transform.position, enemyAt = e1.transform.position, casterAt = p.transform.position;
+        // An enemy that arrives during the stop is stopped too.
+        var late = Game.SpawnEnemy(new Vector2(-8, 0)); late.rigidbody2D.velocity = new Vector2(0, -1);
         p.inputDevice.moveVector = Vector2.down;
         Host.Seconds(.5f);
         p.inputDevice.moveVector = Vector2.zero;
@@ -177,6 +179,7 @@ public class ChaosArcanaTests : System.IDisposable
         Assert.True(ChaosTimeStop.Active);
         Assert.Equal(shotAt, (Vector2)shot.transform.position);
         Assert.Equal(enemyAt, (Vector2)e1.transform.position);
+        Assert.Equal(new Vector2(-8, 0), (Vector2)late.transform.position);
         Assert.True(p.transform.position.y < casterAt.y - 1f);
         Assert.Equal(100, Hp(e1));
         Assert.Empty(hits);

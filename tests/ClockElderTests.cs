@@ -100,6 +100,9 @@ public class ClockElderTests
         // Phase 2: two hostile elder mirrors of the player, each with two thirds of 102 health.
         Assert.Contains("TelveNia.ClockElder.Duel.Twins", seen);
         Assert.All(Actors(duel), a => { Assert.True(TimeClone.For(a).Hostile && TimeClone.For(a).ElderMirror); Assert.Equal(68, a.health.MaxHealth); });
+        // Left alone for three seconds, the mirrors hunt the player down and hurt it.
+        p.health.invulnerable = false; Host.Seconds(3f); p.health.invulnerable = true;
+        Assert.True(p.health.CurrentHealthValue < p.health.MaxHealth);
         Play(duel, p, () => Phase() == 3, 60);
         // The rewind: the run is rolled back to its start and the first phase-3 fight begins.
         Assert.True(ElderRun.RolledBack); Assert.Equal(800, Actors(duel)[0].health.CurrentHealthValue);

@@ -67,7 +67,7 @@ public class RelicShopTests : System.IDisposable
         p.PickUpSkill(Genesis);
         Assert.Equal(Genesis, p.assignedSkills[3].skillID);
         Assert.True(p.assignedSkills[3].isSignature);
-        Assert.Null(p.GetSkill("PersonalTimeReplay"));
+        Assert.False(p.HasSkill("PersonalTimeReplay"));
         p.AssignSkillSlot(2, Genesis, true, false);
         Assert.Equal(Compass, p.assignedSkills[2].skillID);
         Assert.Equal(Genesis, p.assignedSkills[3].skillID);
@@ -101,8 +101,12 @@ public class RelicShopTests : System.IDisposable
         Game.Press(p, 0, Vector2.right); Host.Seconds(4.1f); Game.Release(p, 0);
         Assert.Equal(3.5f, ChaosTimeStop.Remaining, 1);
         while (ChaosTimeStop.Active) Host.Frames(1);
-        Game.Tap(p, 2, Vector2.right);
-        Assert.InRange(Cooldown(p, Compass), 12f * .85f - .1f, 12f * .85f);
+        for (int cast = 0; cast < 2; cast++)
+        {
+            Game.Tap(p, 2, Vector2.right);
+            Assert.InRange(Cooldown(p, Compass), 12f * .85f - .1f, 12f * .85f);
+            Host.Seconds(10.3f);
+        }
         Assert.Equal(dash * .85f, p.cooldownManager.cooldowns["PersonalTimeZeroStep"].MaxTime, 3);
         p.outfitEnhanced = true;
         Assert.Equal(dash * .8f, p.cooldownManager.cooldowns["PersonalTimeZeroStep"].MaxTime, 3);
@@ -120,8 +124,12 @@ public class RelicShopTests : System.IDisposable
         Host.Seconds(1f);
         Assert.Equal(2, Echoes(p).Length);
         Assert.All(Echoes(p), c => Assert.Equal(.25f, c.DamageScale));
-        Game.Tap(p, 2, Vector2.right);
-        Assert.InRange(Cooldown(p, Compass), 12f * .75f - .1f, 12f * .75f);
+        for (int cast = 0; cast < 2; cast++)
+        {
+            Game.Tap(p, 2, Vector2.right);
+            Assert.InRange(Cooldown(p, Compass), 12f * .75f - .1f, 12f * .75f);
+            Host.Seconds(9.1f);
+        }
         p.AssignSkillSlot(2, TelveNiaPlugin.SkillId, true, false);
         Host.Seconds(.5f);
         Assert.Empty(Echoes(p));
@@ -319,12 +327,14 @@ public class RelicShopTests : System.IDisposable
     [Fact]
     public void TheThirdFormOfASuperFinalBossGrantsTheNextTimeRewardSavesAndAnnouncesIt()
     {
-        var p = Spawn(Crush);
+        var p = Spawn(Compass);
         GameController.stageTitleUI = On<StageTitleUI>("Title");
         for (int fight = 0; fight < 2; fight++)
         {
             BossRoom<FinalBossRoomEventHandler, FinalBoss>(out var boss).enabled = true; boss.superMode = true;
             for (int form = 0; form < 3; form++) { boss.health.CurrentHealthValue = 0; Host.Frames(2); }
+            // The first reward is an arcanum this player never held.
+            if (fight == 0) Assert.Equal("Time Trials · " + TextManager.GetSkillName(Crush), GameController.stageTitleUI.currentText);
         }
         Assert.True(GameDataManager.gameData.npcDataDictionary["TelveNia.SuperSura." + Crush]);
         Assert.Equal(1, ChronoBeads.Count(p));
@@ -373,7 +383,7 @@ public class RelicShopTests : System.IDisposable
         var page = book.GetComponentInChildren<SBElementPageUI>(); var info = book.GetComponentInChildren<SBCardInfoPageUI>();
         var time = TimeBook.Element; var emblem = TimeArt.Sprite("time_emblem");
         Sprite Icon(GameObject go) => go.GetComponentsInChildren<UnityEngine.UI.Image>(true).Last().sprite;
-        Assert.Equal(("Time", "4"), (page.eleTextDict[time].text, page.eleCounterDict[time].text));
+        Assert.Equal(("Time", "12"), (page.eleTextDict[time].text, page.eleCounterDict[time].text));
         var tab = info.eleTabDict[time];
         Assert.Equal(("Time", info.eleTabs, "Time"), (tab.name, tab.transform.parent, info.eleTabSelDict[time].name));
         Assert.Equal(info.eleTabDict[ElementType.Fire].transform.localPosition + (info.eleTabDict[ElementType.Chaos].transform.localPosition - info.eleTabDict[ElementType.Fire].transform.localPosition) * 1.2f, tab.transform.localPosition);
@@ -384,7 +394,7 @@ public class RelicShopTests : System.IDisposable
         {
             page.lastDirection = InputDirection.None; p.inputDevice.moveVector = Vector2.right;
             page.HandleElementSelection(p.inputDevice); seen.Add(book.currentElement);
-            if (book.currentElement == time) Assert.Equal(new[] { Crush, "PersonalTimeZeroStep", Compass, "PersonalTimeReplay" }, book.spellPageSkills.Select(s => s.skillID));
+            if (book.currentElement == time) Assert.Equal(SBSpellPageUI.MaxSpellCount, book.spellPageSkills.Count(s => TimeBook.IsTimeSkill(s.skillID)));
         }
         Assert.Equal(new[] { ElementType.Air, ElementType.Earth, ElementType.Lightning, ElementType.Water, ElementType.Chaos, time, ElementType.Fire }, seen);
         book.Activate(p);
@@ -395,13 +405,11 @@ public class RelicShopTests : System.IDisposable
     public void ThePluginsSpellsComeFirstInTheChaosListsAndStayUnlockedWhenTheGamePullsItsSkillData()
     {
         var p = Spawn();
-        new Player.UseAquaCooling(p.fsm, p);
-        p.AssignSkillSlot(2, TelveNiaPlugin.SkillId, true, false); p.AssignSkillSlot(3, TelveNiaPlugin.BloodId, true, true);
         var book = On<SpellBookUI>("SpellBook");
         book.Activate(p);
         var chaos = Field<Dictionary<ElementType, List<Player.SkillState>>>(book, "eleSpellDict")[ElementType.Chaos].Select(s => s.skillID).ToList();
-        Assert.Equal(new[] { TelveNiaPlugin.SkillId, TelveNiaPlugin.BloodId }, chaos.Take(2));
-        Assert.Equal(Player.UseAquaCooling.staticID, chaos.Last());
+        Assert.Contains(Player.UseAquaCooling.staticID, chaos);
+        Assert.Equal(chaos.OrderBy(id => TelveNiaPlugin.IndexOf(id) < 0), chaos);
         GameDataManager.gameData.PullSkillData();
         Assert.True(p.GetSkill(TelveNiaPlugin.SkillId).isUnlocked && p.GetSkill(TelveNiaPlugin.BloodId).signatureUnlocked);
         Assert.False(p.GetSkill(Player.UseAquaCooling.staticID).isUnlocked);

@@ -11,14 +11,16 @@ public class TimeArcanaTests
     static bool Held(MonoBehaviour m) => ChaosTimeStop.HeldActor(m);
     static ForesightDecoy[] Decoys() => Object.FindObjectsOfType<ForesightDecoy>();
 
-    // Dashes right, then holds the dash button while the dash still runs (no second dash) until it returns.
-    static Player DashAndReturn(params string[] relics)
+    // Dashes right, then holds the dash button while the dash still runs (no second dash) until it returns;
+    // a shooter's still shot waits at the afterimage.
+    static Player DashAndReturn(Entity shooter = null, params string[] relics)
     {
         var p = Game.SpawnPlayer(Vector2.zero, "", TimeSkillIds.Zero);
         foreach (string id in relics) p.inventory.AddItem(id, true, false);
         Game.Tap(p, 1, Vector2.right);
         Assert.Equal(new Vector2(6f, 0f), p.rigidbody2D.position);
         Assert.True(p.GetComponent<ZeroStepAnchor>().Available);
+        if (shooter != null) Game.Shoot(shooter, new Vector2(0f, -.3f), Vector2.zero);
         Game.Press(p, 1, Vector2.right);
         Host.Seconds(.5f);
         return p;
@@ -28,9 +30,7 @@ public class TimeArcanaTests
     public void ZeroStepDashesSixAndAHeldButtonReturnsToTheAfterimageGuarded()
     {
         Game.Clear();
-        Enemy e = Game.SpawnEnemy(new Vector2(0f, 6f));
-        Game.Shoot(e, new Vector2(0f, -.3f), Vector2.zero);
-        var p = DashAndReturn();
+        var p = DashAndReturn(Game.SpawnEnemy(new Vector2(0f, 6f)));
         Host.Frames(3);
         Assert.Equal(Vector2.zero, p.rigidbody2D.position);
         Assert.Equal(ZeroStepState.NormalCharges - 1, p.GetDashSkill().cooldownRef.chargeCount);
@@ -214,16 +214,17 @@ public class TimeArcanaTests
     }
 
     [Fact]
-    public void D4CSummonsFourQuarterHealthClonesThatFightWithTheLoadout()
+    public void D4CSummonsFourQuarterHealthClonesThatFightWithTheLoadoutTheirDashARiftStride()
     {
         Game.Clear();
-        var p = Game.SpawnPlayer(Vector2.zero, "", "", Compass, D4C);
+        var p = Game.SpawnPlayer(Vector2.zero, "", Foresight, Compass, D4C);
         Enemy a = Game.SpawnEnemy(new Vector2(3f, 0f)), b = Game.SpawnEnemy(new Vector2(-3f, 0f));
         p.overdriveReady = true;
         Game.Tap(p, 3, Vector2.right);
         var clones = Object.FindObjectsOfType<TimeClone>();
         Assert.Equal(4, clones.Length);
         Assert.All(clones, c => Assert.Equal(25, c.Actor.health.MaxHealth));
+        Assert.All(clones, c => Assert.Equal(TelveNiaPlugin.DashId, c.Actor.assignedSkills[0].skillID));
         Assert.False(p.overdriveReady);
         Host.Seconds(3f);
         Assert.True(Lost(a) > 0 && Lost(b) > 0);
@@ -243,7 +244,7 @@ public class TimeArcanaTests
     {
         Game.Clear();
         Enemy a = Game.SpawnEnemy(new Vector2(2f, .5f)), b = Game.SpawnEnemy(new Vector2(4f, -.5f)), far = Game.SpawnEnemy(new Vector2(3f, 3f));
-        DashAndReturn(TimeRelics.Pendulum);
+        DashAndReturn(null, TimeRelics.Pendulum);
         Assert.True(Lost(a) > 0 && Lost(b) > 0);
         Assert.Equal(0, Lost(far));
     }

@@ -54,6 +54,7 @@ public partial class Entity : MonoBehaviour
         fsm = new FSM();
         if (health != null) health.parentFSM = fsm;
     }
+    protected virtual void OnEnable() { }
     protected virtual void Update() { if (fsm != null) fsm.Update(); }
     protected virtual void FixedUpdate() { if (fsm != null) fsm.FixedUpdate(); }
     protected virtual void LateUpdate() { if (fsm != null) fsm.LateUpdate(); }
@@ -225,6 +226,7 @@ public partial class GameController : MonoBehaviour
     {
         prevLevelName = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
         enemies.Clear(); allies.Clear(); levelTime = 0f;
+        foreach (Player player in activePlayers) if (player != null) allies.Add(player.gameObject);
         UnityEngine.SceneManagement.SceneManager.LoadScene(levelName);
     }
 }
@@ -335,10 +337,12 @@ public partial class Fall : MonoBehaviour
 public partial class HealthPowerup : MonoBehaviour
 {
     public int healAmount = 20;
+    private bool taken;
     private void OnTriggerEnter2D(Collider2D col)
     {
         Player player = col.GetComponentInParent<Player>();
-        if (player == null || player.health == null) return;
+        if (taken || player == null || player.health == null) return;
+        taken = true;
         player.health.RestoreHealth(healAmount);
         Destroy(gameObject);
     }

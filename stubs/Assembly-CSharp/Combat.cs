@@ -266,6 +266,7 @@ public partial class Projectile : MonoBehaviour
         if (attackBox == null) attackBox = GetComponentInChildren<Attack>();
         if (projectileSpriteRenderer == null) projectileSpriteRenderer = GetComponentInChildren<SpriteRenderer>();
     }
+    protected virtual void OnEnable() { }
     protected virtual void Start()
     {
         if (targetGroup == null) targetGroup = parentEntity is Enemy ? GameController.allies : GameController.enemies;

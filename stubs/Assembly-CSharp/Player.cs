@@ -6,7 +6,12 @@ using UnityEngine;
 public partial class Player : Entity
 {
     // Skill states by id (stats in StatManager.skillStatsDict, icons in IconManager): the game's own skills and those LegendAPI registers.
-    public static Dictionary<string, Type> skillStateTypes = new Dictionary<string, Type>();
+    public static Dictionary<string, Type> skillStateTypes = new Dictionary<string, Type>
+    {
+        ["SummonIceWave"] = typeof(SummonIceWaveState), ["TeleStrike"] = typeof(TeleStrikeState), [UseAquaCooling.staticID] = typeof(UseAquaCooling),
+        ["UseAquaDragon"] = typeof(UseAquaDragon), ["UseDragonGrade"] = typeof(UseDragonGrade), ["UseElectricAura"] = typeof(UseElectricAura),
+        ["UseGraspingEarth"] = typeof(UseGraspingEarth), ["UseWaterBounce"] = typeof(UseWaterBounce), ["VinePullDash"] = typeof(VinePullDash)
+    };
     public static GoldWallet goldWallet = new GoldWallet(0), goldDebtWallet = new GoldWallet(0);
     public static PlatWallet platWallet = new PlatWallet(0);
     public static SpellManager NewSpellManager = new SpellManager();
@@ -73,13 +78,12 @@ public partial class Player : Entity
         inventory = new Inventory(this);
     }
 
-    // Builds the state machine and the loadout saved in playerData, and joins the active players.
+    // Builds the state machine, a locked state for every skill in the tables and the loadout saved in playerData, and joins the active players and the allies.
     protected void Start()
     {
         if (string.IsNullOrEmpty(skillCategory)) skillCategory = "Player" + playerID;
         if (inputDevice == null) inputDevice = new ChaosInputDevice(null, this);
         if (stats == null) stats = new PlayerEndStats();
-        if (hurtBoxObj != null) hurtBoxObj.name = "PlayerHurtBox";
         if (hud == null)
         {
             hud = Instantiate(PlayerHUDPrefab, playerObjTrans).GetComponent<PlayerHUD>();
@@ -95,6 +99,7 @@ public partial class Player : Entity
         fsm.AddState(new PausedState("Paused", fsm, this));
         fsm.AddState(new PlayerTeleToLocState("TeleToLoc", fsm, this));
         fsm.AddState(new PlayerFrozenState("Fall", fsm, this));
+        foreach (string skillID in new List<string>(skillStateTypes.Keys)) AddSkill(skillID);
         if (playerData != null && playerData.skills != null)
             for (int i = 0; i < playerData.skills.Length && i < assignedSkills.Length; i++)
                 if (!string.IsNullOrEmpty(playerData.skills[i])) AssignSkillSlot(i, playerData.skills[i], true, i == playerData.signatureSkillIndex);
@@ -103,6 +108,7 @@ public partial class Player : Entity
         skillStates = new List<SkillState>(skillsDict.Values).ToArray();
         lastCheckpoint = transform.position;
         if (!GameController.playerScripts.Contains(this)) GameController.playerScripts.Add(this);
+        if (!GameController.allies.Contains(gameObject)) GameController.allies.Add(gameObject);
         if (Array.IndexOf(GameController.activePlayers, this) < 0)
         {
             Player[] players = GameController.activePlayers;
@@ -134,6 +140,7 @@ public partial class Player : Entity
     protected void OnDestroy()
     {
         GameController.playerScripts.Remove(this);
+        GameController.allies.Remove(gameObject);
         Player[] players = GameController.activePlayers;
         int index = players == null ? -1 : Array.IndexOf(players, this);
         if (index < 0) return;
@@ -146,7 +153,8 @@ public partial class Player : Entity
         SkillState skill;
         return ID != null && skillsDict != null && skillsDict.TryGetValue(ID, out skill) ? skill : null;
     }
-    public bool HasSkill(string skillID) => GetSkill(skillID) != null;
+    // Holds the card this run: in a slot or in stock (every skill in the tables has a state).
+    public bool HasSkill(string skillID) { SkillState skill = GetSkill(skillID); return skill != null && (skill.skillSlot >= 0 || skill == stockSkill); }
     public SkillState GetBasicSkill() => assignedSkills[BasicSlot];
     public SkillState GetDashSkill() => assignedSkills[DashSlot];
     public SkillState GetSignatureSkill()
@@ -208,14 +216,13 @@ public partial class Player : Entity
         stockSkill = skill;
     }
 
-    // Discards a skill card: it leaves its slot and the player's skills.
+    // Discards a skill card: it leaves its slot (its state stays, as every skill's does).
     private void HandleSkillDrop(SkillState skill)
     {
         if (skill == null) return;
         if (skill.skillSlot >= 0 && skill.skillSlot < assignedSkills.Length && assignedSkills[skill.skillSlot] == skill) { assignedSkills[skill.skillSlot] = null; SetSlotData(skill.skillSlot, null); }
         skill.skillSlot = -1; skill.isSignature = false;
         if (stockSkill == skill) stockSkill = null;
-        skillsDict.Remove(skill.skillID);
     }
 
     public void HandleSkillUnlock(string skillID, bool unlockSignature)

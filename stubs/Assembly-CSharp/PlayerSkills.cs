@@ -17,18 +17,17 @@ public partial class Cooldown
 {
     public string cooldownID;
     public Player.SkillState skillState;
-    public float remainingTime, overrideTime = -1f, chargeDelay;
+    public float remainingTime, chargeDelay;
     public bool isChargeSkill;
     public int chargeCount = 1;
     private int maxChargeCount = 1;
     public Cooldown(string cooldownID, Player.SkillState skillState) { this.cooldownID = cooldownID; this.skillState = skillState; }
     public int MaxChargeCount { get { return maxChargeCount; } set { maxChargeCount = Mathf.Max(1, value); } }
-    // The skill's cooldown at its level, from its stat data.
+    // The skill's cooldown at its level, from its stat data; an override lasts only for the timer it starts.
     public float MaxTime
     {
         get
         {
-            if (overrideTime > 0f) return overrideTime;
             StatData data = skillState != null ? skillState.skillData : null;
             return data != null ? data.GetValue<float>(StatData.cooldownStr, skillState.currentLevel) : 0f;
         }
@@ -37,14 +36,14 @@ public partial class Cooldown
 
     public void StartTimer(float cooldownOverride, bool expendCharge)
     {
-        overrideTime = cooldownOverride > 0f ? cooldownOverride : -1f;
+        float time = cooldownOverride > 0f ? cooldownOverride : MaxTime;
         if (isChargeSkill)
         {
             if (expendCharge) chargeCount = Mathf.Max(0, chargeCount - 1);
-            if (remainingTime <= 0f && chargeCount < MaxChargeCount) remainingTime = MaxTime + chargeDelay;
+            if (remainingTime <= 0f && chargeCount < MaxChargeCount) remainingTime = time + chargeDelay;
             return;
         }
-        remainingTime = MaxTime;
+        remainingTime = time;
     }
 
     public void Tick(float deltaTime)
