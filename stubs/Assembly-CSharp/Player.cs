@@ -78,7 +78,7 @@ public partial class Player : Entity
         inventory = new Inventory(this);
     }
 
-    // Builds the state machine, a locked state for every skill in the tables and the loadout saved in playerData, and joins the active players and the allies.
+    // Builds the state machine, a state for every skill in the tables (locked until unlocked) and the loadout saved in playerData, and joins the active players and the allies.
     protected void Start()
     {
         if (string.IsNullOrEmpty(skillCategory)) skillCategory = "Player" + playerID;
@@ -99,7 +99,7 @@ public partial class Player : Entity
         fsm.AddState(new PausedState("Paused", fsm, this));
         fsm.AddState(new PlayerTeleToLocState("TeleToLoc", fsm, this));
         fsm.AddState(new PlayerFrozenState("Fall", fsm, this));
-        foreach (string skillID in new List<string>(skillStateTypes.Keys)) AddSkill(skillID);
+        foreach (string skillID in skillStateTypes.Keys) AddSkill(skillID);
         if (playerData != null && playerData.skills != null)
             for (int i = 0; i < playerData.skills.Length && i < assignedSkills.Length; i++)
                 if (!string.IsNullOrEmpty(playerData.skills[i])) AssignSkillSlot(i, playerData.skills[i], true, i == playerData.signatureSkillIndex);
