@@ -240,11 +240,11 @@ namespace TelveNia
 
         /// <summary>
         /// The Update/FixedUpdate gate of summons, projectiles, hazards and fields: while stopped
-        /// the object is frozen and its update skipped.
+        /// the object is frozen and its update skipped, as it is while a token holds it.
         /// </summary>
         internal static bool CaptureSummon(MonoBehaviour summon)
         {
-            if (current == null) return true;
+            if (current == null) return !HeldActor(summon);
             current.Capture(summon);
             return false;
         }

@@ -37,8 +37,9 @@ public class RiftDashState : Player.BaseDashState
         ChaosBurst.Spawn(from + Vector2.up * .45f, 4);
         ChaosBurst.Spawn(to + Vector2.up * .45f, 5);
         SoundManager.PlayWithDistAndSPR("Teleport", to, .5f);
-        // Emerging leaves the player exposed for half a second after the dash ends.
-        RiftExposure.Open(parent.health, dashDuration + .5f);
+        // Emerging from a Rift Stride leaves the player exposed for half a second after the dash
+        // ends; Zero Step, built on this state, has no such penalty.
+        if (skillID == TelveNiaPlugin.DashId) RiftExposure.Open(parent.health, dashDuration + .5f);
     }
 
     public override void FixedUpdate()

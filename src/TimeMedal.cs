@@ -96,9 +96,9 @@ namespace TelveNia
             // Destroying the component runs OnDisable, which despawns both echoes and the aura.
             if (owner == null || owner.IsDead || !TimeMedal.Has(owner)) { Destroy(this); return; }
             // The aura exists only while the time outfit is worn. It is created once and tinted
-            // after creation, because NevesAura.Create is given the Time element.
+            // after creation, because NevesAura.Create is given the Lightning element.
             if (TimeWardrobe.Wearing(owner) && flame == null && owner.spriteRenderer != null)
-            { flame = NevesAura.Create(owner, owner.spriteRenderer.transform, TimeBook.Element); flame.SetStatus(true);
+            { flame = NevesAura.Create(owner, owner.spriteRenderer.transform, ElementType.Lightning); flame.SetStatus(true);
               foreach (SpriteRenderer vis in flame.GetComponentsInChildren<SpriteRenderer>()) vis.color = new Color(.79f, .51f, 1f, .82f); }
             else if (!TimeWardrobe.Wearing(owner) && flame != null) Destroy(flame.gameObject);
             // A broken set or an active rewind removes both echoes. They respawn on a later check

@@ -136,7 +136,7 @@ public class RelicShopTests : System.IDisposable
     }
 
     [Fact]
-    public void EchoWeaverRaisesEchoDamage()
+    public void EchoWeaverRaisesEchoDamageAndTheTimeRobeLightsTheMedalsFlame()
     {
         var p = Spawn(Crush, "PersonalTimeZeroStep", Compass, "PersonalTimeReplay");
         p.EquipOutfit(TimeWardrobe.EchoRobe); p.outfitEnhanced = true;
@@ -144,6 +144,12 @@ public class RelicShopTests : System.IDisposable
         Host.Seconds(1f);
         Assert.Equal(2, Echoes(p).Length);
         Assert.All(Echoes(p), c => Assert.Equal(.25f * 1.35f, c.DamageScale, 4));
+        // The medal's aura is the game's Lightning flame, tinted.
+        p.EquipOutfit(TimeWardrobe.Id);
+        Host.Seconds(.5f);
+        var flame = p.GetComponentInChildren<NevesAura>();
+        Assert.True(flame.auraObjArray[(int)ElementType.Lightning].activeSelf);
+        Assert.Single(flame.GetComponentsInChildren<SpriteRenderer>());
     }
 
     [Fact]

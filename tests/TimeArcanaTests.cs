@@ -12,7 +12,7 @@ public class TimeArcanaTests
     static ForesightDecoy[] Decoys() => Object.FindObjectsOfType<ForesightDecoy>();
 
     // Dashes right, then holds the dash button while the dash still runs (no second dash) until it returns;
-    // a shooter's still shot waits at the afterimage.
+    // a shooter's still shots wait where the dash ended and at the afterimage.
     static Player DashAndReturn(Entity shooter = null, params string[] relics)
     {
         var p = Game.SpawnPlayer(Vector2.zero, "", TimeSkillIds.Zero);
@@ -20,7 +20,7 @@ public class TimeArcanaTests
         Game.Tap(p, 1, Vector2.right);
         Assert.Equal(new Vector2(6f, 0f), p.rigidbody2D.position);
         Assert.True(p.GetComponent<ZeroStepAnchor>().Available);
-        if (shooter != null) Game.Shoot(shooter, new Vector2(0f, -.3f), Vector2.zero);
+        if (shooter != null) { Game.Shoot(shooter, new Vector2(6f, -.3f), Vector2.zero); Game.Shoot(shooter, new Vector2(0f, -.3f), Vector2.zero); }
         Game.Press(p, 1, Vector2.right);
         Host.Seconds(.5f);
         return p;
@@ -35,7 +35,8 @@ public class TimeArcanaTests
         Assert.Equal(Vector2.zero, p.rigidbody2D.position);
         Assert.Equal(ZeroStepState.NormalCharges - 1, p.GetDashSkill().cooldownRef.chargeCount);
         Assert.True(p.GetComponent<ZeroStepAnchor>().Guarded);
-        Assert.Equal(0, Lost(p));
+        // Just after the dash a hit costs its plain 20 (Rift Stride's exposure is not Zero Step's); the return is guarded.
+        Assert.Equal(20, Lost(p));
     }
 
     [Fact]
@@ -76,6 +77,8 @@ public class TimeArcanaTests
         var p = Game.SpawnPlayer(Vector2.zero, "", "", TimeSkillIds.Sand);
         Enemy a = Game.SpawnEnemy(new Vector2(3.5f, 0f)), b = Game.SpawnEnemy(new Vector2(4f, .5f));
         var shot = Game.Shoot(a, new Vector2(3.75f, -.5f), Vector2.down);
+        // A 1.2 s shot outlives its lifetime inside the 2 s sand.
+        shot.lifeTime = 1.2f;
         Game.Tap(p, 2, Vector2.right);
         Host.Seconds(.5f);
         Vector3 held = shot.transform.position;
@@ -88,7 +91,7 @@ public class TimeArcanaTests
         Assert.Equal(new[] { 73, 73 }, new[] { Lost(a), Lost(b) });
         Assert.False(Held(a) || Held(b) || Held(shot));
         Host.Frames(10);
-        Assert.True(shot.transform.position.y < held.y);
+        Assert.True(shot != null && shot.transform.position.y < held.y);
     }
 
     [Fact]

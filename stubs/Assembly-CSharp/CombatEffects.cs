@@ -164,7 +164,7 @@ public partial class NevesAura : MonoBehaviour
         go.transform.SetParent(parent, false);
         NevesAura aura = go.AddComponent<NevesAura>();
         aura.parentEntity = givenEntity; aura.element = givenElement;
-        aura.auraObjArray = new GameObject[Mathf.Max(Enum.GetValues(typeof(ElementType)).Length, (int)givenElement + 1)];
+        aura.auraObjArray = new GameObject[Enum.GetValues(typeof(ElementType)).Length];
         for (int i = 0; i < aura.auraObjArray.Length; i++)
         {
             GameObject flame = new GameObject("Aura" + i);
