@@ -76,21 +76,29 @@ internal sealed class BloodRitual : MonoBehaviour
     {
         var scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
         var start = Time.time;
+        // The first frame passes before any exit, so Begin has stored the handle that an exit
+        // clears.
+        yield return null;
 
         // Deadlines are measured from the start time, not summed frame deltas, so tick n fires on
         // the first frame at or after start + n seconds; a frame that passes several deadlines
         // fires those ticks back to back.
         for(int tick = 1; tick <= 7; tick++)
         {
-            while(Time.time < start + tick)
+            while(true)
             {
-                // Ending early when the owner is gone or dead or the active scene changed; ticking
-                // is cleared before yield break so the drain counts as finished.
+                // Ending early when the owner is gone or dead or the active scene changed, checked
+                // before every tick too; ticking is cleared before yield break so the drain counts
+                // as finished.
                 if(owner == null || owner.health.CurrentHealthValue <= 0 ||
                     !UnityEngine.SceneManagement.SceneManager.GetActiveScene().Equals(scene))
                 {
                     ticking = null;
                     yield break;
+                }
+                if(Time.time >= start + tick)
+                {
+                    break;
                 }
                 yield return null;
             }

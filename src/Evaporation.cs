@@ -59,7 +59,8 @@ namespace TelveNia
                 speed = flash && strike != null ? (1.85f + .85f * speed) / (.46f + .33f * (1 - jump)) : speed * (flash ? 12 + 19 * jump : 3.5f + heat * (12 + 12 * jump)), width = .046f + .05f * jump, life = .46f + .33f * (1 - jump) };
         }
         // The finish bursts out, separates from the moving pelt, then evaporates in place.
-        internal void Finish(Action<Vector2, Vector2, float> onFlash = null) { strike = onFlash; dispersing = true; transform.SetParent(null, true); for (int q = 0; q < 104; ++q) Emit(1f, true); Draw(.009f); }
+        // A finish that comes before Shrink creates the mesh first.
+        internal void Finish(Action<Vector2, Vector2, float> onFlash = null) { if (mesh == null) Init(); strike = onFlash; dispersing = true; transform.SetParent(null, true); for (int q = 0; q < 104; ++q) Emit(1f, true); Draw(.009f); }
         /// <summary>
         /// Runs only after Finish. A time stop freezes the sparks, and once the last one expires
         /// the object destroys itself, which releases the mesh and material through OnDestroy.

@@ -55,10 +55,6 @@ namespace TelveNia
 
         internal static FoldGatePair Spawn(Player player, Vector2 origin, Vector2 aim, bool isEmpowered, bool launchSignatureCannon)
         {
-            var host = player.GetComponent<FoldGateHostRef>();
-            // One pair per player: an earlier pair is destroyed before this one is built.
-            if (host != null && host.Active != null) Object.Destroy(host.Active.gameObject);
-
             Vector2 dir = aim.sqrMagnitude > 0.01f ? aim.normalized : Vector2.right;
             Vector2 entry = origin + dir * 1.45f;
             // When CheckLine fails for the 1.45 step, the entry falls back to 0.65 from the
@@ -80,6 +76,9 @@ namespace TelveNia
                 exit = alternate;
             }
 
+            var host = player.GetComponent<FoldGateHostRef>();
+            // One pair per player: an earlier pair is destroyed before this one is built.
+            if (host != null && host.Active != null) Object.Destroy(host.Active.gameObject);
             var go = new GameObject("SpaceFoldGatePair");
             // The root sits midway only as a parent for the visuals; the gate positions used by
             // scans and the cannon are posA and posB.

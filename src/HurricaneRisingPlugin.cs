@@ -365,7 +365,7 @@ namespace TelveNia
         internal static bool IsNormalEnemy(Player owner, Entity entity)
         {
             if (entity == null || entity == owner || !entity.gameObject.activeInHierarchy) return false;
-            if (entity is Boss || entity is MiniBoss || entity is TrainingDummy || entity is Destructible || entity is Player) return false;
+            if (IsBossOrMiniBoss(entity) || entity is TrainingDummy || entity is Destructible || entity is Player) return false;
             if (!(entity is Enemy)) return false;
             if (entity.health == null || entity.health.CurrentHealthValue <= 0 || entity.health.invulnerable) return false;
             if (entity.hurtBoxCollider == null || !entity.hurtBoxCollider.isActiveAndEnabled) return false;

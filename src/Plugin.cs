@@ -474,7 +474,7 @@ internal sealed class BloodLink:MonoBehaviour
     }
     private void OnDisable()
     {
-        if (health != null) Links.Remove(health);
+        if (!ReferenceEquals(health, null)) Links.Remove(health);
         foreach (var binding in bindings) if (binding.Visual != null) Destroy(binding.Visual.gameObject);
         // With the bindings cleared, UpdateSlow computes 0 and removes the slow.
         bindings.Clear(); UpdateSlow();

@@ -27,9 +27,9 @@ public sealed class ChronoBeads:Item {
 static class DropBeadPiece {
  static readonly System.Reflection.FieldInfo selected=AccessTools.Field(typeof(Inventory),"currentItem");
  static bool Detach(Inventory inventory,string id,bool force,bool notice){
-  // Above one piece, the set stays owned and becomes currentItem for the drop while Pieces falls,
-  // e.g. 3 to 2.
-  if(id=="TimeChronoBeads"&&inventory.GetItem(id) is ChronoBeads b&&b.Pieces>1){selected.SetValue(inventory,b);b.Pieces--;return true;}
+  // Above one piece, the set stays owned and a new one-piece set becomes currentItem for the drop
+  // while Pieces falls, e.g. 3 to 2.
+  if(id=="TimeChronoBeads"&&inventory.GetItem(id) is ChronoBeads b&&b.Pieces>1){selected.SetValue(inventory,new ChronoBeads());b.Pieces--;return true;}
   return inventory.RemoveItem(id,force,notice);
  }
  /// <summary>
