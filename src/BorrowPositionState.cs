@@ -92,7 +92,7 @@ namespace TelveNia
         public override bool IsReady()
         {
             // A rooted body cannot swap, so readiness fails before any target search runs.
-            ArmorMotion body = parent != null ? parent.GetComponent<ArmorMotion>() : null; if (body != null && body.Rooted) { return false; }
+            ArmorMotion armor = parent != null ? parent.GetComponent<ArmorMotion>() : null; if (armor != null && armor.Rooted) { return false; }
             if (!base.IsReady()) { return false; }
             // Readiness needs an actual target. The search uses zero fallback input, so aim comes
             // from the mouse, the device aim stick or facing direction.
@@ -136,13 +136,13 @@ namespace TelveNia
             {
                 targetEntity.rigidbody2D.position = other; targetEntity.rigidbody2D.velocity = Vector2.zero;
             }
-            TimeClone luminaClone = targetEntity == null ? null : TimeClone.For(targetEntity);
+            TimeClone clone = targetEntity == null ? null : TimeClone.For(targetEntity);
             // Only certain clones get the swap displacement added to their offset. For a player at
             // (0,0) and a target at (5,0), other is (0,0), mover is (5,0), and SwapOffset grows by
             // (-5,0).
-            if (luminaClone != null && (luminaClone.IsFourD || (luminaClone.IsMirror && luminaClone.Source != parent)))
+            if (clone != null && (clone.IsFourD || (clone.IsMirror && clone.Source != parent)))
             {
-                luminaClone.SwapOffset += other - mover;
+                clone.SwapOffset += other - mover;
             }
             if (anchor != null) { anchor.MoveFoot(other); }
             else { selected.transform.position = new Vector3(other.x, other.y, selected.transform.position.z); }
@@ -318,7 +318,7 @@ namespace TelveNia
             // Range is compared squared: 11.5 units gives 132.25, and empowered 16.1 units gives
             // about 259.2.
             float range = Mathf.Pow(11.5f * (owner.GetSkill("PersonalSpaceBorrowPosDash").IsEmpowered ? 1.4f : 1f), 2f);
-            float max = Mathf.Cos(0.55850536f); // 32 degree half-angle via dot product.
+            float minDot = Mathf.Cos(0.55850536f); // 32 degree half-angle via dot product.
             Component best = null; float bestScore = float.PositiveInfinity;
             // The return landing is computed once and checked against every candidate's foot.
             Vector2 rear = ReturnLanding(owner, pos);
@@ -329,7 +329,7 @@ namespace TelveNia
                 // Skips targets closer than 0.3 units or beyond range.
                 if (sq < 0.09f || sq > range) { continue; }
                 float dot = Vector2.Dot(d.normalized, aim);
-                if (dot < max) { continue; }
+                if (dot < minDot) { continue; }
                 // Mouse picks the target nearest the cursor.
                 // Gamepad scores by direction and distance.
                 float score = mouse ? (Center(candidate) - aimPoint).sqrMagnitude : (1.15f - dot) * 20f + Mathf.Sqrt(sq);

@@ -22,7 +22,7 @@ public class RiftDashState : Player.BaseDashState
     /// <summary>
     /// As with the other dashes, a player rooted by an ArmorMotion cannot step through.
     /// </summary>
-    public override bool IsReady() { var rm = parent != null ? parent.GetComponent<ArmorMotion>() : null; return (rm == null || !rm.Rooted) && base.IsReady(); }
+    public override bool IsReady() { var armor = parent != null ? parent.GetComponent<ArmorMotion>() : null; return (armor == null || !armor.Rooted) && base.IsReady(); }
 
     public override void OnEnter()
     {

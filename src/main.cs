@@ -93,7 +93,7 @@ namespace TelveNia
         /// <summary>
         /// The skill is not ready while an ArmorMotion on the player reports Rooted.
         /// </summary>
-        public override bool IsReady() { var rm = parent != null ? parent.GetComponent<ArmorMotion>() : null; return (rm == null || !rm.Rooted) && base.IsReady(); }
+        public override bool IsReady() { var armor = parent != null ? parent.GetComponent<ArmorMotion>() : null; return (armor == null || !armor.Rooted) && base.IsReady(); }
 
         public override void OnEnter()
         {
