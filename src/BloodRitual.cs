@@ -131,7 +131,7 @@ internal sealed class BloodRitual : MonoBehaviour
             {
                 continue;
             }
-            int health = enemy.health.CurrentHealthValue;
+            int before = enemy.health.CurrentHealthValue;
             enemy.health.TakeDamage(new AttackInfo
             {
                 entity = owner,
@@ -152,7 +152,7 @@ internal sealed class BloodRitual : MonoBehaviour
 
             // Only health actually removed, read before and after the hit, is added to the heal;
             // the clamp keeps the total from going negative.
-            int lost = Mathf.Max(0, health - enemy.health.CurrentHealthValue);
+            int lost = Mathf.Max(0, before - enemy.health.CurrentHealthValue);
             if(lost > 0)
             {
                 BloodChain.EmitWire(target, source, true);

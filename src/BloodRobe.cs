@@ -318,9 +318,9 @@ internal sealed class BloodRobe : MonoBehaviour
             var flags = GameDataManager.gameData?.npcDataDictionary;
             if(flags != null)
             {
-                // next keeps the old count, and XOR marks only the bits that changed: going from 7
+                // previous keeps the old count, and XOR marks only the bits that changed: going from 7
                 // to 8 rewrites four flags, and most kills rewrite one.
-                int next = kills++, changed = next ^ kills;
+                int previous = kills++, changed = previous ^ kills;
                 for(int bit = 0; changed != 0; bit++, changed >>= 1)
                 {
                     if((changed & 1) != 0)
