@@ -278,12 +278,12 @@ namespace TelveNia
             if (TimeClone.NoFields(parent)) return;
             // The default offset is 3.75 units along the input; zero input centers the field on
             // the caster.
-            Vector2 direction = inputVector.normalized * 3.75f;
+            Vector2 offset = inputVector.normalized * 3.75f;
             // The playable form may cast at the cursor; a clone and other input keep the aim-based center.
             if (!TimeClone.IsClone(parent) && parent.inputDevice != null && parent.inputDevice.IsMouseAim && Camera.main != null)
-                direction = Vector2.ClampMagnitude((Vector2)Camera.main.ScreenToWorldPoint(Input.mousePosition) - origin, 6);
+                offset = Vector2.ClampMagnitude((Vector2)Camera.main.ScreenToWorldPoint(Input.mousePosition) - origin, 6);
 
-            Vector2 center = Globals.GetLinecastVector(origin, origin + direction, ChaosCollisions.layerUpperWall);
+            Vector2 center = Globals.GetLinecastVector(origin, origin + offset, ChaosCollisions.layerUpperWall);
             SandField.Place(parent, this, center);
         }
     }
@@ -340,11 +340,11 @@ namespace TelveNia
         {
             // The field's size follows the caster's sprite height, capped at the default, and grows with empowerment and RadiusBonus.
             float spriteHeight = p.spriteRenderer != null ? p.spriteRenderer.bounds.size.y : 0;
-            const float defaultCenter = 3.5f;
+            const float defaultSize = 3.5f;
             // For example, sprite height 2 gives radius 1, or 1.5 when empowered; height 5 is
             // capped at 3.5, giving 1.75. A RadiusBonus of .7 multiplies the radius by 1.2.
-            float center = spriteHeight > .01f ? Mathf.Min(defaultCenter, spriteHeight) : defaultCenter;
-            float radius = center * .5f * (skill.IsEmpowered ? 1.5f : 1) * (1 + TimeSkillGrowth.For(p).RadiusBonus / defaultCenter);
+            float size = spriteHeight > .01f ? Mathf.Min(defaultSize, spriteHeight) : defaultSize;
+            float radius = size * .5f * (skill.IsEmpowered ? 1.5f : 1) * (1 + TimeSkillGrowth.For(p).RadiusBonus / defaultSize);
             SpriteRenderer visual = TimeSkillIds.Art("Sand Mark", origin, TimeArt.Sprite("sandfield"), Color.white, radius * 2);
             visual.sortingOrder = -2;
             if (ElderContrast.Hostile(p)) ElderContrast.Ring(visual.transform, radius * 2.08f, false);
