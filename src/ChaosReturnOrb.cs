@@ -67,10 +67,10 @@ namespace TelveNia
                 var renderer = go.AddComponent<SpriteRenderer>(); renderer.sprite = sprite;
                 // Draws the orb one order above the owner's sprite on the same layer.
                 renderer.sortingLayerID = owner.spriteRenderer.sortingLayerID; renderer.sortingOrder = owner.spriteRenderer.sortingOrder + 1;
-                var chaos = go.AddComponent<ChaosReturnOrb>(); chaos.owner = owner; chaos.enemy = enemy; chaos.direction = dir;
+                var orb = go.AddComponent<ChaosReturnOrb>(); orb.owner = owner; orb.enemy = enemy; orb.direction = dir;
                 // releasedAt drives both the 4.5 s timeout and the 0.1 s straight flight before
                 // steering starts.
-                chaos.releasedAt = Time.time; chaos.damage = orbDamage; chaos.skillId = skillId;
+                orb.releasedAt = Time.time; orb.damage = orbDamage; orb.skillId = skillId;
             }
         }
         // Return the target only when its current state can legally take damage.

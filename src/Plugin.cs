@@ -120,13 +120,13 @@ internal static class ArcanaPixels
         // "Trial_" sheets are grids of 96-pixel cells, 12 per row, counted from the top-left.
         // Other sheets are a single row of frames, each tex.width / count wide (integer division)
         // and as tall as the texture.
-        bool compact = name.StartsWith("Trial_");
-        int size = compact ? 96 : tex.width / count;
+        bool grid = name.StartsWith("Trial_");
+        int size = grid ? 96 : tex.width / count;
         var sprites = new Sprite[count];
         // Texture y counts from the bottom, so Trial frame 13 is column 1, row 1: x = 96, y =
         // height - 192. Pixels per unit equals the cell size, so each frame is one world unit
         // wide.
-        for (int i = 0; i < count; i++) sprites[i] = Sprite.Create(tex,new Rect(compact ? (i % 12) * size : i * size, compact ? tex.height - (i / 12 + 1) * size : 0,size,compact ? size : tex.height),new Vector2(.5f,.5f),size,0,SpriteMeshType.FullRect);
+        for (int i = 0; i < count; i++) sprites[i] = Sprite.Create(tex,new Rect(grid ? (i % 12) * size : i * size, grid ? tex.height - (i / 12 + 1) * size : 0,size,grid ? size : tex.height),new Vector2(.5f,.5f),size,0,SpriteMeshType.FullRect);
         clips.Add(name,sprites);
         return sprites;
     }
