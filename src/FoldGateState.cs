@@ -40,8 +40,7 @@ namespace TelveNia
         {
             if (parent == null || parent.IsDead) return;
             Vector2 aim = BorrowPositionState.ResolveAimVector(parent, inputVector);
-            bool sig = isSignature && isUltimate;
-            FoldGatePair.Spawn(parent, parent.transform.position, aim, IsEmpowered, sig);
+            FoldGatePair.Spawn(parent, parent.transform.position, aim, IsEmpowered, isSignature && isUltimate);
         }
     }
 }

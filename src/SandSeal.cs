@@ -98,10 +98,9 @@ internal sealed class SandSeal : MonoBehaviour
                 if (pixel.a > 128 && pixel.r > pixel.b && (y > 9 || y < 8)) removable.Add(y * 12 + x);
             }
 
-        Texture2D staged = new Texture2D(12 * (removable.Count + 1), 20, TextureFormat.ARGB32, false);
-        staged.filterMode = FilterMode.Point;
-        staged.wrapMode = TextureWrapMode.Clamp;
-        Texture2D texture = staged;
+        Texture2D texture = new Texture2D(12 * (removable.Count + 1), 20, TextureFormat.ARGB32, false);
+        texture.filterMode = FilterMode.Point;
+        texture.wrapMode = TextureWrapMode.Clamp;
         levels = new Sprite[removable.Count + 1];
         for (int i = 0; i <= removable.Count; i++)
         {
