@@ -37,7 +37,7 @@ namespace TelveNia
             if (aim.sqrMagnitude < .001f) aim = enemy != null ? Center(enemy) - (Vector2)owner.hurtBoxTransform.position : Vector2.up;
             // Origin is captured once, so later batches still spawn from where the volley began
             // even if the owner has moved.
-            float angle = Mathf.Atan2(aim.y, aim.x) * Mathf.Rad2Deg; Vector3 origin = (Vector3)Center(owner);
+            float angle = Mathf.Atan2(aim.y, aim.x) * Mathf.Rad2Deg; Vector3 origin = Center(owner);
             if (sprite == null) sprite = FlameArt.MakeOrb();
             // The coroutine runs on the owner, so it stops if the owner is destroyed or
             // deactivated.

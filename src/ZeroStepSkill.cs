@@ -67,7 +67,7 @@ internal static class ZeroStepReturnGuard
     {
         // Yields false, which skips TakeDamage, only for a player whose anchor is Guarded.
         // Non-players and players without an anchor fall through to true.
-        return !(((ComponentBase)__instance).entityScript as Player)?.GetComponent<ZeroStepAnchor>()?.Guarded ?? true;
+        return !(__instance.entityScript as Player)?.GetComponent<ZeroStepAnchor>()?.Guarded ?? true;
     }
 }
 
