@@ -16,7 +16,7 @@ namespace TelveNia
     {
         /// <summary>
         /// Speed is in units per second; SeekRadius bounds the projectile search, and FindEnemy
-        /// uses the same 14-unit reach as 196 (14 squared).
+        /// uses the same 14-unit reach.
         /// </summary>
         private const float Speed = 17f, SeekRadius = 14f;
         /// <summary>
@@ -156,7 +156,7 @@ namespace TelveNia
         private Projectile FindProjectile(Vector2 position)
         {
             // Starting at 14 squared keeps only candidates within the seek radius.
-            Projectile best = null; float bestSq = 14f * 14f; int count = Physics2D.OverlapCircleNonAlloc(position, SeekRadius, nearby);
+            Projectile best = null; float bestSq = SeekRadius * SeekRadius; int count = Physics2D.OverlapCircleNonAlloc(position, SeekRadius, nearby);
             for (int i = 0; i < count; i++)
             {
                 // Clears the slot so the shared buffer keeps no stale references.
@@ -170,7 +170,7 @@ namespace TelveNia
 
         private Entity FindEnemy(Vector2 position)
         {
-            Entity best = null; float bestSq = 196f;
+            Entity best = null; float bestSq = SeekRadius * SeekRadius;
             foreach (GameObject go in GameController.enemies)
             {
                 if (go == null) continue;

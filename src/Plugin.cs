@@ -495,7 +495,7 @@ internal static class BloodLaser
         WardLight.Cast(owner,2,.37f);
         float width = enhanced ? .88f : .48f;
         DrawBeam(start,direction,length,width);
-        SceneryHits.Strike(owner,start,start + direction * length,width,"PersonalChaosBloodlust",enhanced ? 2 : 1,data.GetValue<int>(StatData.damageStr,level));
+        SceneryHits.Strike(owner,start,start + direction * length,width,"PersonalChaosBloodlust",enhanced ? 2 : NormalLevel,data.GetValue<int>(StatData.damageStr,level));
         var targets = new List<Entity>();
         // Enemies, plus players when PvP is on; AddTarget skips entries already listed.
         foreach (GameObject enemy in GameController.enemies) if (enemy != null) AddTarget(targets,enemy.GetComponent<Entity>(),owner,start,direction,length,width);
@@ -504,7 +504,7 @@ internal static class BloodLaser
         {
             Vector2 point = ChaosReturnOrb.Center(target);
             target.health.TakeDamage(new AttackInfo{entity = owner,gameObject = owner.gameObject,skillCategory = owner.skillCategory,
-                skillID = "PersonalChaosBloodlust",skillLevel = enhanced ? 2 : 1,
+                skillID = "PersonalChaosBloodlust",skillLevel = enhanced ? 2 : NormalLevel,
                 elementType = ElementType.Chaos,subElementType = ElementType.Chaos,attackerPosition = start,targetPosition = point,
                 damage = data.GetValue<int>(StatData.damageStr,level),critDmgModifier = data.GetValue<float>(StatData.critDmgStr,level),
                 canHitStun = false,shakeCamera = false},owner,true);
