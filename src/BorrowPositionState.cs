@@ -74,7 +74,7 @@ namespace TelveNia
             {
                 return;
             }
-            int newMax = IsEmpowered ? 2 : 2;
+            int newMax = 2;
             cooldownRef.MaxChargeCount = newMax;
             // When the cap grows, the difference is added to current charges, capped at the new
             // max. For example, a previous max of 1 with 0 charges and a new max of 2 gives min(2,
