@@ -180,7 +180,7 @@ namespace TelveNia
                 // the tag's cooldown skips the rest this step.
                 var shot = col.GetComponentInParent<Projectile>();
                 if (shot == null || !shot.isActiveAndEnabled || !shot.gameObject.activeInHierarchy) continue;
-                if (shot.GetComponent<BorrowedShot>() != null) continue; // Borrow Percept's own child
+                if (shot.GetComponent<BorrowedShot>() != null) continue; // Three Borrowed Seconds' own shot
 
                 FoldGateProjectileTag tag = shot.GetComponent<FoldGateProjectileTag>();
                 // Skips the cannon orb, shots the borrow path claimed this frame and shots moved
