@@ -68,10 +68,10 @@ namespace TelveNia
             Target = FindTarget(origin);
             // Props are only searched up to 4 units away, or up to the foe if it is nearer, so
             // only a prop in front of the foe can take over.
-            float freeAfterScenery = Target == null ? 4f
+            float propRange = Target == null ? 4f
                 : Mathf.Min(4f,
                     Vector2.Distance(origin, ChaosReturnOrb.Center(Target)));
-            Entity scenery = SceneryHits.AimedProp(origin, aim.normalized, freeAfterScenery);
+            Entity scenery = SceneryHits.AimedProp(origin, aim.normalized, propRange);
             // A prop on the aim line before the foe becomes the target.
             if (scenery != null) Target = scenery;
             Vector2 toward = Target != null ? ChaosReturnOrb.Center(Target) - origin : aim;
@@ -115,11 +115,11 @@ namespace TelveNia
         /// Prefers the foe chased by the fewest siblings, then the nearest, within moveSpeed times
         /// FlightTime, which is 22.5 units at speed 18. A foe at 5 units chased by one sibling
         /// loses to an unchased foe at 10 units. The first visible candidate in range is taken,
-        /// since bestEchoes starts at int.MaxValue.
+        /// since bestChasers starts at int.MaxValue.
         /// </summary>
         private Entity FindTarget(Vector2 origin)
         {
-            Entity best = null; int bestEchoes = int.MaxValue;
+            Entity best = null; int bestChasers = int.MaxValue;
             float range = projectile.moveSpeed * FlightTime;
             float bestDistance = range * range;
             foreach (GameObject candidate in GameController.enemies)
@@ -131,17 +131,17 @@ namespace TelveNia
                 if (distance > range * range) continue;
                 // Foes already chased by other orbs of the volley are less preferred,
                 // so the volley spreads across visible neighbours.
-                int echoes = 0;
+                int chasers = 0;
                 if (volley.Length > 1) foreach (ChronoCrushHoming sibling in volley)
                     if (sibling != null && sibling != this && sibling.Target == entity
-                        && sibling.isActiveAndEnabled) echoes++;
+                        && sibling.isActiveAndEnabled) chasers++;
                 // Worse candidates are dropped before the line check, and an equally chased one
                 // must be strictly nearer.
-                if (echoes > bestEchoes || (echoes == bestEchoes && distance >= bestDistance))
+                if (chasers > bestChasers || (chasers == bestChasers && distance >= bestDistance))
                     continue;
                 if (Globals.CheckLine(origin, point,
                     ChaosCollisions.layerUpperWallAndObst))
-                    { best = entity; bestDistance = distance; bestEchoes = echoes; }
+                    { best = entity; bestDistance = distance; bestChasers = chasers; }
             }
             return best;
         }
@@ -234,9 +234,9 @@ namespace TelveNia
             if (player == null) return;
             TimeSkillGrowth growth = TimeSkillGrowth.For(player);
             int raw = givenAtkInfo.damage;
-            int cents = (raw & 1) + growth.HalfOrbRemainder;
-            givenAtkInfo.damage = (raw >> 1) + (cents >> 1);
-            growth.HalfOrbRemainder = cents & 1;
+            int remainder = (raw & 1) + growth.HalfOrbRemainder;
+            givenAtkInfo.damage = (raw >> 1) + (remainder >> 1);
+            growth.HalfOrbRemainder = remainder & 1;
             ___minDmgRequired = givenAtkInfo.damage > 0;
         }
     }
@@ -283,10 +283,10 @@ namespace TelveNia
                 || (__0.damage <= 0 && __0.skillLevel != 2)
                 || __0.gameObject == null) return;
             // The orb is found by searching up from the attacking object.
-            ChronoCrushHoming piston = __0.gameObject.GetComponentInParent<ChronoCrushHoming>();
-            if (!(__instance.entityScript is Destructible) && piston != null
-                && piston.Volley != null)
-                piston.Volley.Hit(__instance.entityScript);
+            ChronoCrushHoming orb = __0.gameObject.GetComponentInParent<ChronoCrushHoming>();
+            if (!(__instance.entityScript is Destructible) && orb != null
+                && orb.Volley != null)
+                orb.Volley.Hit(__instance.entityScript);
         }
     }
 
@@ -302,8 +302,8 @@ namespace TelveNia
         {
             if (!__result || __instance.atkInfo.skillID != "PersonalChaosChronoCrushBasic")
                 return;
-            ChronoCrushHoming piston = __instance.GetComponentInParent<ChronoCrushHoming>();
-            if (piston != null) __result = piston.CanHit(col);
+            ChronoCrushHoming orb = __instance.GetComponentInParent<ChronoCrushHoming>();
+            if (orb != null) __result = orb.CanHit(col);
         }
     }
 }
