@@ -123,12 +123,12 @@ namespace TelveNia
             Vector2 origin = parent.attackOriginTrans.position;
             int count = OrbCount(IsEmpowered, ChronoBeads.Count(parent));
             var volley = new ChronoCrushHoming[count];
-            var tuning = TimeSkillGrowth.For(parent);
+            var growth = TimeSkillGrowth.For(parent);
             // The echo branch fires only once Ticks reaches 4, and resetting it to 0 means the
             // counter must build up again before the next echo.
-            bool branch = tuning.Ticks >= 4;
-            if (branch) tuning.Ticks = 0;
-            var sharedVolley = new TimeCrushVolley(tuning);
+            bool fireEcho = growth.Ticks >= 4;
+            if (fireEcho) growth.Ticks = 0;
+            var sharedVolley = new TimeCrushVolley(growth);
             for (int i = 0; i < count; i++)
             {
                 // FireOrb fills volley[i] before the next lines read it. Each orb's Launch
@@ -139,7 +139,7 @@ namespace TelveNia
                 if (volley[i].Target != null)
                     sharedVolley.Required.Add(volley[i].Target.GetInstanceID());
             }
-            if (branch)
+            if (fireEcho)
             {
                 // Targets are copied per index so echo orb i chases the target orb i had, which
                 // may be null.
