@@ -173,8 +173,8 @@ namespace TelveNia
             ball.disableOnHit = true;
             ball.destroyOnDisable = true;
             // Speed is 18, doubled to 36 when empowered. Both flight time and lifetime are 1.25 s.
-            ball.moveSpeed = 18f * (IsEmpowered ? 2f : 1f);
-            ball.flyTime = ball.lifeTime = 1.25f;
+            ball.moveSpeed = ChronoCrushHoming.Speed * (IsEmpowered ? 2f : 1f);
+            ball.flyTime = ball.lifeTime = ChronoCrushHoming.FlightTime;
             var anim = ball.anim;
             // Play runs only when the animator exists, is active, has a controller and layer 0
             // contains IdleSub.
