@@ -567,10 +567,9 @@ namespace TelveNia
                 new DialogMessage(speaker) { message = Text("够了，你永远逃不出循环。", "Enough. You will never escape the cycle.") },
                 new DialogMessage(speaker) { message = Text("这些议员的死亡是无法挽回的。过去已成过去。", "The council members cannot be brought back. What is past is past.") }
             } };
-            DialogEntry homeEntry = home;
-            homeEntry.Initialize();
-            homeEntry.Reset();
-            DialogManager.dialogDict[homeEntry.ID] = homeEntry;
+            home.Initialize();
+            home.Reset();
+            DialogManager.dialogDict[home.ID] = home;
             // Added only once per NPC object, so repeated Prepare calls keep a single choice flag.
             if (npc.GetComponent<ClockElderChoice>() == null) npc.gameObject.AddComponent<ClockElderChoice>();
         }

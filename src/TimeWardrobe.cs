@@ -87,11 +87,10 @@ namespace TelveNia
                 }
             });
             // 时间法袍: the Time robe itself.
-            OutfitModStat nul = new OutfitModStat(LegendAPI.Outfits.CustomModType, 0f, 0f, 0f, false);
             LegendAPI.Outfits.Register(new LegendAPI.OutfitInfo {
                 name = NameEn,
                 outfit = new Outfit(Id, 23,
-                    new List<OutfitModStat> { nul }, true, false),
+                    new List<OutfitModStat> { new OutfitModStat(LegendAPI.Outfits.CustomModType, 0f, 0f, 0f, false) }, true, false),
                 customDesc = delegate (bool ctx, OutfitModStat m) {
                     return TextManager.currentLanguage == ChaosLang.Chinese ? DescZh : DescEn;
                 }
