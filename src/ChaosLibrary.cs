@@ -232,8 +232,8 @@ namespace TelveNia
                 // Body pitch: the release rises from 48 Hz by 530·phase², so halfway through it is
                 // 48 + 132.5 = 180.5 Hz. The other kinds fall from 374 Hz toward 34 Hz. Phase is
                 // accumulated per sample, so pitch changes do not cause jumps in the waveform.
-                double bell = kind == 1 ? 48 + 530 * phase * phase : 34 + 340 * Math.Exp(-9 * time);
-                body += 2 * Math.PI * bell / rate;
+                double pitch = kind == 1 ? 48 + 530 * phase * phase : 34 + 340 * Math.Exp(-9 * time);
+                body += 2 * Math.PI * pitch / rate;
                 // Second oscillator: it falls from 1300 to 880 Hz for the release, or decays from
                 // 2020 toward 420 Hz. It feeds the frequency-modulated bell_ring on the next line.
                 brass += 2 * Math.PI * (kind == 1 ? 1300 - 420 * phase : 420 + 1600 * Math.Exp(-5 * time)) / rate;
@@ -641,8 +641,8 @@ namespace TelveNia
             // Marks the duel only when the same Update also left the private playerLeavingDialog
             // flag set.
             if (!__state || !___playerLeavingDialog) return;
-            ClockElderChoice payment = __instance.GetComponent<ClockElderChoice>();
-            if (payment != null) payment.choseDuel = true;
+            ClockElderChoice choice = __instance.GetComponent<ClockElderChoice>();
+            if (choice != null) choice.choseDuel = true;
         }
     }
 
@@ -651,11 +651,11 @@ namespace TelveNia
     {
         static void Postfix(LoopNpc __instance)
         {
-            ClockElderChoice deal = __instance.GetComponent<ClockElderChoice>();
+            ClockElderChoice choice = __instance.GetComponent<ClockElderChoice>();
             // Reached after every exit; it acts only when the cancel choice was recorded.
-            if (deal == null || !deal.choseDuel) return;
+            if (choice == null || !choice.choseDuel) return;
             // Cleared before Begin, so a second Exiting does not start the trial again.
-            deal.choseDuel = false;
+            choice.choseDuel = false;
             ClockElderTrial.Begin(__instance);
         }
     }
