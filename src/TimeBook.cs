@@ -300,9 +300,9 @@ namespace TelveNia
                 // Also rebuilds when the stored entry is a destroyed or null object.
                 if (!inkElementsDict.TryGetValue(Element, out inkIcon) || inkIcon == null)
                 {
-                    if (inkElementsDict.TryGetValue(ElementType.Water, out var innInkIconTemplate) && innInkIconTemplate != null)
+                    if (inkElementsDict.TryGetValue(ElementType.Water, out var waterInkIconTemplate) && waterInkIconTemplate != null)
                     {
-                        inkIcon = UnityEngine.Object.Instantiate(innInkIconTemplate, inkElementsObj.transform);
+                        inkIcon = UnityEngine.Object.Instantiate(waterInkIconTemplate, inkElementsObj.transform);
                         inkIcon.name = "Time";
                         inkIcon.SetActive(false);
                         inkElementsDict[Element] = inkIcon;
@@ -624,10 +624,10 @@ namespace TelveNia
 
             // Starts as all default Color (0,0,0,0), so skipped pixels and trimmed margins stay
             // transparent.
-            var out2 = new Color[outW * outH];
+            var recolored = new Color[outW * outH];
             Color wash = selectedTone ? new Color(0.46f, 0.25f, 0.86f, 1f) : new Color(0.34f, 0.18f, 0.68f, 1f);
             Color glow = selectedTone ? new Color(0.62f, 0.39f, 0.98f, 1f) : new Color(0.48f, 0.28f, 0.84f, 1f);
-            Color one = selectedTone ? new Color(1.0f, 0.88f, 0.48f, 1f) : new Color(0.9f, 0.72f, 0.36f, 1f);
+            Color gold = selectedTone ? new Color(1.0f, 0.88f, 0.48f, 1f) : new Color(0.9f, 0.72f, 0.36f, 1f);
             for (int y = 0; y < sourceH; y++)
             {
                 for (int x = 0; x < sourceW; x++)
@@ -649,14 +649,14 @@ namespace TelveNia
                         mapped = glow;
                     }
                     else if (v < 0.18f) mapped = new Color(0.14f, 0.07f, 0.24f, a);
-                    else if (v > 0.8f) mapped = Color.Lerp(glow, one, Mathf.Clamp01((v - 0.76f) * 3.8f));
+                    else if (v > 0.8f) mapped = Color.Lerp(glow, gold, Mathf.Clamp01((v - 0.76f) * 3.8f));
                     else if (s > 0.1f) mapped = Color.Lerp(wash, glow, Mathf.Clamp01((v - 0.2f) / 0.6f));
                     else mapped = Color.Lerp(p, glow, 0.45f);
                     // The lerps carry the alpha of the palette colors, so the snapped alpha is set
                     // again here.
                     mapped.a = a;
                     // Offsets each source pixel by the trim offset inside the larger output.
-                    out2[(dstY + y) * outW + (dstX + x)] = mapped;
+                    recolored[(dstY + y) * outW + (dstX + x)] = mapped;
                 }
             }
 
@@ -664,7 +664,7 @@ namespace TelveNia
             // Point filtering and clamping keep pixel edges sharp and stop bleed at the borders.
             tex.filterMode = FilterMode.Point;
             tex.wrapMode = TextureWrapMode.Clamp;
-            tex.SetPixels(out2);
+            tex.SetPixels(recolored);
             // The CPU copy is dropped after upload; the pixels are not read again.
             tex.Apply(updateMipmaps: false, makeNoLongerReadable: true);
             // The source pivot is in pixels and Sprite.Create wants it normalized: a pivot of
