@@ -136,12 +136,12 @@ namespace TelveNia
             __instance.gameObject.AddComponent<TimeRewardPaid>();
             // The pool is every plugin skill ID that TimeBook treats as a time skill, whether or
             // not the players own it.
-            string[] owned = TelveNiaPlugin.SkillIds.Where(TimeBook.IsTimeSkill).ToArray();
-            if (owned.Length == 0) return;
+            string[] pool = TelveNiaPlugin.SkillIds.Where(TimeBook.IsTimeSkill).ToArray();
+            if (pool.Length == 0) return;
             // The drop lands 1.35 units right of the boss, or right of its spawn point when the
             // boss reference is gone.
             LootManager.DropSkill((___boss != null ? ___boss.transform.position : ___bossSpawnPosition) + Vector3.right * 1.35f, 1,
-                owned[UnityEngine.Random.Range(0, owned.Length)]);
+                pool[UnityEngine.Random.Range(0, pool.Length)]);
         }
     }
 
