@@ -23,15 +23,15 @@ namespace TelveNia
             if (after >= __state) return;
 
             Entity target = __instance.entityScript;
-            Player handwound = target as Player;
-            if (handwound != null && !TimeClone.IsClone(handwound))
+            Player wounded = target as Player;
+            if (wounded != null && !TimeClone.IsClone(wounded))
             {
                 int lost = __state - after;
                 // Mending needs the player to survive a hit that someone other than themselves
                 // dealt; the refund tracker records the loss either way.
-                if (after > 0 && __1 != handwound && TimeRelics.Has(handwound, "TimeMendingWatch"))
-                    TimeRelicEffect.For(handwound).MendHit(lost);
-                BorrowedTimeRefundTracker playerRefund = handwound.GetComponent<BorrowedTimeRefundTracker>();
+                if (after > 0 && __1 != wounded && TimeRelics.Has(wounded, "TimeMendingWatch"))
+                    TimeRelicEffect.For(wounded).MendHit(lost);
+                BorrowedTimeRefundTracker playerRefund = wounded.GetComponent<BorrowedTimeRefundTracker>();
                 if (playerRefund != null) playerRefund.RecordActualHpLoss(lost, __0);
             }
             if (!(target is Enemy) && !(TimeClone.For(target)?.Hostile ?? false)) return;
