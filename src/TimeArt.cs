@@ -197,12 +197,12 @@ namespace TelveNia
                         if (d >= 10.6f && d <= 11.8f && dx+dy > 0f) p = paleGold;
                     }
                     if (cross && d>9.2f && d<=13.5f && (Mathf.Abs(dx)<=1f || Mathf.Abs(dy)<=1f)) p = paleGold;
-                    // door is a vertical hand from the centre up to 8.2. down slopes right and
+                    // minuteHand is a vertical hand from the centre up to 8.2. hourHand slopes right and
                     // downward (dy ≈ −.55dx) out to dx = 6.2. The very centre (d ≤ 1.2) is
                     // near-white.
-                    bool door=dy>=-.5f&&dy<=8.2f&&Mathf.Abs(dx)<=1.05f;
-                    bool down=dx>=-.4f&&dx<=6.2f&&Mathf.Abs(dy+dx*.55f)<=1.05f;
-                    if (door||down||d<=2.1f) p=d<=1.2f?new Color32(255,250,220,255):paleGold;
+                    bool minuteHand=dy>=-.5f&&dy<=8.2f&&Mathf.Abs(dx)<=1.05f;
+                    bool hourHand=dx>=-.4f&&dx<=6.2f&&Mathf.Abs(dy+dx*.55f)<=1.05f;
+                    if (minuteHand||hourHand||d<=2.1f) p=d<=1.2f?new Color32(255,250,220,255):paleGold;
                 }
                 pixels[y*size+x]=p;
             }
@@ -409,15 +409,15 @@ namespace TelveNia
                 }
                 else if (key=="four_d")
                 {
-                    bool spineA = Mathf.Abs(dx) <= 9f && Mathf.Abs(dy) <= 9f && (Mathf.Abs(dx) >= 7.5f || Mathf.Abs(dy) >= 7.5f);
-                    bool membrane = Mathf.Abs(dx) <= 4.5f && Mathf.Abs(dy) <= 4.5f && (Mathf.Abs(dx) >= 3.2f || Mathf.Abs(dy) >= 3.2f);
+                    bool outerFrame = Mathf.Abs(dx) <= 9f && Mathf.Abs(dy) <= 9f && (Mathf.Abs(dx) >= 7.5f || Mathf.Abs(dy) >= 7.5f);
+                    bool innerFrame = Mathf.Abs(dx) <= 4.5f && Mathf.Abs(dy) <= 4.5f && (Mathf.Abs(dx) >= 3.2f || Mathf.Abs(dy) >= 3.2f);
                     // transit selects pixels near the diagonals |dx| = |dy| between 3.5 and 8.5,
-                    // joining the inner and outer square frames corner to corner. membrane is
+                    // joining the inner and outer square frames corner to corner. innerFrame is
                     // drawn last, so it sits on top.
                     bool transit = Mathf.Abs(Mathf.Abs(dx) - Mathf.Abs(dy)) <= 1f && Mathf.Abs(dx) >= 3.5f && Mathf.Abs(dx) <= 8.5f;
-                    if (spineA) p = lilac;
+                    if (outerFrame) p = lilac;
                     if (transit) p = cyan;
-                    if (membrane) p = Light;
+                    if (innerFrame) p = Light;
                 }
                 pixels[y*size+x]=p;
             }
