@@ -137,8 +137,8 @@ namespace TelveNia
             float gate = Mathf.Clamp(0.8f / Mathf.Sqrt(radiusScale), 0.8f, 1.45f);
             for (int i = 0; i < 3; i++)
             {
-                float compactRate = Rates[i] * radiusScale;
-                angles[i] -= compactRate * Time.fixedDeltaTime;
+                float rate = Rates[i] * radiusScale;
+                angles[i] -= rate * Time.fixedDeltaTime;
                 hands[i].localRotation = Quaternion.Euler(0f, 0f, angles[i]);
                 // Hands turn but deal no damage in the first 0.15 s.
                 if (elapsed < 0.15f) continue;

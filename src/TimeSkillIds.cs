@@ -69,9 +69,9 @@ namespace TelveNia
         internal static float SegmentDistance(Vector2 point, Vector2 a, Vector2 b)
         {
             Vector2 segment = b - a;
-            float position = segment.sqrMagnitude < .0001f ? 0
+            float along = segment.sqrMagnitude < .0001f ? 0
                 : Mathf.Clamp01(Vector2.Dot(point - a, segment) / segment.sqrMagnitude);
-            return Vector2.Distance(point, a + position * segment);
+            return Vector2.Distance(point, a + along * segment);
         }
 
         /// <summary>
