@@ -231,28 +231,28 @@ namespace TelveNia
             // moves with the rim as it grows.
             float theta = Mathf.Atan2(dy, side * half);
             // Angular ripple along the rim of the front.
-            float path = Mathf.Sin(theta * 5.0f + radius * 0.013f + 0.8f * Mathf.Sin(theta * 3f));
-            // Band depth varies from 3.5 to 11.5 cells as path runs from -1 to 1.
-            float cut = 7.5f + 4f * path;
+            float ripple = Mathf.Sin(theta * 5.0f + radius * 0.013f + 0.8f * Mathf.Sin(theta * 3f));
+            // Band depth varies from 3.5 to 11.5 cells as ripple runs from -1 to 1.
+            float cut = 7.5f + 4f * ripple;
             float inset = 0f, shiftX, shiftY;
             if (band == Band.Refraction)
-            { float gap = 4.5f + 1.5f * path; shiftX = side * half / radius * gap; shiftY = dy / radius * gap; }
+            { float gap = 4.5f + 1.5f * ripple; shiftX = side * half / radius * gap; shiftY = dy / radius * gap; }
             else if (band == Band.Fracture)
             {
                 // Sparse thin strips set inward, sampling slightly toward the center.
-                if (path < -0.2f) return;
+                if (ripple < -0.2f) return;
                 // inset must read the outer cut before cut is reassigned, so this band starts one
                 // cell inside the rim band.
-                inset = cut + 1f; cut = 1.5f + 1.1f * path;
+                inset = cut + 1f; cut = 1.5f + 1.1f * ripple;
                 shiftX = -2.5f * side * half / radius; shiftY = -2.5f * dy / radius;
             }
             else
             {
                 // A second, finer ripple decides where glints appear: only where mark reaches
                 // 0.94, and twice as thick above 1.23.
-                float mark = path + 0.5f * Mathf.Sin(theta * 11f - radius * 0.017f);
+                float mark = ripple + 0.5f * Mathf.Sin(theta * 11f - radius * 0.017f);
                 if (mark < 0.94f) return;
-                inset = Mathf.Round(1.5f + path); cut = mark > 1.23f ? 1.6f : 0.85f;
+                inset = Mathf.Round(1.5f + ripple); cut = mark > 1.23f ? 1.6f : 0.85f;
                 shiftX = 3f * side * half / radius; shiftY = 3f * dy / radius;
             }
             float edge = radius - inset;
