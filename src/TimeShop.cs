@@ -312,10 +312,10 @@ namespace TelveNia
                     __result = TimeCardCost;
                     return;
                 }
-                if (__instance is ItemStoreItem bead)
+                if (__instance is ItemStoreItem shelf)
                 {
-                    if (bead.GetComponent<BeadShelf>() != null) __result = Price;
-                    if (__result > 0 && !bead.cursedOnly && Party()) __result = __result / 2 + __result % 2;
+                    if (shelf.GetComponent<BeadShelf>() != null) __result = Price;
+                    if (__result > 0 && !shelf.cursedOnly && Party()) __result = __result / 2 + __result % 2;
                 }
             }
         }
