@@ -287,7 +287,7 @@ namespace TelveNia
                 calcAttack.damage = Mathf.Min(calcAttack.damage, Mathf.Max(0, target.CurrentHealthValue - 1));
             if (bossVow)
             {
-                int floor = Mathf.Max(1, Mathf.CeilToInt(((VarStat<float>)target.healthStat).ModifiedValue * .05f));
+                int floor = Mathf.Max(1, Mathf.CeilToInt(target.healthStat.ModifiedValue * .05f));
                 calcAttack.damage = Mathf.Clamp(calcAttack.damage, 0, Mathf.Max(0, target.CurrentHealthValue - floor));
             }
             // Called after both clamps; if DeferHit returns true, the health deduction is skipped
@@ -398,7 +398,7 @@ namespace TelveNia
 
         private void SetHealth()
         {
-            ((VarStat<float>)enemy.health.healthStat).SetInitialBaseValue(maximum);
+            enemy.health.healthStat.SetInitialBaseValue(maximum);
             enemy.health.CurrentHealthValue = maximum;
         }
         private void LateUpdate()
@@ -503,7 +503,7 @@ namespace TelveNia
                 rt.sizeDelta = new Vector2(100, 20);
                 RectTransform track = (RectTransform)rt.Find("HealthBarBG");
                 rt.localScale = Vector3.one * (stage == 2 ? 2.75f : 3.3f);
-                Row row = new Row { target = group[i], max = Mathf.Max(1, (int)((VarStat<float>)group[i].health.healthStat).ModifiedValue) };
+                Row row = new Row { target = group[i], max = Mathf.Max(1, (int)group[i].health.healthStat.ModifiedValue) };
                 row.name = rt.Find("EnemyName").GetComponent<UnityEngine.UI.Text>();
                 row.name.text = stage == 2 ? (i == 0 ? ClockElderChoice.Text("昨日之影", "Yesterday") : ClockElderChoice.Text("明日之影", "Tomorrow")) : ClockElderChoice.Text("时间老人", "Father Time");
                 row.name.color = new Color(1, .9f, 1);

@@ -602,7 +602,7 @@ static Sprite[] flames; Material firePalette;
  /// <summary>
  /// Retires only live erasers still owned by the current heart.
  /// </summary>
- private void ClearFinales() { foreach (var eraser in finales) if (eraser != null && eraser.isActiveAndEnabled && eraser.parentEntity == (Entity)heart) { eraser.gameObject.SetActive(false); BorrowedProjectileCleanup.Retire(eraser); } finales.Clear(); }
+ private void ClearFinales() { foreach (var eraser in finales) if (eraser != null && eraser.isActiveAndEnabled && eraser.parentEntity == heart) { eraser.gameObject.SetActive(false); BorrowedProjectileCleanup.Retire(eraser); } finales.Clear(); }
  /// <summary>
  /// Turns counter-clockwise by the given degrees.
  /// </summary>
@@ -696,7 +696,7 @@ static Sprite[] flames; Material firePalette;
  /// time element, never below 1. In phase 1 the heart's own eraser deals 150% to the heart. Every
  /// hit is then capped by Room. Chaos damage 50 becomes 46.
  /// </summary>
- internal static void ProtectThreshold(Health target, AttackInfo hit, Entity source, bool burst) { var duel = ClockElderTrial.duel; if (duel == null || !duel.active || hit == null || hit.damage <= 0) return; if (!burst && duel.phase != 2 && duel.heart != null) { if (target == duel.heart.health && (hit.elementType == ElementType.Chaos || hit.elementType == TimeBook.Element)) hit.damage = Mathf.Max(1, Mathf.RoundToInt(hit.damage * (hit.elementType == ElementType.Chaos ? .92f : .8f))); if (duel.phase == 1 && (source == (Entity)duel.heart || hit.entity == (Entity)duel.heart || hit.skillCategory == duel.eraserCategory) && hit.skillID == "FinalBossSuperEraser") hit.damage = Mathf.RoundToInt(hit.damage * 1.5f); } hit.damage = Mathf.Min(hit.damage, duel.Room(target)); }
+ internal static void ProtectThreshold(Health target, AttackInfo hit, Entity source, bool burst) { var duel = ClockElderTrial.duel; if (duel == null || !duel.active || hit == null || hit.damage <= 0) return; if (!burst && duel.phase != 2 && duel.heart != null) { if (target == duel.heart.health && (hit.elementType == ElementType.Chaos || hit.elementType == TimeBook.Element)) hit.damage = Mathf.Max(1, Mathf.RoundToInt(hit.damage * (hit.elementType == ElementType.Chaos ? .92f : .8f))); if (duel.phase == 1 && (source == duel.heart || hit.entity == duel.heart || hit.skillCategory == duel.eraserCategory) && hit.skillID == "FinalBossSuperEraser") hit.damage = Mathf.RoundToInt(hit.damage * 1.5f); } hit.damage = Mathf.Min(hit.damage, duel.Room(target)); }
  /// <summary>
  /// A health drop is clamped so it never removes more than Room allows. Outside phase 2 the
  /// allowance shrinks by the amount removed: 800 set to 700 with 210 allowance leaves 110.
@@ -934,7 +934,7 @@ static Sprite[] flames; Material firePalette;
   // player's chest.
   for (float age = 0; age < .94f; age += Time.deltaTime) { for (int i = 0; i < rays.Length; i++) { float narrowed = Mathf.Clamp01((age - .19f * i / rays.Length) / .75f); var ray = Rotate(Vector2.up, i * 137.5f) * (.6f + .25f * (i % 3)); rays[i].transform.position = Vector2.Lerp(origin, (Vector2)p.transform.position + Vector2.up, narrowed * narrowed) + (ray + Vector2.up * .7f) * Mathf.Sin(Mathf.PI * narrowed); } yield return null; }
   // The number shows how much the balance actually changed.
-  foreach (var glint in rays) Destroy(glint.gameObject); int before = ((Wallet)Player.platWallet).balance; ((Wallet)Player.platWallet).Deposit(amount); Number(p, "+" + (((Wallet)Player.platWallet).balance - before), new Color(.83f, .63f, 1), 2.5f); SoundManager.PlayAudio("Gem"); }
+  foreach (var glint in rays) Destroy(glint.gameObject); int before = Player.platWallet.balance; Player.platWallet.Deposit(amount); Number(p, "+" + (Player.platWallet.balance - before), new Color(.83f, .63f, 1), 2.5f); SoundManager.PlayAudio("Gem"); }
  /// <summary>
  /// Guarding makes the heart invulnerable. Dropping the guard grants a fresh allowance: 210 in
  /// phase 1, 35% of FinalHealth in phase 3 (280, or 420 after the return).
