@@ -147,7 +147,7 @@ namespace TelveNia { internal sealed class ClockElderTrial : MonoBehaviour { pri
  /// </summary>
  internal static bool Begin(LoopNpc npc) { var handler = FindObjectOfType<FinalBossRoomEventHandler>(); var native = FindObjectOfType<FinalBoss>(); var arena = GameObject.Find("FinalBossArena"); if (handler == null || native == null || arena == null || handler.GetComponent<ClockElderTrial>() != null || GameController.activePlayers == null || GameController.activePlayers.Length == 0) return false; var duel = handler.gameObject.AddComponent<ClockElderTrial>(); ClockElderTrial.duel = duel; duel.eraserCategory = native.skillCategory; duel.elder = npc; duel.animationDriver = npc.GetComponentInChildren<Animator>(); ElderRun.Enter(ClockElderVisit.Practice); duel.center = (Vector2)(Vector3)AccessTools.Field(typeof(BossRoomEventHandler), "bossSpawnPosition").GetValue(handler);
   // The native script stops and its colliders are disabled.
-  handler.StopAllCoroutines(); handler.enabled = false; foreach (var native_collider in handler.GetComponents<Collider2D>()) native_collider.enabled = false;
+  handler.StopAllCoroutines(); handler.enabled = false; foreach (var nativeCollider in handler.GetComponents<Collider2D>()) nativeCollider.enabled = false;
   // The aura and hourglass are read through reflection before the native boss is deactivated;
   // either can come back null, and later code checks for that. NPC colliders are switched off so
   // the hidden elder cannot be touched.
@@ -159,7 +159,7 @@ namespace TelveNia { internal sealed class ClockElderTrial : MonoBehaviour { pri
   // Living players are spread 1.6 units apart, 3.4 below the center. With three players the
   // offsets are -1.6, 0 and 1.6. If the teleport fails, the position is written directly to the
   // transform and the rigidbody.
-  var whole = 0; foreach (var player in GameController.activePlayers) { if (player == null || player.IsDead) continue; var place = duel.center + new Vector2((whole++ - (GameController.activePlayers.Length - 1) * .5f) * 1.6f, -3.4f); if (!player.TeleportToArea(place, false, false, false)) { player.transform.position = place; player.rigidbody2D.position = place; } }
+  var placed = 0; foreach (var player in GameController.activePlayers) { if (player == null || player.IsDead) continue; var place = duel.center + new Vector2((placed++ - (GameController.activePlayers.Length - 1) * .5f) * 1.6f, -3.4f); if (!player.TeleportToArea(place, false, false, false)) { player.transform.position = place; player.rigidbody2D.position = place; } }
   // The dial stays hidden until RaiseArena fades it in. Greeting continues the opening as a
   // coroutine, so Begin returns at once.
   var dialView = ClockElderArt.Place(duel.transform, "Thirteenth hour", ClockElderArt.Dial, duel.center, 26.4f, true, 12); dialView.enabled = false; duel.dial = dialView; duel.StartCoroutine(duel.Greeting()); return true; }
@@ -225,12 +225,12 @@ namespace TelveNia { internal sealed class ClockElderTrial : MonoBehaviour { pri
   var options = new TimeCloneOptions { DamageScale = 1.03f, NoOverdrive = true, ElderMirror = true, CustomTint = side < 0 ? new Color(1, .8f, .72f) : new Color(1, .67f, .92f) };
   // Echo health is two thirds of the source's maximum health raised by 2%, and never below 3. A
   // maximum of 100 gives ceil(102) = 102, then 102 × 2 / 3 = 68. With no source it is 333.
-  int hit = source == null ? 333 : Mathf.Max(3, Mathf.RoundToInt(Mathf.CeilToInt(source.health.healthStat.ModifiedValue * 1.02f) * 2 / 3f));
+  int hp = source == null ? 333 : Mathf.Max(3, Mathf.RoundToInt(Mathf.CeilToInt(source.health.healthStat.ModifiedValue * 1.02f) * 2 / 3f));
   // Any exception from the clone spawn is logged, and the fallback duelist is used instead.
-  TimeClone clone = null; try { if (source != null) clone = TimeClone.SpawnConfigured(source, place, true, hit, options); } catch (Exception e) { TelveNiaPlugin.Log.LogWarning("Mirror kit unavailable: " + e.GetBaseException().Message); }
+  TimeClone clone = null; try { if (source != null) clone = TimeClone.SpawnConfigured(source, place, true, hp, options); } catch (Exception e) { TelveNiaPlugin.Log.LogWarning("Mirror kit unavailable: " + e.GetBaseException().Message); }
   if (clone != null) { actors.Add(clone.Actor); return; }
   TelveNiaPlugin.Log.LogWarning("Clock elder: using a duelist for a loadout that could not be mirrored.");
-  Actor("Contestant", place, hit, null, false); }
+  Actor("Contestant", place, hp, null, false); }
  /// <summary>
  /// An actor counts as alive only when it has positive health and its object is active in the
  /// hierarchy.
@@ -324,7 +324,7 @@ namespace TelveNia { internal sealed class ClockElderTrial : MonoBehaviour { pri
   // the smoothed value is 0.5, the dial has turned 180 degrees, and the sine glow is 1.
   for (float elapsed = 0; elapsed < 1.35f;) { elapsed += Time.deltaTime; var t = Mathf.Clamp01(elapsed / 1.35f); var eased = Mathf.SmoothStep(0, 1, t); var glow = Mathf.Sin(t * Mathf.PI); dial.transform.rotation = Quaternion.Euler(0, 0, 360 * eased); dial.color = new Color(.86f, .67f, 1, .36f + .54f * glow); rewindFace.transform.localScale = Vector3.one * Mathf.Lerp(18, 1.5f, eased); rewindFace.transform.rotation = Quaternion.Euler(0, 0, 180 * eased); ghostHand.transform.localScale = new Vector3(8.5f - 8 * eased, 6 * (1 - eased), 1); ghostHand.transform.rotation = Quaternion.Euler(0, 0, 90 + 720 * eased); rewindFace.color = ghostHand.color = new Color(.9f, .73f, 1, glow); yield return null; }
   Destroy(rewindFace.gameObject); Destroy(ghostHand.gameObject);
-  { int whole = 0; foreach (var player in GameController.activePlayers) { if (player == null || player.IsDead) continue; var place = center + new Vector2(whole++ * 1.3f, -2.65f); player.rigidbody2D.position = place; player.transform.position = place; ChaosBurst.Spawn(place, 10); } }
+  { int placed = 0; foreach (var player in GameController.activePlayers) { if (player == null || player.IsDead) continue; var place = center + new Vector2(placed++ * 1.3f, -2.65f); player.rigidbody2D.position = place; player.transform.position = place; ChaosBurst.Spawn(place, 10); } }
   // The second rewind marks the fight as returned and restores the run, while the first only
   // rewinds it. Players are released and phase 3 starts either way.
   if (second) { returned = true; ElderRun.Restore(); } else ElderRun.Rewind(); Animate("Rest"); GameController.PauseAllPlayers(false); Rewinding = false; StartPhase(3); }
@@ -522,7 +522,7 @@ static Sprite[] flames; Material firePalette;
  /// still left before wind. The 0.49999 threshold absorbs float error so a full half second is not
  /// missed.
  /// </summary>
- private void HealAtRest(float dt) { restTick += Mathf.Min(dt, Mathf.Max(0, wind - beat)); while (restTick >= .49999f) { restTick -= .5f; var now = heart.health.CurrentHealthValue; var healed = Mathf.Min(5, FinalHealth - now); if (healed > 0) { heart.health.CurrentHealthValue = now + healed; Number(heart, "+" + healed, new Color(.43f, 1, .72f), 1.82f); } } }
+ private void HealAtRest(float dt) { restTick += Mathf.Min(dt, Mathf.Max(0, wind - beat)); while (restTick >= .49999f) { restTick -= .5f; var now = heart.health.CurrentHealthValue; var gain = Mathf.Min(5, FinalHealth - now); if (gain > 0) { heart.health.CurrentHealthValue = now + gain; Number(heart, "+" + gain, new Color(.43f, 1, .72f), 1.82f); } } }
  /// <summary>
  /// A preview of zero length is stretched to 2 units pointing toward the center, so Edge always has
  /// a direction.
@@ -795,15 +795,15 @@ static Sprite[] flames; Material firePalette;
  /// world's kind.
  /// </summary>
  private bool ImpactWorld(int id, Vector2 a, Vector2 b, float radius) { bool hit = false; foreach (var player in GameController.activePlayers) if (player != null && !player.IsDead && TimeSkillIds.SegmentDistance(player.transform.position, a, b) <= radius) {
-   float next; if (nextHit.TryGetValue(player, out next) && Time.time < next) continue; if (player.health.invulnerable || PlayerCoreFreeze.IsFrozen(player) || !player.hurtBoxCollider.enabled) continue; var kind = (WorldKind)id; var planet = SkyHit(player, black ? 50 : 30, StellarOrbits.ElementFor(kind)); planet.attackerPosition = a;
-   switch (kind) { case WorldKind.Fire: planet.burnChance = 1; planet.burnLevel = 1; break; case WorldKind.Ice: planet.freezeChance = 1; planet.freezeDuration = black ? 1 : 1.5f; break; case WorldKind.Storm: planet.shockChance = 1; planet.shockLevel = 1; break; case WorldKind.Chaos: planet.chaosChance = 1; planet.chaosLevel = 1; break; }
+   float next; if (nextHit.TryGetValue(player, out next) && Time.time < next) continue; if (player.health.invulnerable || PlayerCoreFreeze.IsFrozen(player) || !player.hurtBoxCollider.enabled) continue; var kind = (WorldKind)id; var attack = SkyHit(player, black ? 50 : 30, StellarOrbits.ElementFor(kind)); attack.attackerPosition = a;
+   switch (kind) { case WorldKind.Fire: attack.burnChance = 1; attack.burnLevel = 1; break; case WorldKind.Ice: attack.freezeChance = 1; attack.freezeDuration = black ? 1 : 1.5f; break; case WorldKind.Storm: attack.shockChance = 1; attack.shockLevel = 1; break; case WorldKind.Chaos: attack.chaosChance = 1; attack.chaosLevel = 1; break; }
    nextHit[player] = Time.time + .44f; int hp = player.health.CurrentHealthValue, shield = player.health.CurrentShieldValue;
    // SolarAilment.Target is set only for the duration of this one damage call and restored even if
    // the call throws.
    var saved = SolarAilment.Target;
    try {
     SolarAilment.Target = black ? null : player.dotManager;
-    player.health.TakeDamage(planet, heart, true);
+    player.health.TakeDamage(attack, heart, true);
    } finally { SolarAilment.Target = saved; }
    // Knockback, suspension and push apply only if the hit changed health or shield and the player
    // lived.
@@ -821,15 +821,15 @@ static Sprite[] flames; Material firePalette;
   // Only players within 12.8 units who are not already captured are affected. The sun burns on
   // contact. The black hole waits 0.5 seconds before pulling, and skips players ejected in the
   // last second.
-  foreach (var player in GameController.activePlayers) if (player != null && !player.IsDead) { float distance = Vector2.Distance(player.transform.position, center); if (distance > 12.8f || player.GetComponent<SingularityCapture>() != null) continue; if (!black) { SunContact(player, distance); continue; } if (skyAge < HoldRevision) continue; float ejectedAt; if (ejected.TryGetValue(player, out ejectedAt)) { if (skyAge - ejectedAt < 1) continue; ejected.Remove(player); }
+  foreach (var player in GameController.activePlayers) if (player != null && !player.IsDead) { float distance = Vector2.Distance(player.transform.position, center); if (distance > 12.8f || player.GetComponent<SingularityCapture>() != null) continue; if (!black) { SunContact(player, distance); continue; } if (skyAge < PullDelay) continue; float ejectedAt; if (ejected.TryGetValue(player, out ejectedAt)) { if (skyAge - ejectedAt < 1) continue; ejected.Remove(player); }
     // A player within 1.45 of the core is captured unless invulnerable or mid rift assault.
-    if (distance <= 1.45f && !player.health.invulnerable && player.GetComponent<RiftAssault>() == null) { var saved = SingularityCapture.Begin(null, player, center, this); if (saved != null) { captured.Add(saved); continue; } }
+    if (distance <= 1.45f && !player.health.invulnerable && player.GetComponent<RiftAssault>() == null) { var capture = SingularityCapture.Begin(null, player, center, this); if (capture != null) { captured.Add(capture); continue; } }
     // Pull strength falls from 6 at the core to 3 at the edge.
     if (!PlayerCoreFreeze.IsFrozen(player)) GravityPullUtility.TryPullStep(player, center, Mathf.Lerp(6, 3, distance / 12.8f), dt, true); } }
  /// <summary>
  /// Releases all captured players and resets every per-sky table.
  /// </summary>
- private void EndSky() { ClearFinales(); foreach (var saved in captured) if (saved != null) saved.Release(false); captured.Clear(); solarContact.Clear(); falling.Clear(); ejected.Clear();
+ private void EndSky() { ClearFinales(); foreach (var capture in captured) if (capture != null) capture.Release(false); captured.Clear(); solarContact.Clear(); falling.Clear(); ejected.Clear();
   // If the black hole ends because the heart died, only the star stays visible and plays its
   // collapse; otherwise the sky is destroyed at once.
   if (sky != null) { if (black && phase == 3 && !Alive(heart) && isActiveAndEnabled && !LoadingScreen.loading) { limit.enabled = false; foreach (var part in sky.GetComponentsInChildren<SpriteRenderer>()) if (part != star) part.enabled = false; StartCoroutine(Collapse(sky, star, starFrames, radiation)); } else Destroy(sky); }
@@ -846,7 +846,7 @@ static Sprite[] flames; Material firePalette;
  /// </summary>
  private bool TravelStep(float t) { if (!portalStep) { shell.Move(Vector2.Lerp(start, landing, Mathf.SmoothStep(0, 1, t))); return false; } if (t < .26f) return false; if (t < .69f) { motion.Hide(); if (heart.hurtBoxCollider != null) heart.hurtBoxCollider.enabled = false; return true; } if (heart.hurtBoxCollider != null) heart.hurtBoxCollider.enabled = true; shell.Move(landing); if (portalStep) { Portal(landing, false); portalStep = false; start = landing; } return false; }
  private const float ArcRadius = 2.56f; private const int HealTicks = 10;
- private const int CutSteps = 3; private const float CutDelay = .15f; private const float HoldRevision = .5f;
+ private const int CutSteps = 3; private const float CutDelay = .15f; private const float PullDelay = .5f;
  const string DuelTrack = "FinalBoss";
  /// <summary>
  /// Requested means a preload was made; started means the duel track is actually playing and must
@@ -1006,12 +1006,12 @@ static Sprite[] flames; Material firePalette;
   // fired makes the move's effect happen exactly once.
   if (!fired && beat >= wind) { fired = true; if (guide != null) Destroy(guide.gameObject); Fire(); }
   float release = Mathf.Clamp01((beat - wind) / Mathf.Max(.001f, recovery));
-  // A leftAmount of -1 means no charge meter; the invoking moves show their windup progress
+  // A spin of -1 means no spinning glass; the invoking moves show their windup progress
   // instead.
-  var pose = ElderPose.Raise; float leftAmount = phase == 3 && !fired && (move == Move.Sun || move == Move.Horizon || move == Move.Bellfall || move == Move.RewindCut) ? t : -1;
+  var pose = ElderPose.Raise; float spin = phase == 3 && !fired && (move == Move.Sun || move == Move.Horizon || move == Move.Bellfall || move == Move.RewindCut) ? t : -1;
   // Frames where the portal step hides the elder skip drawing entirely.
-  if (move == Move.Step) { pose = ElderPose.Stride; leftAmount = -1; if (TravelStep(t)) return; }
-  else if (move == Move.Rest) { leftAmount = -1; pose = phase == 3 ? ElderPose.Rest : ElderPose.Bow; t = phase == 3 ? Mathf.Repeat(beat * .85f, 1) : Mathf.Clamp01(beat / .19f); }
+  if (move == Move.Step) { pose = ElderPose.Stride; spin = -1; if (TravelStep(t)) return; }
+  else if (move == Move.Rest) { spin = -1; pose = phase == 3 ? ElderPose.Rest : ElderPose.Bow; t = phase == 3 ? Mathf.Repeat(beat * .85f, 1) : Mathf.Clamp01(beat / .19f); }
   else if (!fired) { if (move == Move.Compass || move == Move.Lunge || move == Move.Reversal) pose = ElderPose.Kneel; if (move == Move.Sun || move == Move.Horizon || move == Move.RewindCut) pose = ElderPose.Invoke; }
   else { t = release; pose = ElderPose.Cast; if (move == Move.Compass) pose = ElderPose.Rise; if (move == Move.Pendulum || move == Move.Sweep || move == Move.Scythe || move == Move.GateCut || move == Move.Cross) pose = ElderPose.Cut;
    // The lunge dash takes 0.15 seconds after firing.
@@ -1019,7 +1019,7 @@ static Sprite[] flames; Material firePalette;
    if ((move == Move.Rift && phase != 3) || move == Move.Return) { pose = ElderPose.Rush; shell.Move(Vector2.Lerp(start, landing, Mathf.SmoothStep(0, 1, t))); } }
   // Recoil overrides any move pose while unguarded.
   if (!guarded && stagger > 0) { pose = ElderPose.Recoil; t = 1 - stagger / Flinch; }
-  motion.Draw(heart.transform.position, facing, pose, t, age, guarded, phase == 3, leftAmount);
+  motion.Draw(heart.transform.position, facing, pose, t, age, guarded, phase == 3, spin);
   if (phase == 3 && move == Move.Rest && !interrupted) motion.ShowBreak(heart.transform.position, beat);
   // The next move starts once recovery ends. A phase-3 rift waits until its thrust and cuts have
   // finished.
@@ -1068,7 +1068,7 @@ static Sprite[] flames; Material firePalette;
  /// In phase 3 every slash repeats four times, starting one second later and spaced 0.52 apart,
  /// with damage scaled by the configured multipliers and never below 1.
  /// </summary>
- void Slash(Vector2 from, Vector2 to, float radius, int damage, bool round) { Cut(from, to, radius, damage, round, false); if (phase != 3) return; var timings = TimeSpaceConfig.FourDDamageMultipliers; for (int i = 0; i < 4; i++) repeats.Add(new RepeatHit { at = age + 1 + i * .52f, a = from, b = to, radius = radius, round = round, damage = Mathf.Max(1, Mathf.RoundToInt(damage * timings[i])) }); }
+ void Slash(Vector2 from, Vector2 to, float radius, int damage, bool round) { Cut(from, to, radius, damage, round, false); if (phase != 3) return; var scales = TimeSpaceConfig.FourDDamageMultipliers; for (int i = 0; i < 4; i++) repeats.Add(new RepeatHit { at = age + 1 + i * .52f, a = from, b = to, radius = radius, round = round, damage = Mathf.Max(1, Mathf.RoundToInt(damage * scales[i])) }); }
  /// <summary>
  /// Round cuts flash three images 120 degrees apart; line cuts flash one image stretched along the
  /// line. Either way StrikeLine applies the damage.
@@ -1100,7 +1100,7 @@ static Sprite[] flames; Material firePalette;
   for (int i = stops.Count - 1; i >= 0; i--) if (Time.time >= stops[i].end) { PlayerCoreFreeze.Release(stops[i].player, GetInstanceID()); stops.RemoveAt(i); }
   // A faint past figure appears 0.27 seconds before each repeat lands, then the repeat cuts and
   // the figure is removed.
-  for (int i = repeats.Count - 1; i >= 0; i--) { var hit = repeats[i]; if (age < hit.at - .27f) continue; if (!hit.spoke) { hit.spoke = true; hit.echo = ElderArt.Part(transform, "Reprise", KeeperRig.Stand, hit.a, .75f, 4); hit.echo.color = new Color(.72f, .48f, 1, .45f); hit.echo.flipX = hit.b.x >= hit.a.x; } if (age < hit.at) continue; Destroy(hit.echo.gameObject); Cut(hit.a, hit.b, hit.radius, hit.damage, hit.round, true); repeats.RemoveAt(i); }
+  for (int i = repeats.Count - 1; i >= 0; i--) { var hit = repeats[i]; if (age < hit.at - .27f) continue; if (!hit.shown) { hit.shown = true; hit.echo = ElderArt.Part(transform, "Reprise", KeeperRig.Stand, hit.a, .75f, 4); hit.echo.color = new Color(.72f, .48f, 1, .45f); hit.echo.flipX = hit.b.x >= hit.a.x; } if (age < hit.at) continue; Destroy(hit.echo.gameObject); Cut(hit.a, hit.b, hit.radius, hit.damage, hit.round, true); repeats.RemoveAt(i); }
   // A sand mark arms after 0.68 seconds. The first player within 1.04 takes 12 damage and a 0.7
   // second suspension, which ends the mark. Other effects play their animation row over their
   // length.
@@ -1199,7 +1199,7 @@ static Sprite[] flames; Material firePalette;
  private sealed class Effect { internal SpriteRenderer image; internal float t, length; internal int row; internal bool sand; }
  private sealed class Stop { internal Player player; internal float end; }
  /// <summary>
- /// spoke marks that the past figure was already created; at is the age at which the hit lands.
+ /// shown marks that the past figure was already created; at is the age at which the hit lands.
  /// </summary>
- private sealed class RepeatHit { internal float at; internal Vector2 a, b; internal int damage; internal float radius; internal bool round, spoke; internal SpriteRenderer echo; }
+ private sealed class RepeatHit { internal float at; internal Vector2 a, b; internal int damage; internal float radius; internal bool round, shown; internal SpriteRenderer echo; }
 }}
