@@ -148,25 +148,25 @@ namespace TelveNia {
       // DifficultyNpc is preferred as the vanilla elder and EpicBeardWizardNpc as its sibling. If
       // only one exists, sibling and vanillaElder are the same NPC and a virtual partner position
       // 3 units to its right is used.
-      var horde = UnityEngine.Object.FindObjectOfType<DifficultyNpc>();
-      var atlas = UnityEngine.Object.FindObjectOfType<EpicBeardWizardNpc>();
-      Npc vanillaElder = (Npc)horde ?? atlas;
+      var difficultyNpc = UnityEngine.Object.FindObjectOfType<DifficultyNpc>();
+      var wizardNpc = UnityEngine.Object.FindObjectOfType<EpicBeardWizardNpc>();
+      Npc vanillaElder = (Npc)difficultyNpc ?? wizardNpc;
       if (vanillaElder == null) {
         return;
       }
-      var sibling = atlas ?? vanillaElder;
-      EnsureDialogsRegistered(TextManager.currentLanguage, horde, atlas);
+      var sibling = wizardNpc ?? vanillaElder;
+      EnsureDialogsRegistered(TextManager.currentLanguage, difficultyNpc, wizardNpc);
       var occupied = CollectHubOccupiedPositions();
-      var a0 = vanillaElder.transform.position;
-      var a1 = sibling != vanillaElder
+      var elderPos = vanillaElder.transform.position;
+      var siblingPos = sibling != vanillaElder
         ? sibling.transform.position
-        : a0 + new Vector3(3f, 0f, 0f);
+        : elderPos + new Vector3(3f, 0f, 0f);
       // Orders the pair by x so the left NPC searches leftward and the right one rightward,
       // keeping the clones outside the pair. Ties put vanillaElder first. With one NPC both
       // searches start from its own position, one going left and one going right.
-      var a0First = a0.x <= a1.x;
-      var first = a0First ? vanillaElder : sibling;
-      var second = a0First ? sibling : vanillaElder;
+      var elderFirst = elderPos.x <= siblingPos.x;
+      var first = elderFirst ? vanillaElder : sibling;
+      var second = elderFirst ? sibling : vanillaElder;
       var pos0 = first.transform.position;
       var pos1 = second.transform.position;
       var spotA = FindElderSpot(pos0, Vector2.left, occupied);
@@ -820,12 +820,12 @@ namespace TelveNia {
       // enemy is active again or dead.
       if (!enemy.gameObject.activeInHierarchy) {
         if (enemy.health.CurrentHealthValue <= 0) { inactiveEnemySince.Remove(id); return false; }
-        float notSeenSince = UnityEngine.Time.time;
+        float now = UnityEngine.Time.time;
         if (!inactiveEnemySince.TryGetValue(id, out float firstSeen)) {
-          inactiveEnemySince[id] = notSeenSince;
+          inactiveEnemySince[id] = now;
           return true;
         }
-        return notSeenSince - firstSeen < 8f;
+        return now - firstSeen < 8f;
       }
       inactiveEnemySince.Remove(id);
       // Active at 0 health but not Dead. Outside time stop the FSM is nudged: held areas are
@@ -1206,15 +1206,15 @@ namespace TelveNia {
         if (ChaosPlazaElders.HordeActive) {
           ChaosPlazaElders.TripleEnemiesUnder(__instance.transform, updateGlobalCounter: true);
         }
-        float afterTransform = TimeSpaceConfig.EnableAtlasDiagnostics ? Time.realtimeSinceStartup : 0f;
+        float afterTriple = TimeSpaceConfig.EnableAtlasDiagnostics ? Time.realtimeSinceStartup : 0f;
         ChaosPlazaElders.SanitizeSurvivalRoomBeforeActivate(__instance);
         if (TimeSpaceConfig.EnableAtlasDiagnostics) {
           float now = Time.realtimeSinceStartup;
           int factories = __instance.enemyFactories == null ? 0 : __instance.enemyFactories.Length;
           AtlasDiagnostics.OnRoomEntryFrame(__instance.name,
             (now - profileStart) * 1000f,
-            (afterTransform - profileStart) * 1000f,
-            (now - afterTransform) * 1000f,
+            (afterTriple - profileStart) * 1000f,
+            (now - afterTriple) * 1000f,
             factories);
         }
       }
@@ -1301,12 +1301,12 @@ namespace TelveNia {
           return;
         }
         int roomId = __instance.GetInstanceID();
-        float realTime = Time.time;
+        float now = Time.time;
         if (ChaosPlazaElders.survivalWatchdogNextCheck.TryGetValue(roomId, out float nextCheck)
-          && realTime < nextCheck) {
+          && now < nextCheck) {
           return;
         }
-        ChaosPlazaElders.survivalWatchdogNextCheck[roomId] = realTime + .35f;
+        ChaosPlazaElders.survivalWatchdogNextCheck[roomId] = now + .35f;
         var siblings = ChaosPlazaElders.SurvivalRoomsField?.GetValue(__instance) as SurvivalRoom[];
         Room constrainToRoom =
           ChaosPlazaElders.RoomScriptField?.GetValue(__instance) as Room;
@@ -1314,11 +1314,11 @@ namespace TelveNia {
         if (__instance.roomCleared) {
           // Open walls and gates once every survival wave of the room has been cleared.
           if (siblings != null && siblings.Length > 1 && ChaosPlazaElders.AnyGateStillLocked(__instance)) {
-            bool allSiblingsClosed = true;
+            bool allSiblingsCleared = true;
             for (int i = 0; i < siblings.Length; i++) {
-              if (siblings[i] != null && !siblings[i].roomCleared) { allSiblingsClosed = false; break; }
+              if (siblings[i] != null && !siblings[i].roomCleared) { allSiblingsCleared = false; break; }
             }
-            if (allSiblingsClosed) ChaosPlazaElders.ForceOpenGates(__instance);
+            if (allSiblingsCleared) ChaosPlazaElders.ForceOpenGates(__instance);
           }
           return;
         }
@@ -1350,19 +1350,19 @@ namespace TelveNia {
             bool impossibleTerrain = tile == null
               || tile.terrain == Tile.TerrainType.Null || tile.terrain == Tile.TerrainType.Wall
               || tile.terrain == Tile.TerrainType.Limbo;
-            bool wrongMound = !impossibleTerrain && constrainToRoom != null && tile.roomStub != null
+            bool wrongRoom = !impossibleTerrain && constrainToRoom != null && tile.roomStub != null
               && !string.Equals(tile.roomStub.name, constrainToRoom.name, StringComparison.Ordinal);
             bool groundedInPitNotFalling = !impossibleTerrain && tile.terrain == Tile.TerrainType.Pit
               && (enemy.airborneStat == null || !enemy.airborneStat.CurrentValue)
               && (enemy.fsm == null || !enemy.fsm.currentStateName.Contains("Fall"));
-            bool strandedAndNotFalling = impossibleTerrain || wrongMound || groundedInPitNotFalling;
+            bool strandedAndNotFalling = impossibleTerrain || wrongRoom || groundedInPitNotFalling;
             int enemyId = enemy.GetInstanceID();
             // Example: first recorded at 50.0 with checks every 0.35 seconds; the check near 51.4
             // is the first past 1.2 seconds and moves the enemy.
             if (strandedAndNotFalling) {
               if (!ChaosPlazaElders.pitStrandedSince.TryGetValue(enemyId, out float seenAt)) {
-                ChaosPlazaElders.pitStrandedSince[enemyId] = realTime;
-              } else if (realTime - seenAt >= 1.2f) {
+                ChaosPlazaElders.pitStrandedSince[enemyId] = now;
+              } else if (now - seenAt >= 1.2f) {
                 ChaosPlazaElders.pitStrandedSince.Remove(enemyId);
                 Vector2 recoveryPosition = ChaosPlazaElders.FindValidEnemyFloorSpot(
                   player != null ? (Vector2)player.transform.position : (Vector2)__instance.transform.position,
@@ -1673,10 +1673,10 @@ namespace TelveNia {
           // Orthographic size is half the view height, so 0.55 of the padded height leaves 10%
           // spare; the width term converts through the aspect, held at least 1.2. Example: padded
           // 144 by 104 at aspect 1.78 gives max(57.2, 44.6) = 57.2.
-          float anchorRadius = Mathf.Max(height * .55f, width * .55f / aspect);
+          float fitSize = Mathf.Max(height * .55f, width * .55f / aspect);
           // Never zoom in closer than the vanilla size.
           __instance.minimapCamera.orthographicSize = Mathf.Max(
-            ChaosPlazaElders.savedFullscreenOrthoSize, anchorRadius);
+            ChaosPlazaElders.savedFullscreenOrthoSize, fitSize);
         } else if (ChaosPlazaElders.savedFullscreenOrthoSize > 0f) {
           __instance.minimapCamera.orthographicSize = ChaosPlazaElders.savedFullscreenOrthoSize;
           ChaosPlazaElders.savedFullscreenOrthoSize = -1f;
