@@ -46,9 +46,9 @@ namespace TelveNia
         {
             actor = npc;
             var sprite = npc.transform.Find("NpcSprite")?.GetComponent<SpriteRenderer>();
-            var gem = new GameObject("Pact elder robe");
-            gem.transform.SetParent(npc.transform, false);
-            body = gem.AddComponent<SpriteRenderer>();
+            var robe = new GameObject("Pact elder robe");
+            robe.transform.SetParent(npc.transform, false);
+            body = robe.AddComponent<SpriteRenderer>();
             // The atlas flag picks which of two sheets supplies the frame, and only the first
             // frame is used.
             body.sprite = ArcanaPixels.Frames(atlas ? "ElderAtlas_16x16" : "ElderHorde_16x16", 1)[0];
@@ -56,8 +56,8 @@ namespace TelveNia
             // Dividing the target height by the sprite's height makes the robe 2.05 units tall at
             // any source size; a sprite 0.5 units tall gets a scale of 4.1.
             var scale = stature / body.sprite.bounds.size.y;
-            gem.transform.localScale = Vector3.one * scale;
-            gem.transform.localPosition = new Vector3(0, stature / 2f - 0.05f, 0);
+            robe.transform.localScale = Vector3.one * scale;
+            robe.transform.localPosition = new Vector3(0, stature / 2f - 0.05f, 0);
             if (sprite != null)
             {
                 body.sortingLayerID = sprite.sortingLayerID;
@@ -286,8 +286,8 @@ namespace TelveNia
         internal bool StartedWith(string id, bool practice)
         {
             // In practice only the first four slots count as starting cards.
-            int cards = practice ? Mathf.Min(4, this.cards.Length) : this.cards.Length;
-            for (int i = 0; i < cards; i++) if (this.cards[i] == id) return true;
+            int count = practice ? Mathf.Min(4, cards.Length) : cards.Length;
+            for (int i = 0; i < count; i++) if (cards[i] == id) return true;
             return false;
         }
 
