@@ -43,12 +43,12 @@ namespace TelveNia
         /// </summary>
         private void OnDisable()
         {
-            ChaosEraser home = GetComponent<ChaosEraser>();
-            if (home == null || Charge == null) return;
-            ParticleEffect cue = Charge.GetValue(home) as ParticleEffect;
-            if (cue == null || cue.followTransform != transform || cue.effectEmitter == null) return;
-            cue.Stop();
-            cue.effectEmitter.Clear();
+            ChaosEraser eraser = GetComponent<ChaosEraser>();
+            if (eraser == null || Charge == null) return;
+            ParticleEffect effect = Charge.GetValue(eraser) as ParticleEffect;
+            if (effect == null || effect.followTransform != transform || effect.effectEmitter == null) return;
+            effect.Stop();
+            effect.effectEmitter.Clear();
         }
     }
     internal static class ElderContrast
