@@ -422,7 +422,7 @@ static Sprite[] flames; Material firePalette;
   // The marked player takes HealTicks (10) pulse hits of 5 damage, 0.086 seconds apart. Each arc
   // turns 113 degrees further. The while loop catches up on slow frames, and a player who dies
   // drops the mark.
-  if (marked == null) return; if (marked.IsDead) { marked = null; return; } cutDue -= dt; while (cutDue <= 0 && cuts < HealTicks) { var at = (Vector2)marked.transform.position + Vector2.up * .82f; var edge = (Vector2)(Quaternion.Euler(0, 0, 29 + cuts * 113) * Vector2.right); RiftBladeState.SpawnSlashArc(at, edge, 6.4f + (cuts % 3) * .6f, Color.white); if (cuts % 3 == 0) SoundManager.PlayWithDistAndSPR("ImpactChaos", at, .36f); Damage(marked, 5, true); cuts++; cutDue += .086f; }
+  if (marked == null) return; if (marked.IsDead) { marked = null; return; } cutDue -= dt; while (cutDue <= 0 && cuts < HealTicks) { var at = (Vector2)marked.transform.position + Vector2.up * .82f; var dir = (Vector2)(Quaternion.Euler(0, 0, 29 + cuts * 113) * Vector2.right); RiftBladeState.SpawnSlashArc(at, dir, 6.4f + (cuts % 3) * .6f, Color.white); if (cuts % 3 == 0) SoundManager.PlayWithDistAndSPR("ImpactChaos", at, .36f); Damage(marked, 5, true); cuts++; cutDue += .086f; }
   if (cuts == HealTicks) marked = null; }
  /// <summary>
  /// Replaces any running domain.
@@ -584,7 +584,7 @@ static Sprite[] flames; Material firePalette;
  /// Makes the first hit of every page move; PageMotion makes the rest.
  /// </summary>
  private void FirePage() { switch (move) { case Move.Reversal:
-    ClearCue(); if (reflected > 0) { var mark = aim + Vector2.up * .64f; var edge = aim - start; RiftBladeState.SpawnSlashArc(mark, edge.normalized, 3.9f, new Color(1, .65f, .41f)); StrikeLine(aim, aim, 1.56f, reflected); }
+    ClearCue(); if (reflected > 0) { var mark = aim + Vector2.up * .64f; var dir = aim - start; RiftBladeState.SpawnSlashArc(mark, dir.normalized, 3.9f, new Color(1, .65f, .41f)); StrikeLine(aim, aim, 1.56f, reflected); }
     break;
    case Move.Scythe: ScytheCut(); break;
    // The elder steps through the fold to the exit, cuts from there, and the gates close 0.24
