@@ -304,15 +304,15 @@ namespace TelveNia
             int damageStart = code.FindIndex(ins => ins.opcode == OpCodes.Ldfld && object.Equals(ins.operand, show)) - 2;
             if (damageStart < 0 || code[damageStart].opcode != OpCodes.Ldarg_0 || code[damageStart + 1].opcode != OpCodes.Ldarg_0)
                 throw new InvalidOperationException("Cannot locate the final damage calculation in Health.TakeDamage.");
-            MethodInfo armor = AccessTools.PropertyGetter(typeof(Health), "CurrentShieldValue");
-            MethodInfo ward = AccessTools.Method(typeof(DamageRules), "ShieldForDamage");
+            MethodInfo shieldGetter = AccessTools.PropertyGetter(typeof(Health), "CurrentShieldValue");
+            MethodInfo shieldForDamage = AccessTools.Method(typeof(DamageRules), "ShieldForDamage");
             // Only shield reads before the final damage calculation are redirected.
             for (int i = 0; i < damageStart; i++)
-                if ((code[i].opcode == OpCodes.Call || code[i].opcode == OpCodes.Callvirt) && object.Equals(code[i].operand, armor))
+                if ((code[i].opcode == OpCodes.Call || code[i].opcode == OpCodes.Callvirt) && object.Equals(code[i].operand, shieldGetter))
                 {
                     // The Health instance the getter would have used is already on the stack, so
                     // the static ShieldForDamage can take it as its argument.
-                    code[i].opcode = OpCodes.Call; code[i].operand = ward;
+                    code[i].opcode = OpCodes.Call; code[i].operand = shieldForDamage;
                 }
             FieldInfo attack = AccessTools.Field(typeof(Health), "currentAtkInfo");
             CodeInstruction guardStart = new CodeInstruction(OpCodes.Ldarg_0);
