@@ -751,7 +751,7 @@ namespace TelveNia {
             foreach (Entity e in nearby)
             {
                 Vector2 to = ChaosReturnOrb.Center(e) - origin;
-                if (to.magnitude > aimedRange || Vector2.Dot(to.normalized, aim) < 0.48f || !Globals.CheckLine(origin, ChaosReturnOrb.Center(e), (LayerMask)ChaosCollisions.layerUpperWall) || to.sqrMagnitude >= best) continue;
+                if (to.magnitude > aimedRange || Vector2.Dot(to.normalized, aim) < 0.48f || !Globals.CheckLine(origin, ChaosReturnOrb.Center(e), ChaosCollisions.layerUpperWall) || to.sqrMagnitude >= best) continue;
                 target = e; best = to.sqrMagnitude;
             }
             // A prop found no farther than the chosen enemy replaces it as the target.
@@ -776,7 +776,7 @@ namespace TelveNia {
                 Vector2 p = ChaosReturnOrb.Center(e);
                 if (TimeSkillIds.SegmentDistance(p, center - dir * 1.9f * scale,
                         center + dir * 1.9f * scale) <= 0.43f &&
-                    Globals.CheckLine(origin, p, (LayerMask)ChaosCollisions.layerUpperWall))
+                    Globals.CheckLine(origin, p, ChaosCollisions.layerUpperWall))
                     TrialCombat.Hit(parent, e, "PersonalSpaceRiftBladeBasic", IsEmpowered ? 18 : 14, origin, IsEmpowered, false);
             }
             SoundManager.PlayWithDistAndSPR("ImpactChaos", center, 0.48f);
@@ -789,7 +789,7 @@ namespace TelveNia {
         internal static List<Entity> CollectPullableEnemies(Player owner, Vector2 center, float radius, bool empowered)
         {
             List<Entity> candidates = TrialCombat.Nearby(owner, center, radius);
-            candidates.RemoveAll(e => !Globals.CheckLine(center, ChaosReturnOrb.Center(e), (LayerMask)ChaosCollisions.layerUpperWall));
+            candidates.RemoveAll(e => !Globals.CheckLine(center, ChaosReturnOrb.Center(e), ChaosCollisions.layerUpperWall));
             candidates.Sort((a, b) => ((ChaosReturnOrb.Center(a) - center).sqrMagnitude)
                 .CompareTo((ChaosReturnOrb.Center(b) - center).sqrMagnitude));
             return candidates;

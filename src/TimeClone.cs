@@ -198,7 +198,7 @@ namespace TelveNia
             // Spawning from an echo is refused, with one exception: a replay may be made from a
             // non-replay echo.
             if (source == null || active != null && (replay == null || active.IsReplay)) return null;
-            GameObject go = (GameObject)UnityEngine.Object.Instantiate(Player.PlayerPrefab, position,
+            GameObject go = UnityEngine.Object.Instantiate(Player.PlayerPrefab, position,
                 Quaternion.identity);
             TimeClone clone = go.AddComponent<TimeClone>();
             clone.Actor = go.GetComponent<Player>();
