@@ -46,13 +46,13 @@ namespace TelveNia {
             // Subscribing to both run events sets the flag back to false whenever a run starts or
             // resets; OnDestroy removes the same method, which works because delegate removal
             // matches by target and method rather than by instance.
-            RunData.runStartEventHandlers = (RunData.RunEvent)Delegate.Combine(RunData.runStartEventHandlers, new RunData.RunEvent(ResetProgress));
-            RunData.runResetEventHandlers = (RunData.RunEvent)Delegate.Combine(RunData.runResetEventHandlers, new RunData.RunEvent(ResetProgress));
+            RunData.runStartEventHandlers += ResetProgress;
+            RunData.runResetEventHandlers += ResetProgress;
         }
         private void OnDestroy()
         {
-            RunData.runStartEventHandlers = (RunData.RunEvent)Delegate.Remove(RunData.runStartEventHandlers, new RunData.RunEvent(ResetProgress));
-            RunData.runResetEventHandlers = (RunData.RunEvent)Delegate.Remove(RunData.runResetEventHandlers, new RunData.RunEvent(ResetProgress));
+            RunData.runStartEventHandlers -= ResetProgress;
+            RunData.runResetEventHandlers -= ResetProgress;
         }
         internal void ResetProgress() { BlackHoleArmed = false; SyncHudIcon(); }
         internal void Toggle() { BlackHoleArmed = !BlackHoleArmed; SyncHudIcon(); }
