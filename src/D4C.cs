@@ -85,7 +85,7 @@ namespace TelveNia
         /// After one summon usesThisFloor is 1, so this stays false until a scene change or run
         /// reset sets it back to 0.
         /// </summary>
-        internal bool CanCastOnCurrentFloor { get { return usesThisFloor < 1 && squad.Count == 0; } }
+        internal bool CanCastOnCurrentFloor { get { return usesThisFloor < TimeSpaceConfig.D4CUsesPerFloor && squad.Count == 0; } }
         internal static D4CController For(Player player)
         {
             // Clones never receive a controller; any other player gets one added on first request,
@@ -121,10 +121,10 @@ namespace TelveNia
             // even if some copies fail to spawn.
             ReclaimSquad(); if (owner == null || owner.IsDead) return;
             usesThisFloor++; activeScene = SceneManager.GetActiveScene();
-            Vector2 source = owner.transform.position; float scale = empowered ? 0.4f : 0.3f;
+            Vector2 source = owner.transform.position; float scale = empowered ? TimeSpaceConfig.D4CDamageScaleEmpowered : TimeSpaceConfig.D4CDamageScaleNormal;
             Color[] colors = { new Color(0.55f, 0.85f, 1f, 0.68f), new Color(0.75f, 0.65f, 1f, 0.68f), new Color(0.52f, 0.95f, 0.82f, 0.68f), new Color(0.95f, 0.68f, 0.96f, 0.68f) };
             Vector2[] offsets = { new Vector2(-1.2f,0.8f), new Vector2(1.2f,0.8f), new Vector2(-1.2f,-0.8f), new Vector2(1.2f,-0.8f) };
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < TimeSpaceConfig.D4CCloneCount; i++)
             {
                 // Copies go to the four diagonal corners 1.2 units sideways and 0.8 up or down; a
                 // corner that isn't walkable floor is swapped for a spot found from the owner's
@@ -147,7 +147,7 @@ namespace TelveNia
             // The whole squad is reclaimed if the owner dies, is deactivated, or the active scene
             // is no longer the one it was summoned in.
             if (owner == null || owner.IsDead || !owner.gameObject.activeInHierarchy || SceneManager.GetActiveScene() != activeScene) { ReclaimSquad(); return; }
-            const float maxControl = 7f; const float maxControlSqr = maxControl * maxControl;
+            const float maxControl = TimeSpaceConfig.D4CMaxLeashDist; const float maxControlSqr = maxControl * maxControl;
             Vector2 ownerPosition = owner.transform.position;
             object ownerRoom = GenesisSupernovaField.ResolveRoomStub(ownerPosition);
             for (int i = squad.Count - 1; i >= 0; i--)

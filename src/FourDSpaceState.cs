@@ -24,7 +24,7 @@ namespace TelveNia
         {
             ID = new[] { "PersonalSpaceFourD" }, elementType = new[] { "Chaos" },
             subElementType = new[] { "Chaos" }, targetNames = new[] { Globals.enemyHBStr },
-            cooldown = new[] { 14f, 14f }, duration = new[] { 3.2f }, damage = new[] { 0 }
+            cooldown = new[] { TimeSpaceConfig.FourDCooldown, TimeSpaceConfig.FourDCooldown }, duration = new[] { TimeSpaceConfig.FourDRecordDuration }, damage = new[] { 0 }
         };
 
         /// Wave potency sequence per tier: the base tier uses the configured

@@ -241,7 +241,7 @@ namespace TelveNia {
         }
 
         /// <summary>
-        /// The two durations match the lifetimes hard-coded in Spawn, 5.5 normally and 7 when
+        /// The two durations match the lifetimes set in Spawn, 5.5 normally and 7 when
         /// empowered; the single damage entry is zero, as damage comes from the clones' own casts.
         /// </summary>
         internal static SkillStats CreateStats()
@@ -251,8 +251,8 @@ namespace TelveNia {
             stats.elementType = new string[] { "Chaos" };
             stats.subElementType = new string[] { "Chaos" };
             stats.targetNames = new string[] { Globals.enemyHBStr };
-            stats.cooldown = new float[] { 9f, 7f };
-            stats.duration = new float[] { 5.5f, 7f };
+            stats.cooldown = new float[] { TimeSpaceConfig.MirrorCooldownNormal, TimeSpaceConfig.MirrorCooldownEmpowered };
+            stats.duration = new float[] { TimeSpaceConfig.MirrorDurationNormal, TimeSpaceConfig.MirrorDurationEmpowered };
             stats.damage = new int[1];
             return stats;
         }
@@ -312,11 +312,11 @@ namespace TelveNia {
             MirrorDomainHostRef host = player.GetComponent<MirrorDomainHostRef>();
             if (host != null && host.Active != null) UnityEngine.Object.Destroy(host.Active.gameObject);
 
-            float circleRadius = isEmpowered ? 4.94f : 4.16f;
+            float circleRadius = isEmpowered ? TimeSpaceConfig.MirrorCircleRadiusEmpowered : TimeSpaceConfig.MirrorCircleRadiusNormal;
             UnityEngine.Vector2 origin = player.transform.position;
             // An aim of length 0.1 or less falls back to the right.
             UnityEngine.Vector2 aimDir = aim.sqrMagnitude > 0.01f ? aim.normalized : UnityEngine.Vector2.right;
-            UnityEngine.Vector2 additionalCenter = origin + aimDir * (circleRadius * 1.15f);
+            UnityEngine.Vector2 additionalCenter = origin + aimDir * (circleRadius * TimeSpaceConfig.MirrorCenterOffsetFactor);
 
             GameObject root = new GameObject("SpaceMirrorDomain");
             // Seals are parented to this root, so destroying it removes all the art.
@@ -330,8 +330,8 @@ namespace TelveNia {
             controller.midpoint = (origin + additionalCenter) * 0.5f;
             controller.radius = circleRadius;
             controller.empowered = isEmpowered;
-            controller.damageScale = isEmpowered ? 0.8f : 0.65f;
-            controller.remaining = isEmpowered ? 7f : 5.5f;
+            controller.damageScale = isEmpowered ? TimeSpaceConfig.MirrorDamageScaleEmpowered : TimeSpaceConfig.MirrorDamageScaleNormal;
+            controller.remaining = isEmpowered ? TimeSpaceConfig.MirrorDurationEmpowered : TimeSpaceConfig.MirrorDurationNormal;
             // Captured so Update can self-destruct after a scene change.
             controller.activeScene = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
             // damageScale and empowered must be set before this point, because the visuals and
@@ -607,7 +607,7 @@ namespace TelveNia {
             attackMoveSpeedMod = new NumVarStatMod(atkMoveModStr, 10f, 10, VarStatModType.PercentMultiplication, false);
             finalAttackMoveSpeedMod = new NumVarStatMod(atkMoveModStr, 15f, 10, VarStatModType.PercentMultiplication, false);
             // 1.15 is also the hold time at which HandleHoldButton sets isCharged.
-            chargeTimeStat.SetInitialBaseValue(1.15f);
+            chargeTimeStat.SetInitialBaseValue(TimeSpaceConfig.RiftBladeChargeMaxTime);
         }
 
         internal static SkillStats CreateStats()
@@ -639,9 +639,9 @@ namespace TelveNia {
         /// </summary>
         private float CurrentRadius()
         {
-            float max = IsEmpowered ? 5.8f : 4.8f;
+            float max = IsEmpowered ? TimeSpaceConfig.RiftBladeMaxRadiusEmpowered : TimeSpaceConfig.RiftBladeMaxRadiusNormal;
             float progress = UnityEngine.Mathf.Clamp01((holdElapsed - 0.18f) / UnityEngine.Mathf.Max(0.1f, 0.97f));
-            return UnityEngine.Mathf.Lerp(1.6f, max, progress) * (LongBlade ? 2f : 1f);
+            return UnityEngine.Mathf.Lerp(TimeSpaceConfig.RiftBladeMinRadius, max, progress) * (LongBlade ? 2f : 1f);
         }
 
         /// <summary>
@@ -686,9 +686,9 @@ namespace TelveNia {
             {
                 // With the relic a full charge of 1.15 takes 2.3 seconds of holding.
                 holdElapsed += Time.deltaTime * (LongBlade ? 0.5f : 1f);
-                isCharged = holdElapsed >= 1.15f;
+                isCharged = holdElapsed >= TimeSpaceConfig.RiftBladeChargeMaxTime;
                 holdReleased = false;
-                if (holdElapsed >= 0.18f)
+                if (holdElapsed >= TimeSpaceConfig.RiftBladeHoldThreshold)
                 {
                     chargingField = true;
                     if (fieldVisual == null && parent != null)
@@ -718,7 +718,7 @@ namespace TelveNia {
                 : (Vector2)parent.transform.position;
 
             // Tap path: the field never started, so a plain slash is made.
-            if (!chargingField || holdElapsed < 0.18f)
+            if (!chargingField || holdElapsed < TimeSpaceConfig.RiftBladeHoldThreshold)
             {
                 CleanupVisual();
                 ExecuteTapSlash(origin, direction);
@@ -745,7 +745,7 @@ namespace TelveNia {
         private void ExecuteTapSlash(Vector2 origin, Vector2 aim)
         {
             float scale = LongBlade ? 2f : 1f;
-            float aimedRange = 2.35f * scale;
+            float aimedRange = TimeSpaceConfig.RiftBladeTapRange * scale;
             List<Entity> nearby = TrialCombat.Nearby(parent, origin, aimedRange + 2.2f * scale);
             Entity target = null; float best = float.MaxValue;
             foreach (Entity e in nearby)
@@ -801,7 +801,7 @@ namespace TelveNia {
             art.sortingLayerName = "Overlay";
             art.sortingOrder = 23;
             // Converts the direction's angle from radians to degrees for the rotation.
-            art.transform.rotation = Quaternion.Euler(0, 0, Mathf.Atan2(dir.y, dir.x) * 57.29578f);
+            art.transform.rotation = Quaternion.Euler(0, 0, Mathf.Atan2(dir.y, dir.x) * Mathf.Rad2Deg);
             TrialFrames.Play(art, "Cut", 8, 0.33f, false, true);
         }
 

@@ -129,7 +129,7 @@ namespace TelveNia
             streamStarted = false;
             recordElapsed = 0f;
             nextSampleAt = 0f;
-            currentTimeline = new FourDTimeline { Origin = OwnerPosition(), Waves = waves, Duration = 3.2f };
+            currentTimeline = new FourDTimeline { Origin = OwnerPosition(), Waves = waves, Duration = TimeSpaceConfig.FourDRecordDuration };
             // Seeds a sample at offset 0, so the replay always has at least one move to read.
             currentTimeline.Moves.Add(new FourDTimeline.MoveSample
             {
@@ -219,7 +219,7 @@ namespace TelveNia
             {
                 // Samples at most once per frame and at least 0.04 s apart. A single 0.1 s frame
                 // still adds only one sample.
-                nextSampleAt = t + 0.04f;
+                nextSampleAt = t + TimeSpaceConfig.FourDSampleInterval;
                 currentTimeline.Moves.Add(new FourDTimeline.MoveSample
                 {
                     TimeOffset = t,
@@ -276,7 +276,7 @@ namespace TelveNia
                 // No wait is added after the last wave.
                 if (wave < mults.Length - 1)
                 {
-                    float wait = 0.55f;
+                    float wait = TimeSpaceConfig.FourDWaveStagger;
                     while (wait > 0f)
                     {
                         if (Interrupted()) { yield break; }

@@ -412,7 +412,7 @@ namespace TelveNia
             // Scales only the gain: with old 10 and new 30, a Bloodlust signature stores 10 + 20 ×
             // 0.5 = 20 and a D4C signature stores 10 + 20 × 0.45 = 19.
             if (signature is ChaosBloodState) value = old + (value - old) * 0.5f;
-            else if (signature is D4CState) value = old + (value - old) * 0.45f;
+            else if (signature is D4CState) value = old + (value - old) * TimeSpaceConfig.D4COverdriveChargeMultiplier;
         }
     }
 

@@ -37,7 +37,7 @@ namespace TelveNia
         /// or later.
         /// </summary>
         internal void RecordActualHpLoss(int lostHp, AttackInfo hit)
-        { if (!this.PactEnabled || lostHp <= 0 || this.owner == null || this.owner.health == null || this.owner.health.CurrentHealthValue <= 0) { return; } this.pending.Add(new PendingRefund { Amount = lostHp, ReadyAt = Time.time + 2f }); }
+        { if (!this.PactEnabled || lostHp <= 0 || this.owner == null || this.owner.health == null || this.owner.health.CurrentHealthValue <= 0) { return; } this.pending.Add(new PendingRefund { Amount = lostHp, ReadyAt = Time.time + TimeSpaceConfig.BorrowedTimeRefundDelay }); }
         /// <summary>
         /// Walks backwards so RemoveAt never skips an entry. While time-stop is active nothing is
         /// paid, so entries that came due meanwhile are all paid in the first frame after it ends.

@@ -688,7 +688,7 @@ namespace TelveNia
                 goal = Formation() - (Vector2)transform.position;
                 if (flank != 0 && goal.sqrMagnitude < .16f) Walk = Vector2.zero;
                 else { float distance = flank != 0 ? .16f
-                        : IsD4C ? 10.240001f : 7; Walk = !Hostile && goal.sqrMagnitude > distance ? goal.normalized : Vector2.zero; }
+                        : IsD4C ? TimeSpaceConfig.D4CFollowStartDist * TimeSpaceConfig.D4CFollowStartDist : 7; Walk = !Hostile && goal.sqrMagnitude > distance ? goal.normalized : Vector2.zero; }
                 // A D4C echo that must move but has no clear line to its source is recalled.
                 if (IsD4C && Walk != Vector2.zero && !Globals.CheckLine(transform.position,
                         Source.transform.position, ChaosCollisions.layerUpperWall)) Recall(); return;
