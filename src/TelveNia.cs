@@ -633,14 +633,14 @@ namespace TelveNia {
         private bool LongBlade { get { return TimeRelics.Has(parent, "TimeLongHilt"); } }
 
         /// <summary>
-        /// The Max term is always 0.97, so the radius grows from 1.6 to the maximum as the hold
+        /// The radius grows from 1.6 to the maximum over a hold span of 0.97, as the hold
         /// goes from 0.18 to 1.15. Example: hold 0.665 gives progress 0.5 and a radius of 3.2, or
         /// 6.4 with the relic.
         /// </summary>
         private float CurrentRadius()
         {
             float max = IsEmpowered ? TimeSpaceConfig.RiftBladeMaxRadiusEmpowered : TimeSpaceConfig.RiftBladeMaxRadiusNormal;
-            float progress = UnityEngine.Mathf.Clamp01((holdElapsed - 0.18f) / UnityEngine.Mathf.Max(0.1f, 0.97f));
+            float progress = UnityEngine.Mathf.Clamp01((holdElapsed - TimeSpaceConfig.RiftBladeHoldThreshold) / 0.97f);
             return UnityEngine.Mathf.Lerp(TimeSpaceConfig.RiftBladeMinRadius, max, progress) * (LongBlade ? 2f : 1f);
         }
 
