@@ -146,8 +146,8 @@ namespace TelveNia
             if (hit.entity is Player direct) return direct;
             if (hit.gameObject != null)
             {
-                var owner = hit.gameObject.GetComponentInParent<Projectile>();
-                if (owner != null && owner.parentEntity is Player projectilePlayer) return projectilePlayer;
+                var projectile = hit.gameObject.GetComponentInParent<Projectile>();
+                if (projectile != null && projectile.parentEntity is Player projectilePlayer) return projectilePlayer;
                 var actor = hit.gameObject.GetComponentInParent<Player>();
                 if (actor != null) return actor;
             }
@@ -213,9 +213,9 @@ namespace TelveNia
             // A hit is filed under the latest record when its ID matches exactly, or else under
             // the previous one, which lets hits that arrive late from the earlier skill still be
             // stored.
-            var latest = growth.Latest != null && growth.Latest.Id == __0.skillID ? growth.Latest
+            var record = growth.Latest != null && growth.Latest.Id == __0.skillID ? growth.Latest
                 : growth.Previous != null && growth.Previous.Id == __0.skillID ? growth.Previous : null;
-            if (latest != null) latest.OriginalHits.Add(id);
+            if (record != null) record.OriginalHits.Add(id);
         }
 
     }

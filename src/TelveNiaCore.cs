@@ -29,8 +29,8 @@ internal static class ResetWardPatch
     {
         FlameWard ward = __instance.GetComponent<FlameWard>();
         if (ward != null) ward.Stop();
-        ArmorMotion pull = __instance.GetComponent<ArmorMotion>();
-        if (pull != null) pull.Stop();
+        ArmorMotion motion = __instance.GetComponent<ArmorMotion>();
+        if (motion != null) motion.Stop();
         BloodLink.ClearOwner(__instance);
         BloodRitual.StopFor(__instance);
         ForesightDecoy.ClearAllFor(__instance);
