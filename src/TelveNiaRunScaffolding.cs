@@ -6,7 +6,6 @@
  * and warns about slow room entries. It logs only when TimeSpaceConfig.EnableAtlasDiagnostics is
  * on.
  */
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -82,8 +81,7 @@ namespace TelveNia
 
             generationAttempt = 0;
             generationStartRealtime = Time.realtimeSinceStartup;
-            ManualLogSource log = TelveNiaPlugin.Log;
-            log?.LogInfo("[AtlasDiag][GenStart] scene=" + (lastSceneName ?? SceneManager.GetActiveScene().name) + " attempt=" + generationAttempt + " grid=" + width + "x" + height + " atlas=" + atlasActive + " horde=" + hordeActive);
+            TelveNiaPlugin.Log?.LogInfo("[AtlasDiag][GenStart] scene=" + (lastSceneName ?? SceneManager.GetActiveScene().name) + " attempt=" + generationAttempt + " grid=" + width + "x" + height + " atlas=" + atlasActive + " horde=" + hordeActive);
         }
 
         /// <summary>
