@@ -54,10 +54,10 @@ namespace TelveNia
 
     internal static class AtlasDiagnostics
     {
+        private static int generationAttempt;
         /// <summary>
         /// A zero start time means no generation run is being timed.
         /// </summary>
-        private static int generationAttempt;
         private static float generationStartRealtime;
         private static string lastSceneName;
 
