@@ -80,7 +80,7 @@ namespace TelveNia
     internal sealed class D4CController : MonoBehaviour
     {
         private Player owner; private readonly List<TimeClone> squad = new List<TimeClone>(); private int usesThisFloor; private Scene activeScene;
-        internal System.Collections.Generic.IEnumerable<TimeClone> Companions { get { return squad; } }
+        internal IEnumerable<TimeClone> Companions { get { return squad; } }
         /// <summary>
         /// After one summon usesThisFloor is 1, so this stays false until a scene change or run
         /// reset sets it back to 0.

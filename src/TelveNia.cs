@@ -413,7 +413,7 @@ namespace TelveNia {
         {
             if (owner == null) return false;
             // Inclusive test, so standing exactly on the rim counts as inside.
-            return (((UnityEngine.Vector2)owner.transform.position - centerA)).sqrMagnitude <= radius * radius;
+            return ((UnityEngine.Vector2)owner.transform.position - centerA).sqrMagnitude <= radius * radius;
         }
 
         private void Update()

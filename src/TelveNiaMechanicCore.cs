@@ -571,7 +571,7 @@ namespace TelveNia
             // Rescans every 0.15 s, and every frame from 9 s until a star form explodes. Actors
             // are gathered 11 units wider near the blast (8.25 + 11 = 19.25 for a plain star), and
             // an ultimate field otherwise gathers them 5 units wider.
-            if (scan <= 0f || ((!black && age >= 9f && !exploded)))
+            if (scan <= 0f || (!black && age >= 9f && !exploded))
             {
                 TrialCombat.CollectNearby(actors, owner, center, Radius + (!black && age >= 9f ? 11f : (ultimate ? 5f : 0f)));
                 scan = 0.15f;
