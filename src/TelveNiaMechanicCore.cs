@@ -236,14 +236,14 @@ namespace TelveNia
                 activeRoutines.Add(StartCoroutine(SpawnWaves(currentTimeline)));
             }
             // Recording ends here, but the running coroutines still hold the timeline.
-            if (t >= currentTimeline.Duration) { FinishRecordingAndReplay(); }
+            if (t >= currentTimeline.Duration) { FinishRecording(); }
         }
 
         /// <summary>
         /// Only the controller's reference is dropped. The replays keep their own reference to the
         /// timeline and keep going.
         /// </summary>
-        void FinishRecordingAndReplay()
+        void FinishRecording()
         {
             recording = false;
             Unsubscribe();
