@@ -3,7 +3,7 @@
  * reset prefix tears down every custom effect a player may own, either through components on the
  * player or through static helpers keyed by the player. The skill-data postfix unlocks the
  * plugin's spells for all active players once the game has pulled its data. The spellbook postfix
- * reorders the Dark element lists so the plugin's spells come first. The patches share no state of
+ * reorders the Chaos element lists so the plugin's spells come first. The patches share no state of
  * their own; they only call TelveNiaPlugin's lookups.
  */
 using System;
