@@ -81,14 +81,14 @@ namespace TelveNia
 
         public ForesightDashState(FSM fsm, Player player)
             : base("PersonalTimeForesightDash", fsm, player)
-        { isUnlocked = true; showEffects = false; playSFX = false; dashDuration = .14f; this.InitChargeSkillSettings(2, 0f, skillData, this); }
+        { isUnlocked = true; showEffects = false; playSFX = false; dashDuration = TimeSpaceConfig.ForesightDashDuration; this.InitChargeSkillSettings(2, 0f, skillData, this); }
 
         /// <summary>
         /// The two cooldown entries sit alongside the two skill levels that SetEmpowered chooses
         /// between.
         /// </summary>
         internal static SkillStats CreateStats() => new SkillStats
-        { ID = new[] { "PersonalTimeForesightDash" }, elementType = new[] { "时间" }, subElementType = new[] { "Chaos" }, targetNames = new[] { Globals.enemyHBStr }, cooldown = new[] { 5.5f, 4.2f }, duration = new[] { .14f }, damage = new int[1] };
+        { ID = new[] { "PersonalTimeForesightDash" }, elementType = new[] { "时间" }, subElementType = new[] { "Chaos" }, targetNames = new[] { Globals.enemyHBStr }, cooldown = new[] { TimeSpaceConfig.ForesightCooldownNormal, TimeSpaceConfig.ForesightCooldownEmpowered }, duration = new[] { TimeSpaceConfig.ForesightDashDuration }, damage = new int[1] };
         public override void SetEmpowered(bool givenStatus, BoolVarStatMod givenMod) { base.SetEmpowered(givenStatus, givenMod); this.SetSkillLevel(this.IsEmpowered ? 2 : 1); }
         /// <summary>
         /// The skill is not ready while an ArmorMotion on the player reports Rooted.
@@ -108,7 +108,7 @@ namespace TelveNia
             // Input counts only if its length is above 0.1 (squared length above .01). Otherwise
             // the dash goes in the facing direction.
             Vector2 dir = inputVector.sqrMagnitude > .01f ? inputVector.normalized : Entity.GetFacingDirectionVector(parent.facingDirection);
-            destination = RiftDashState.FindDestination(departure, dir, 6.5f);
+            destination = RiftDashState.FindDestination(departure, dir, TimeSpaceConfig.ForesightDashRange);
             // Normal movement is stopped because FixedUpdate writes the rigidbody position
             // directly each step.
             parent.movement.EndMovement();
@@ -127,7 +127,7 @@ namespace TelveNia
             // The player's position is interpolated by the fraction of 0.14 seconds that has
             // passed. With a 0.02 fixed step, p runs .14, .29, .43, .57 and so on, so the middle
             // decoy appears on the fourth step.
-            float p = Mathf.Clamp01(elapsed / .14f);
+            float p = Mathf.Clamp01(elapsed / TimeSpaceConfig.ForesightDashDuration);
             parent.rigidbody2D.position = Vector2.Lerp(departure, destination, p);
             // 位移过半时在中途放一个诱饵
             if (!midDecoySpawned && p >= .5f)
@@ -139,7 +139,7 @@ namespace TelveNia
                 if (ChaosPlazaElders.IsWalkableFloor(mid, null))
                     ForesightDecoy.Spawn(parent, mid, new Color(.32f, .95f, .58f, .78f), IsEmpowered, "ForesightDecoy_Mid");
             }
-            if (elapsed >= .14f) finishedDashing = true;
+            if (elapsed >= TimeSpaceConfig.ForesightDashDuration) finishedDashing = true;
         }
 
         // 终点落定：结尾诱饵 + 移动速度buff
@@ -159,7 +159,7 @@ namespace TelveNia
             ForesightDecoy.Spawn(parent, end, new Color(.75f, .42f, 1f, .78f), IsEmpowered, "ForesightDecoy_Tail");
             // A 30% boost lasting 1.25 seconds. Dashing again before it ends refreshes the timer
             // and does not stack.
-            ForesightSpeedBuff.Apply(parent, .30f, 1.25f);
+            ForesightSpeedBuff.Apply(parent, TimeSpaceConfig.ForesightSpeedBoost, TimeSpaceConfig.ForesightSpeedDuration);
             ChaosBurst.Spawn(end + Vector2.up * .4f, 4);
         }
 
@@ -186,7 +186,7 @@ namespace TelveNia
         /// from being added to the stat more than once.
         /// </summary>
         private readonly NumVarStatMod mod = new NumVarStatMod(
-            "PersonalTimeForesightDash.Speed", .3f, 12, VarStatModType.PercentMultiplication, false);
+            "PersonalTimeForesightDash.Speed", TimeSpaceConfig.ForesightSpeedBoost, 12, VarStatModType.PercentMultiplication, false);
 
         internal static void Apply(Player player, float boost, float duration)
         {
@@ -276,7 +276,7 @@ namespace TelveNia
             marker.transform.SetParent(go.transform, true); marker.sortingLayerName = "FloorDoodad2"; marker.sortingOrder = 16;
             var comp = go.AddComponent<ForesightDecoy>();
             // Each decoy lasts 3.2 seconds and absorbs two hits, whichever runs out first.
-            comp.owner = player; comp.empowered = isEmpowered; comp.expiresAt = Time.time + 3.2f; comp.hitsRemaining = 2;
+            comp.owner = player; comp.empowered = isEmpowered; comp.expiresAt = Time.time + TimeSpaceConfig.ForesightDecoyLifetime; comp.hitsRemaining = TimeSpaceConfig.ForesightDecoyMaxHits;
             comp.activeScene = SceneManager.GetActiveScene();
             comp.bodyRenderer = sr; comp.markerRenderer = marker;
             ActiveDecoys.Add(comp);
