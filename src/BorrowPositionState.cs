@@ -51,7 +51,7 @@ namespace TelveNia
             // target or landing costs no charge.
             startCooldownOnEnter = false;
             disableStartCooldown = true;
-            InitChargeSkillSettings(2, 0f, skillData, this);
+            InitChargeSkillSettings(TimeSpaceConfig.BorrowPosChargesNormal, 0f, skillData, this);
             BorrowPosReticle.Attach(player, this);
         }
 
@@ -60,7 +60,7 @@ namespace TelveNia
             SkillStats s = new SkillStats();
             s.ID = new string[] { "PersonalSpaceBorrowPosDash" }; s.elementType = new string[] { "Chaos" };
             s.subElementType = new string[] { "Chaos" }; s.targetNames = new string[] { Globals.enemyHBStr };
-            s.cooldown = new float[] { 4f, 3f }; s.duration = new float[] { 0.06f };
+            s.cooldown = new float[] { TimeSpaceConfig.BorrowPosCooldownNormal, TimeSpaceConfig.BorrowPosCooldownEmpowered }; s.duration = new float[] { 0.06f };
             s.damage = new int[] { 35, 35 }; return s;
         }
 
@@ -74,7 +74,7 @@ namespace TelveNia
             {
                 return;
             }
-            int newMax = 2;
+            int newMax = IsEmpowered ? TimeSpaceConfig.BorrowPosChargesEmpowered : TimeSpaceConfig.BorrowPosChargesNormal;
             cooldownRef.MaxChargeCount = newMax;
             // When the cap grows, the difference is added to current charges, capped at the new
             // max. For example, a previous max of 1 with 0 charges and a new max of 2 gives min(2,
@@ -317,7 +317,7 @@ namespace TelveNia
             Vector2 aimPoint = mouse ? (Vector2)Camera.main.ScreenToWorldPoint(Input.mousePosition) : pos + aim * 4f;
             // Range is compared squared: 11.5 units gives 132.25, and empowered 16.1 units gives
             // about 259.2.
-            float range = Mathf.Pow(11.5f * (owner.GetSkill("PersonalSpaceBorrowPosDash").IsEmpowered ? 1.4f : 1f), 2f);
+            float range = Mathf.Pow(TimeSpaceConfig.BorrowPosMaxRange * (owner.GetSkill("PersonalSpaceBorrowPosDash").IsEmpowered ? 1.4f : 1f), 2f);
             float minDot = Mathf.Cos(0.55850536f); // 32 degree half-angle via dot product.
             Component best = null; float bestScore = float.PositiveInfinity;
             // The return landing is computed once and checked against every candidate's foot.
