@@ -16,20 +16,20 @@ namespace TelveNia
 {
     internal sealed class FoldGatePair : MonoBehaviour
     {
-        private const float GateLifetime = 7.5f;
-        private const float EmpoweredGateLifetime = 9.5f;
+        private const float GateLifetime = TimeSpaceConfig.FoldGateDurationNormal;
+        private const float EmpoweredGateLifetime = TimeSpaceConfig.FoldGateDurationEmpowered;
         /// <summary>
         /// Minimum seconds between two transfers of one shot; with the two-transfer cap it stops a
         /// shot bouncing between the mouths.
         /// </summary>
-        private const float TransferCooldown = 0.18f;
+        private const float TransferCooldown = TimeSpaceConfig.FoldGateTransferCooldown;
         /// <summary>
         /// Puts a moved shot's centre past the 0.275 half-depth of the exit mouth's scan box.
         /// </summary>
         private const float ExitOut = 0.3575f;
-        private const int CannonPasses = 12;
-        private const float CannonPassSeconds = 1.35f;
-        private const float CannonAccelRatio = 0.8f;
+        private const int CannonPasses = TimeSpaceConfig.FoldGateCannonPasses;
+        private const float CannonPassSeconds = TimeSpaceConfig.FoldGateCannonTotalTime;
+        private const float CannonAccelRatio = TimeSpaceConfig.FoldGateCannonAccelRatio;
         /// <summary>
         /// Sweep radius in tiles for orb hits on enemies and scenery.
         /// </summary>
@@ -60,7 +60,7 @@ namespace TelveNia
             // When CheckLine fails for the 1.45 step, the entry falls back to 0.65 from the
             // origin.
             if (!Globals.CheckLine(origin, entry, ChaosCollisions.layerUpperWall)) entry = origin + dir * 0.65f;
-            Vector2 farTarget = entry + dir * 5.2f;
+            Vector2 farTarget = entry + dir * TimeSpaceConfig.FoldGateSeparation;
             // The exit is the linecast result toward a point 5.2 past the entry, pulled back 0.45
             // along the aim.
             Vector2 exit = Globals.GetLinecastVector(entry, farTarget, ChaosCollisions.layerUpperWall) - dir * 0.45f;
@@ -163,7 +163,7 @@ namespace TelveNia
         {
             // The box is 0.55 deep along the gate facing and 1.35 wide across it, rotated to the
             // facing angle.
-            var size = new Vector2(0.55f, 1.35f);
+            var size = new Vector2(TimeSpaceConfig.FoldGateThickness, TimeSpaceConfig.FoldGateWidth);
             float angle = Mathf.Atan2(entryFacing.y, entryFacing.x) * Mathf.Rad2Deg;
             // At most 64 colliders are read per mouth per step.
             int n = Physics2D.OverlapBoxNonAlloc(entryPos, size, angle, scanBuf);
@@ -189,7 +189,7 @@ namespace TelveNia
                 if (tag == null) tag = shot.gameObject.AddComponent<FoldGateProjectileTag>();
                 // After two transfers a shot passes gates untouched until OnDisable resets its
                 // tag.
-                if (tag.TransferCount >= 2) continue; // transfer cap
+                if (tag.TransferCount >= TimeSpaceConfig.FoldGateMaxNormalTransfers) continue; // transfer cap
                 // This frame stamp is what IsProtectedFromBorrow checks.
                 tag.GateClaimedFrame = Time.frameCount;
                 tag.LastTransferTime = now;
@@ -332,7 +332,7 @@ namespace TelveNia
             Vector2 dir = aimDir.sqrMagnitude > 0.01f ? aimDir.normalized : Vector2.right;
             // The beam ends where GetLinecastVector reports for an 18-unit cast against upper
             // walls.
-            Vector2 beamEnd = Globals.GetLinecastVector(origin, origin + dir * 18f, ChaosCollisions.layerUpperWall);
+            Vector2 beamEnd = Globals.GetLinecastVector(origin, origin + dir * TimeSpaceConfig.FoldGateCannonLength, ChaosCollisions.layerUpperWall);
 
             BloodChain.EmitWire(origin, beamEnd, true);
             ArcanaPixels.CannonFlash(origin, beamEnd);
@@ -376,7 +376,7 @@ namespace TelveNia
                     // max 2000 and current 1500 give chip 100 and damage 1400. A boss already at
                     // or below the chip takes nothing.
                     int max = Mathf.Max(1, Mathf.RoundToInt(enemy.health.healthStat.ModifiedValue));
-                    int chip = Mathf.Max(1, Mathf.CeilToInt(max * 0.05f));
+                    int chip = Mathf.Max(1, Mathf.CeilToInt(max * TimeSpaceConfig.FoldGateBossMinHpPercent));
                     damage = Mathf.Max(0, enemy.health.CurrentHealthValue - chip);
                     if (damage <= 0) continue;
                 }

@@ -25,7 +25,7 @@ namespace TelveNia
         {
             ID = new[] { "PersonalSpaceFoldGate" }, elementType = new[] { "Chaos" },
             subElementType = new[] { "Chaos" }, targetNames = new[] { Globals.enemyHBStr },
-            cooldown = new[] { 9f, 7.5f }, duration = new[] { 7.5f, 9.5f }, damage = new[] { 40, 55 }
+            cooldown = new[] { TimeSpaceConfig.FoldGateCooldownNormal, TimeSpaceConfig.FoldGateCooldownEmpowered }, duration = new[] { TimeSpaceConfig.FoldGateDurationNormal, TimeSpaceConfig.FoldGateDurationEmpowered }, damage = new[] { 40, 55 }
         };
 
         public override bool IsOverdriveReady() => isSignature;
